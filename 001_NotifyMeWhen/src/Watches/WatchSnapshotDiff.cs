@@ -1,0 +1,12 @@
+using System.Collections.Generic;
+
+namespace NotifyMeWhen.Watches;
+
+/// <summary>what a watch wants out of its current snapshot - the noun for its items and which change kinds are on.</summary>
+public sealed record SnapshotOptions(string Noun, bool ReportAdded, bool ReportRemoved, bool ReportChanged, bool ShowLabels, bool ShowDetails);
+
+/// <summary>one observed item - Key is how the same item is matched across checks, Label is its title, Detail is extra colour under the title.</summary>
+public sealed record SnapshotEntry(string Key, string Label, string Detail);
+
+/// <summary>items added, items removed, and items that changed, each as its old and new entry.</summary>
+public sealed record SnapshotDiff(IReadOnlyList<SnapshotEntry> Added, IReadOnlyList<SnapshotEntry> Removed, IReadOnlyList<(SnapshotEntry Old, SnapshotEntry New)> Changed);
