@@ -372,6 +372,7 @@ namespace NotifyMeWhen
         }
     #endregion
 
+#if NET // net48 has no disposable TcpListener; only the service allocates its port.
     #region Port Allocation
         /// <summary>
         /// Tests if a specific port is available for binding
@@ -482,5 +483,6 @@ namespace NotifyMeWhen
             throw new InvalidOperationException("Unable to bind to any port. No ports available.");
         }
     #endregion
+#endif
     }
 }
