@@ -39,13 +39,13 @@ namespace NotifyMeWhen
         public string DBPath { get { return _DBPath; } }
         public string _DBPath { get
             {
-                return (Settings.x.ProgramDataPath + "\\" + "DB");
+                return Path.Combine(Settings.x.ProgramDataPath, "DB");
             } 
         }
         static string LocalDBConnConfig = "";
 
         public string LocalDBName { get { return "NotifyMeWhen.db3"; } }
-        public string LocalDBFullPath_Name { get { return DBPath + "\\" + LocalDBName; } }
+        public string LocalDBFullPath_Name { get { return Path.Combine(DBPath, LocalDBName); } }
         public string LocalDBConnString(bool ReadOnly = false)
         {
             if (ReadOnly) { return LocalDBString_ReadOnly; }
@@ -284,6 +284,8 @@ namespace NotifyMeWhen
         /// </summary>
         public static void SaveServicePortToRegistry(int port)
         {
+            // The registry exists only on Windows; elsewhere the port is not persisted.
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT) return;
             try
             {
                 using (var key = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\NotifyMeWhen"))
