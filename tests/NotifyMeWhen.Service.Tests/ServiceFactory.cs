@@ -1,0 +1,28 @@
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.Hosting.Server.Features;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace NotifyMeWhen.Service.Tests;
+
+/// <summary>The service as Program.Main wires it, on real Kestrel (so it binds the port Program
+/// chooses: 62021, 62022 when taken, else one the OS assigns), shared by the "Service" collection.</summary>
+public sealed class ServiceFactory : WebApplicationFactory<Program>
+{
+    public ServiceFactory()
+    {
+        UseKestrel();
+        StartServer();
+        var address = Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
+        Port = new Uri(address).Port;
+    }
+
+    /// <summary>The port Kestrel actually listens on.</summary>
+    public int Port { get; }
+
+    public HttpClient Client() => new() { BaseAddress = new Uri($"http://localhost:{Port}") };
+}
+
+/// <summary>Program.Main and the endpoints share static state (Settings.x), so these tests run one at a time.</summary>
+[CollectionDefinition("Service")]
+public sealed class ServiceCollection : ICollectionFixture<ServiceFactory>;
