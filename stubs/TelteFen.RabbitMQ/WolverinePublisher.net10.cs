@@ -18,8 +18,8 @@ namespace TelteFen.RabbitMQ.Utilities.Wolverine
         /// <summary>The namespace of the messages that go to <see cref="NotificationQueue"/>.</summary>
         public const string MessagesNamespace = "NotifyMeWhen.Messages";
 
-        /// <summary>Wolverine over RabbitMQ: the first endpoint is the broker, the others join as
-        /// cluster nodes; the queue is declared when missing; messages from
+        /// <summary>Wolverine over RabbitMQ: the first endpoint is the broker and, with more than one,
+        /// all are cluster nodes; the queue is declared when missing; messages from
         /// <paramref name="applicationAssembly"/>'s NotifyMeWhen.Messages go to the queue.</summary>
         public static IHostBuilder ConfigureNotifyMeWhenPublisherFull(this IHostBuilder host, List<RabbitMqEndpoint> endpoints, Assembly applicationAssembly)
         {
@@ -40,8 +40,10 @@ namespace TelteFen.RabbitMQ.Utilities.Wolverine
                         factory.Password = first.Password ?? "";
                     }
                 }).AutoProvision();
-                foreach (var node in endpoints.Skip(1))
-                    rabbit.AddClusterNode(new AmqpTcpEndpoint(node.Host, node.Port));
+                // With cluster nodes listed the client connects to those alone, so the first is listed too.
+                if (endpoints.Count > 1)
+                    foreach (var node in endpoints)
+                        rabbit.AddClusterNode(new AmqpTcpEndpoint(node.Host, node.Port));
 
                 opts.Publish(rule => rule.MessagesFromNamespace(MessagesNamespace).ToRabbitQueue(NotificationQueue));
             });

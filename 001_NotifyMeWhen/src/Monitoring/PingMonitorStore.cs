@@ -12,10 +12,7 @@ public static class PingMonitorStore
     /// change.
     /// </summary>
     public static int ChangeCounter => Volatile.Read( ref _changeCounter );
-    /// <summary>
-    /// The path is joined with a backslash, so this assumes Windows-style paths.
-    /// </summary>
-    private static string ConnectionString => $"Data Source={Settings.x.LocalDatabasePath}\\Monitors.db3";
+    private static string ConnectionString => $"Data Source={Path.Combine(Settings.x.LocalDatabasePath, "Monitors.db3")}";
 
     public static void EnsureTableCreated()
     {

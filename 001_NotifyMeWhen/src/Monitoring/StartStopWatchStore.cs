@@ -23,7 +23,7 @@ public static class StartStopWatchStore
     public static int ChangeCounter => Volatile.Read(ref _changeCounter);
 
     private static string ConnectionString =>
-        $"Data Source={Settings.x.LocalDatabasePath}\\Monitors.db3";
+        $"Data Source={Path.Combine(Settings.x.LocalDatabasePath, "Monitors.db3")}";
 
     public static void EnsureTableCreated()
     {

@@ -19,10 +19,7 @@ public class PendingNotificationRecord
 
 public static class PendingNotificationStore
 {
-    /// <summary>
-    /// The path is built with a backslash separator.
-    /// </summary>
-    private static string ConnectionString => $"Data Source={Settings.x.LocalDatabasePath}\\PendingNotifications.db3";
+    private static string ConnectionString => $"Data Source={Path.Combine(Settings.x.LocalDatabasePath, "PendingNotifications.db3")}";
 
     /// <summary>Creates the queue table if it doesn't exist yet.</summary>
     public static void EnsureTableCreated()
@@ -47,6 +44,10 @@ public static class PendingNotificationStore
         cmd.ExecuteNonQuery();
     }
 
+    /// <summary>
+    /// A re-publish of a row already here (the retry job's) leaves it as it is, so its Attempts
+    /// count and CreatedUtc carry on.
+    /// </summary>
     public static async Task InsertPendingAsync(SendNotificationMessage message)
     {
         await using var conn = new SqliteConnection(ConnectionString);
@@ -54,7 +55,7 @@ public static class PendingNotificationStore
 
         await using var cmd = conn.CreateCommand();
         cmd.CommandText = """
-            INSERT OR REPLACE INTO PendingNotifications (CorrelationId, MessageJson, Status, Attempts, CreatedUtc)
+            INSERT OR IGNORE INTO PendingNotifications (CorrelationId, MessageJson, Status, Attempts, CreatedUtc)
             VALUES ($correlationId, $messageJson, 'Pending', 0, $createdUtc);
             """;
         cmd.Parameters.AddWithValue("$correlationId", message.CorrelationId);
