@@ -35,6 +35,22 @@ public class MonitorTests(ServiceFactory service)
         await http.DeleteAsync($"/api/monitors/ping/{down}");
     }
 
+    /// <summary>While the licence stand-in refuses, a monitor is stored and listed but never pinged.</summary>
+    [Fact]
+    public async Task Unlicensed_ping_monitor_is_kept_but_not_checked()
+    {
+        using var http = service.Client();
+        var name = "unlicensed-" + Guid.NewGuid().ToString("N")[..8];
+        var id = await Add(http, "/api/monitors/ping", new { name, host = "nmw-no-such-host.invalid", intervalSeconds = 1, timeoutMs = 1000, failureThreshold = 1, windowSeconds = 1, recipients = Recipients });
+
+        await Task.Delay(3000);
+
+        var view = (await http.GetFromJsonAsync<List<PingMonitorView>>("/api/monitors/ping"))!.Single(v => v.Config.Id == id);
+        Assert.Equal(("Starting", null), (view.State, view.LastPingAt));
+        Assert.Equal(0, Outbox.Count($"DOWN: {name}"));
+        await http.DeleteAsync($"/api/monitors/ping/{id}");
+    }
+
     [Fact]
     public async Task Start_stop_watch_notices_a_process_starting_and_stopping()
     {
