@@ -24,6 +24,9 @@ public sealed record DeliverySettings
     /// <summary>SMTP login password — secret; empty for an open relay. <see cref="HasSmtp"/> works off the host/from, never this value.</summary>
     public string SmtpPassword { get; init; } = string.Empty;
 
+    /// <summary>Thumbprint of the SMTP server's own certificate, for an internal server with a self-signed one; empty = the system's validation.</summary>
+    public string SmtpServerCertThumbprint { get; init; } = string.Empty;
+
     /// <summary>From address on outgoing report mail, e.g. reports@example.com.</summary>
     public string SmtpFrom { get; init; } = string.Empty;
 

@@ -4,6 +4,4 @@ namespace NotifyMeWhen.Watches;
 /// Trouble is kept apart from NoSuchName, so a failed lookup is told apart from a name that doesn't
 /// exist.
 /// </summary>
-public enum DnsStatus { Resolved, NoSuchName, Trouble }
-
 public sealed record DnsAnswer(DnsStatus Status, IReadOnlyList<string> Records);

@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Text.RegularExpressions;
 using NotifyMeWhen.Monitoring;
-using NotifyMeWhen.Service;
 
 namespace NotifyMeWhen.Watches;
 

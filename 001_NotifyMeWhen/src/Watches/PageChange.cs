@@ -1,16 +1,5 @@
 namespace NotifyMeWhen.Watches;
 
-/// <summary>The edit operation that one piece of a diff stands for.</summary>
-public enum DiffOp
-{
-    /// <summary>
-    /// Declared first, so a default DiffOp value is Equal.
-    /// </summary>
-    Equal,
-    Delete,
-    Insert,
-}
-
 /// <summary>
 /// One maximal stretch of a comparison, all belonging to a single operation. The items are the raw
 /// tokens it spans (lines or words), kept exactly as they appeared and untrimmed, so concatenating

@@ -7,7 +7,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Quartz;
-using TelteFen_Tools_TSQL.Utilities;
 using NotifyMeWhen.Monitoring;
 
 namespace NotifyMeWhen.Watches;

@@ -52,7 +52,7 @@ public sealed class SnmpWatchType : IWatchType
         var s = new WatchSettings(config);
 
         // A host given as a literal address is also put through the address check below.
-        if (NetInput.CheckHost(s.Str("Host"), required: true, out var address) is { } problem)
+        if (NetInput.CheckHost(s.Str("Host"), allowIp: true, out var address) is { } problem)
         {
             return "The device " + problem;
         }

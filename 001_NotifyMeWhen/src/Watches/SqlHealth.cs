@@ -1,3 +1,4 @@
+global using QueryFunc = System.Func<string, System.Threading.CancellationToken, System.Threading.Tasks.Task<System.Data.DataTable>>;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -12,38 +12,6 @@ using NotifyMeWhen.Monitoring;
 namespace NotifyMeWhen.Watches;
 
 /// <summary>
-/// Email when a database's transaction log can't be reused any more and stays that way, and when a transaction that's been open for a while turns up on the SQL Server.
-/// </summary>
-public sealed class SqlLogReuseWatchType : IWatchType
-{
-    public string Type => "sql.logreuse";
-
-    public WatchTypeInfo GetInfo()
-    {
-        string type = Type;
-        string title = "SQL Server: transaction log can't be cleared";
-        string description = "Email when a database's transaction log can't be cleared and keeps filling up because of an old open transaction, waiting for a log backup (recovery model FULL), or an Availability Group that has fallen behind, and again when a transaction that's been open for a while shows up.";
-        int defaultInterval = 300;
-        int minimumInterval = 60;
-        List<WatchField> fields = new List<WatchField> { SqlWatchFields.Server() };
-        fields.Add(new WatchField("LogMinutes", "Remind me when a log is still stuck after (minutes)", "Number", "30", null, (string?)null, false, new int?(1), new int?(100000)));
-        fields.Add(new WatchField("TxMinutes", "Long open transaction: email when one is open for (minutes)", "Number", "60", null, (string?)null, false, new int?(1), new int?(100000)));
-        fields.Add(new WatchField("ShowLogPercent", "Include how full each log is", "Bool", "true", null, (string?)null, false, (int?)null, (int?)null));
-        List<WatchField> fieldList = fields;
-        string runsUnder = "Runs one small read of sys.databases and one of sys.dm_tran_active_transactions, every few minutes. Getting transactions needs permission to see other sessions' transactions (the server-wide 'VIEW SERVER STATE' permission).";
-        return new WatchTypeInfo(type, title, description, defaultInterval, minimumInterval, fieldList, runsUnder);
-    }
-
-    /// <summary>
-    /// Settings need no cross-check here: the constructor clamps LogMinutes and TxMinutes to
-    /// 1..100000 itself, so an out-of-range value is corrected rather than rejected.
-    /// </summary>
-    public string? Validate(WatchConfig config) => null;
-
-    public IWatchRuntime CreateRuntime(WatchConfig config) => new SqlLogReuseRuntime(config);
-}
-
-/// <summary>
 /// Watches every database on the server: tracks how long each transaction log has been held and which transactions have been open too long.
 /// </summary>
 public sealed class SqlLogReuseRuntime : SqlHealthRuntime

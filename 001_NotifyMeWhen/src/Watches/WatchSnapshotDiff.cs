@@ -10,3 +10,6 @@ public sealed record SnapshotEntry(string Key, string Label, string Detail);
 
 /// <summary>items added, items removed, and items that changed, each as its old and new entry.</summary>
 public sealed record SnapshotDiff(IReadOnlyList<SnapshotEntry> Added, IReadOnlyList<SnapshotEntry> Removed, IReadOnlyList<(SnapshotEntry Old, SnapshotEntry New)> Changed);
+
+/// <summary>one item a probe read - Key matches it across checks, Label names it, Detail is compared; Scope groups items read together, IsMarker only proves the scope was read, Unavailable means this one value failed to read.</summary>
+public sealed record SnapshotItem(string Key, string Label, string Detail, string? Scope = null, bool IsMarker = false, bool Unavailable = false);

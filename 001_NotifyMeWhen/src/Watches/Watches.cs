@@ -103,7 +103,7 @@ public interface IHardwareProbe
     IReadOnlyList<string> DisksPredictingFailure();
     BatteryReading Battery();
     double? TemperatureC();
-    IReadOnlyList<(string, bool)> BitLocker();
+    IReadOnlyList<(string Drive, bool Protected)> BitLocker();
 }
 
 public interface IHyperVProbe
@@ -128,16 +128,6 @@ public interface IPageChangeHistory
     int DeleteAll(string watchId);
 }
 
-public interface IReportEmailSender
-{
-    Task SendAsync(
-        DeliverySettings settings,
-        IReadOnlyList<string> recipients,
-        ReportDeliveryItem item,
-        TimeZoneInfo zone,
-        CancellationToken ct);
-}
-
 public interface IReportRunLog
 {
     /// <summary>
@@ -153,12 +143,6 @@ public interface IReportRunLog
     /// </summary>
     List<ReportRunRecord> Prune(string watchId, int keep);
     List<ReportRunRecord> DeleteAll(string watchId);
-}
-
-public interface IReportUploader
-{
-    Task<string> UploadAsync(
-        DeliverySettings settings, ReportUploadTarget target, ReportDeliveryItem item, CancellationToken ct);
 }
 
 public interface ISystemLoadSampler
@@ -211,31 +195,11 @@ public enum DnsStatus
     NameError
 }
 
-/// <summary>
-/// Raised and Cleared report only the edge where the latch changes; a latch that stays put reports
-/// None.
-/// </summary>
-public enum LatchChange
-{
-    None,
-    Raised,
-    Cleared
-}
-
 public enum MailSendOutcome
 {
     Queued,
     Throttled,
     Failed
-}
-
-public enum ReminderKind
-{
-    Daily,
-    Weekly,
-    MonthlyDay,
-    MonthlyNth,
-    Once
 }
 
 public enum SnmpKind

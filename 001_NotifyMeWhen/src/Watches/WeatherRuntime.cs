@@ -3,7 +3,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using NotifyMeWhen.Monitoring;
-using NotifyMeWhen.Shared.Domain.Monitoring;
 using WatchConfig = NotifyMeWhen.Monitoring.WatchConfig;
 
 namespace NotifyMeWhen.Watches;
