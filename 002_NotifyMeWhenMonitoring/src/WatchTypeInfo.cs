@@ -11,4 +11,8 @@ public sealed record WatchTypeInfo(
     int DefaultCheckSeconds,
     int MinCheckSeconds,
     List<WatchField> Fields,
-    string? Notice = null);
+    string? Notice = null)
+{
+    /// <summary>The shortest check interval any watch type offers.</summary>
+    public const int MinimumIntervalSeconds = 30;
+}

@@ -56,40 +56,40 @@ public sealed partial class AzureDevOpsWatchType : IWatchType
         Type: Type,
         DisplayName: "Azure DevOps",
         Description: "Email when a pipeline run fails or finishes, a bug is assigned to you, or a pull request needs your review.",
-        DefaultIntervalSeconds: 120,
-        MinimumIntervalSeconds: 30,
+        DefaultCheckSeconds: 120,
+        MinCheckSeconds: 30,
         Fields:
         [
-            new WatchField("Mode", "Email me when", FieldKind.Choice,
-                DefaultValue: ModeBuildFails,
+            new WatchField("Mode", "Email me when", WatchFieldKind.Choice,
+                Default: ModeBuildFails,
                 Choices: Modes.ToList()),
 
-            new WatchField("Organization", "Organization", FieldKind.Text,
-                DefaultValue: string.Empty,
+            new WatchField("Organization", "Organization", WatchFieldKind.Text,
+                Default: string.Empty,
                 Required: true,
-                Description: "The name in https://dev.azure.com/<name>."),
+                Hint: "The name in https://dev.azure.com/<name>."),
 
-            new WatchField("Project", "Project", FieldKind.Text,
-                DefaultValue: string.Empty,
-                Description: "Required for pipelines and pull requests. For bugs, empty means every project."),
+            new WatchField("Project", "Project", WatchFieldKind.Text,
+                Default: string.Empty,
+                Hint: "Required for pipelines and pull requests. For bugs, empty means every project."),
 
-            new WatchField("Pat", "Personal access token", FieldKind.Password,
-                DefaultValue: string.Empty,
+            new WatchField("Pat", "Personal access token", WatchFieldKind.Password,
+                Default: string.Empty,
                 Required: true,
-                Description: "Stored encrypted on this PC and never shown again."),
+                Hint: "Stored encrypted on this PC and never shown again."),
 
-            new WatchField("Branch", "Branch (pipelines only)", FieldKind.Text,
-                DefaultValue: "main",
-                Description: "e.g. main. Empty means every branch."),
+            new WatchField("Branch", "Branch (pipelines only)", WatchFieldKind.Text,
+                Default: "main",
+                Hint: "e.g. main. Empty means every branch."),
 
-            new WatchField("NameContains", "Pipeline name contains (optional)", FieldKind.Text,
-                DefaultValue: string.Empty),
+            new WatchField("NameContains", "Pipeline name contains (optional)", WatchFieldKind.Text,
+                Default: string.Empty),
 
-            new WatchField("IncludeDetails", "Include pipeline, bug and pull request titles in the email", FieldKind.Bool,
-                DefaultValue: "false",
-                Description: "Titles can name customers or products and leave this PC through the SOLMEVIO email relay. Off: the alert only gives counts."),
+            new WatchField("IncludeDetails", "Include pipeline, bug and pull request titles in the email", WatchFieldKind.Bool,
+                Default: "false",
+                Hint: "Titles can name customers or products and leave this PC through the SOLMEVIO email relay. Off: the alert only gives counts."),
         ],
-        Help: "Create the token in Azure DevOps (User settings > Personal access tokens) with READ-ONLY scopes: Build (read) for pipelines, Code (read) for pull requests, Work Items (read) for bugs. It sees what you see. Anything that is already there when the watch starts is not reported.");
+        Notice: "Create the token in Azure DevOps (User settings > Personal access tokens) with READ-ONLY scopes: Build (read) for pipelines, Code (read) for pull requests, Work Items (read) for bugs. It sees what you see. Anything that is already there when the watch starts is not reported.");
 
     public string? Validate(WatchConfig config)
     {

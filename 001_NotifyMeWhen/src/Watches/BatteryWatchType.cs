@@ -21,27 +21,27 @@ public sealed class BatteryWatchType : IWatchType
     public WatchTypeInfo GetInfo()
     {
         return new WatchTypeInfo(
-            type: Type,
-            title: "Battery / power",
-            description:
+            Type: Type,
+            DisplayName: "Battery / power",
+            Description:
                 "Email when this PC is running on battery or a UPS (mains power lost), when the " +
                 "charge gets low, or when the battery has lost too much of its capacity.",
-            defaultIntervalSeconds: 30,
-            minimumIntervalSeconds: 10,
-            fields: new List<WatchField>
+            DefaultCheckSeconds: 30,
+            MinCheckSeconds: 10,
+            Fields: new List<WatchField>
             {
                 new("OnBattery", "Running on battery (mains lost)", "Bool", "true",
-                    help: "Works for a PC or server on a USB UPS that Windows presents as a battery."),
+                    Hint: "Works for a PC or server on a USB UPS that Windows presents as a battery."),
                 new("LowPercent", "Charge is below (%)", "Number", "30",
-                    help: "0 turns this off. Not reported while the battery is charging; recovery is " +
-                          "reported 5 points above the limit.", min: 0, max: 99),
+                    Hint: "0 turns this off. Not reported while the battery is charging; recovery is " +
+                          "reported 5 points above the limit.", Min: 0, Max: 99),
                 new("WearPercent", "Battery has lost more than (% of its capacity)", "Number", "0",
-                    help: "0 turns this off. 40 is a sensible limit for a laptop battery. Not every " +
-                          "battery reports its capacity.", min: 0, max: 95),
+                    Hint: "0 turns this off. 40 is a sensible limit for a laptop battery. Not every " +
+                          "battery reports its capacity.", Min: 0, Max: 95),
                 new("ConsecutiveChecks", "Must be true for (checks in a row)", "Number", "2",
-                    help: "A flicker of the mains is not reported.", min: 1, max: 100),
+                    Hint: "A flicker of the mains is not reported.", Min: 1, Max: 100),
             },
-            notes:
+            Notice:
                 "A desktop without a battery or UPS shows OK with 'No battery or UPS is visible to " +
                 "Windows'; that is not a fault. The Hardware watch has a similar 'on battery for N " +
                 "minutes' check: use one or the other to avoid two emails.");

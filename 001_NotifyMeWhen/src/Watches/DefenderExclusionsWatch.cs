@@ -28,10 +28,10 @@ public sealed class DefenderExclusionsWatchType : IWatchType
         [
             new("ReportRemoved", "Also tell me when an exclusion is removed", "Bool", "false"),
             new("IncludeDetails", "Include the exclusions themselves in the email", "Bool", "false",
-                HelpText: "Exclusions are usually folder paths and program names, and leave this PC through the SOLMEVIO email relay. Off: the email only says how many, of which kind."),
+                Hint: "Exclusions are usually folder paths and program names, and leave this PC through the SOLMEVIO email relay. Off: the email only says how many, of which kind."),
         ];
         return new (type, name, description, defaultIntervalSeconds, minimumIntervalSeconds, fields,
-            HowItWorks: "Malware often adds an exclusion for itself first. Reads the exclusions set on the PC and those set by policy. Windows only lets administrators read them: the NotifyMeWhen service runs as SYSTEM and can, but the Test button may report that it needs administrator rights. Exclusions already there when the watch starts are not reported.");
+            Notice: "Malware often adds an exclusion for itself first. Reads the exclusions set on the PC and those set by policy. Windows only lets administrators read them: the NotifyMeWhen service runs as SYSTEM and can, but the Test button may report that it needs administrator rights. Exclusions already there when the watch starts are not reported.");
     }
 
     public string? Validate(WatchConfig config) => null;

@@ -21,15 +21,15 @@ public sealed class DhcpScopeWatchType : IWatchType
         new List<WatchField>
         {
             new("Server", "DHCP server (optional)", "Text", "",
-                Help: "Empty reads the DHCP server on this PC. A name or IP address reads that server over WMI, which needs this service's account to be allowed to (member of that server's 'DHCP Users' group) and the firewall to allow remote WMI."),
+                Hint: "Empty reads the DHCP server on this PC. A name or IP address reads that server over WMI, which needs this service's account to be allowed to (member of that server's 'DHCP Users' group) and the firewall to allow remote WMI."),
             new("MaxPercent", "Alert when more than this much is in use (%)", "Number", "90", Min: 1, Max: 100),
             new("MinFree", "Alert when fewer than this many addresses are free", "Number", "10", Min: 0, Max: 1000000,
-                Help: "0 turns the free-address check off."),
+                Hint: "0 turns the free-address check off."),
             new("Checks", "Must be true for (checks in a row)", "Number", "2", Min: 1, Max: 100),
             new("SkipScopes", "Scopes to ignore (optional)", "Text", "",
-                Help: "Scope IDs separated by commas, e.g. 192.168.50.0. For scopes that are meant to run full."),
+                Hint: "Scope IDs separated by commas, e.g. 192.168.50.0. For scopes that are meant to run full."),
             new("IncludeDetails", "Include the scope IDs in the email", "Bool", "true",
-                Help: "Scope IDs (network addresses) leave this PC through the SOLMEVIO email relay. Off: the email only counts the scopes."),
+                Hint: "Scope IDs (network addresses) leave this PC through the SOLMEVIO email relay. Off: the email only counts the scopes."),
         },
         "Read only. Reads the DHCP Server's management interface (the same numbers as " +
         "Get-DhcpServerv4ScopeStatistics). Without a DHCP server role on this PC the watch shows an error that says so. " +

@@ -31,22 +31,22 @@ public sealed partial class DiskLatencyWatchType : IWatchType
         "Disk latency or queue",
         "Email when a disk is slow to answer or has a long queue. Slow storage is the usual cause of a SQL "
         + "Server or file server that 'feels slow'.",
-        IntervalSeconds: 30,
-        ConsecutiveChecks: 10,
+        DefaultCheckSeconds: 30, MinCheckSeconds: 10,
+        
         Fields:
         [
             new WatchField("Instance", "Disk", "Text", Default: "_Total", Required: true,
-                Help: "_Total for all disks together, or one disk as Windows names it, e.g. \"1 C:\" (disk number, a space, then "
+                Hint: "_Total for all disks together, or one disk as Windows names it, e.g. \"1 C:\" (disk number, a space, then "
                       + "the drive letter)."),
-            new WatchField("Measure", "Watch", "Choice", Default: ReadLatency, Options: Measures.ToList()),
+            new WatchField("Measure", "Watch", "Choice", Default: ReadLatency, Choices: Measures.ToList()),
             new WatchField("Limit", "Alert when above", "Number", Default: "30", Required: true, Min: 1, Max: 100000,
-                Help: "Milliseconds for the first two (20-30 ms is slow for a database disk; spinning disks are slower than SSDs), or "
+                Hint: "Milliseconds for the first two (20-30 ms is slow for a database disk; spinning disks are slower than SSDs), or "
                       + "requests for the queue."),
             new WatchField("ConsecutiveChecks", "Must be true for (checks in a row)", "Number", Default: "4",
                 Min: 1, Max: 100,
-                Help: "A burst of slow reads during a backup shouldn't alert; sustained slowness should."),
+                Hint: "A burst of slow reads during a backup shouldn't alert; sustained slowness should."),
         ],
-        Safety: "Reads Windows' own disk counters; nothing is written to the disk. An idle disk reads as 0 ms.");
+        Notice: "Reads Windows' own disk counters; nothing is written to the disk. An idle disk reads as 0 ms.");
 
     public string? Validate(WatchConfig config)
     {

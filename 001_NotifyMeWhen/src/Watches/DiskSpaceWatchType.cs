@@ -24,15 +24,15 @@ public sealed class DiskSpaceWatchType : IWatchType
         Type,
         "Disk space",
         "Email when free space on a drive falls below a limit.",
-        IntervalSeconds: 300,
-        ConsecutiveChecks: 10,
+        DefaultCheckSeconds: 300, MinCheckSeconds: 10,
+        
         Fields:
         [
             new WatchField("Drive", "Drive or folder", "Path", Default: @"C:\", Required: true,
-                Help: "A drive letter or any folder on the volume, like D:\\ or E:\\Backups. Network (UNC) paths aren't supported."),
-            new WatchField("Measure", "Measure", "Choice", Default: MeasurePercent, Options: Measures.ToList()),
+                Hint: "A drive letter or any folder on the volume, like D:\\ or E:\\Backups. Network (UNC) paths aren't supported."),
+            new WatchField("Measure", "Measure", "Choice", Default: MeasurePercent, Choices: Measures.ToList()),
             new WatchField("Threshold", "Alert when free space is below", "Number", Default: "10", Required: true, Min: 1, Max: 1000000,
-                Help: "A percentage (1-100) or a number of GB, depending on the measure. Recovery needs about 5% more headroom, "
+                Hint: "A percentage (1-100) or a number of GB, depending on the measure. Recovery needs about 5% more headroom, "
                       + "so it won't flap around the limit."),
         ]);
 

@@ -23,12 +23,12 @@ public sealed class EnvironmentProxyWatchType : IWatchType
         var fields = new List<WatchField>
         {
             new("IncludeValues", "Include the values (and which PATH entries changed) in the email", "Bool", "false",
-                Note: "Values can hold paths, server names or secrets, and leave this PC through the SOLMEVIO email relay. Variables named like KEY, SECRET, TOKEN or PASSWORD never show their value. Off: the email only names which variable or setting changed."),
+                Hint: "Values can hold paths, server names or secrets, and leave this PC through the SOLMEVIO email relay. Variables named like KEY, SECRET, TOKEN or PASSWORD never show their value. Off: the email only names which variable or setting changed."),
         };
         return new WatchTypeInfo(Type, "Environment variable, PATH or proxy setting changed",
             "Email when a machine-wide environment variable (including the PATH), the WinHTTP proxy, or the proxy set by policy changes.",
             300, 30, fields,
-            Note: "Watches the variables set for every user on this PC, not one person's own. Only a fingerprint of each value is remembered (PATH entries are remembered, so that the email can tell what was added or removed). Settings already there when the watch starts are not reported.");
+            Notice: "Watches the variables set for every user on this PC, not one person's own. Only a fingerprint of each value is remembered (PATH entries are remembered, so that the email can tell what was added or removed). Settings already there when the watch starts are not reported.");
     }
 
     public string? Validate(WatchConfig config) => null;

@@ -118,25 +118,25 @@ public sealed class EventPresetWatchType : IWatchType
         {
             new("Preset", "Email me when", "Choice",
                 Default: Presets[0].Name,
-                Options: Presets.Select(p => p.Name).ToList(),
+                Choices: Presets.Select(p => p.Name).ToList(),
                 Key: true),
             new("Count", "Alert when at least this many", "Number", "1",
-                Help: "1 emails for every batch of new events. A higher number alerts once when that many arrive within the time below.",
+                Hint: "1 emails for every batch of new events. A higher number alerts once when that many arrive within the time below.",
                 Min: 1, Max: 10000),
             new("WithinMinutes", "...within (minutes)", "Number", "10", Min: 1, Max: 1440),
             new("IncludeDetails", "Include the event text in the email", "Bool", "false",
-                Help: "Event text names accounts, computers and addresses, and leaves this PC through the SOLMEVIO email relay.")
+                Hint: "Event text names accounts, computers and addresses, and leaves this PC through the SOLMEVIO email relay.")
         };
 
         // Polling here is in seconds: the default is 30 and no watch may poll faster than every
         // 10.
         return new WatchTypeInfo(Type,
-            Label: "Windows event (ready-made)",
+            DisplayName: "Windows event (ready-made)",
             Description: "Email when something notable happens on this PC: a service crashes, an account is "
                 + "created or locked out, someone signs in over Remote Desktop, a USB drive is plugged in, Defender "
                 + "finds a threat.",
-            PollingIntervalDefault: 30, MinimumPollingInterval: 10, Fields: fields,
-            Notes: "Security-log presets only report events Windows is set to audit (Local Security Policy > "
+            DefaultCheckSeconds: 30, MinCheckSeconds: 10, Fields: fields,
+            Notice: "Security-log presets only report events Windows is set to audit (Local Security Policy > "
                 + "Advanced Audit Policy). The service runs as SYSTEM, which can read the Security log.");
     }
 

@@ -33,23 +33,23 @@ public sealed class FileWatchType : IWatchType
         var fields = new List<WatchField>
         {
             new("Path", "Folder or file", "Path", "",
-                Help: "A folder (e.g. D:\\Backups) or one file. The service runs as SYSTEM, so a network "
+                Hint: "A folder (e.g. D:\\Backups) or one file. The service runs as SYSTEM, so a network "
                     + "share needs the computer account to have access.",
                 Key: true),
             new("Pattern", "File names", "Text", "*",
-                Help: "Wildcards, e.g. *.bak  or  *.csv;*.txt  (case-insensitive)."),
+                Hint: "Wildcards, e.g. *.bak  or  *.csv;*.txt  (case-insensitive)."),
             new("SubFolders", "Include sub-folders", "Bool", "false"),
             new("Mode", "Email me when", "Choice", ModeNew, Modes.ToList()),
             new("SettleSeconds", "Finished when unchanged for (sec)", "Number", "10",
-                Help: "A file counts as finished copying once its size and date stop changing for this long. "
+                Hint: "A file counts as finished copying once its size and date stop changing for this long. "
                     + "Used by the first two choices.",
                 Min: 0, Max: 3600),
             new("StaleHours", "No new file for (hours)", "Number", "24",
-                Help: "Used by 'Nothing new has arrived': alert once when the newest matching file is older "
+                Hint: "Used by 'Nothing new has arrived': alert once when the newest matching file is older "
                     + "than this.",
                 Min: 1, Max: 8760),
             new("IncludeNames", "Include file names in the email", "Bool", "false",
-                Help: "File names leave this PC (through the SOLMEVIO email relay). Leave off if names can contain "
+                Hint: "File names leave this PC (through the SOLMEVIO email relay). Leave off if names can contain "
                     + "customer or patient data.")
         };
 
@@ -57,11 +57,11 @@ public sealed class FileWatchType : IWatchType
         // polling granularity, so a 10-second settle with 15-second polling waits at least one
         // extra poll.
         return new WatchTypeInfo(Type,
-            Label: "File or folder",
+            DisplayName: "File or folder",
             Description: "Email when a file appears or changes in a folder, or when nothing new has arrived for "
                 + "a while.",
-            PollingIntervalDefault: 15, MinimumPollingInterval: 5, Fields: fields,
-            Notes: "Files already present when the watch starts are not reported, and neither are files that "
+            DefaultCheckSeconds: 15, MinCheckSeconds: 5, Fields: fields,
+            Notice: "Files already present when the watch starts are not reported, and neither are files that "
                 + "arrive while the NotifyMeWhen service is stopped.");
     }
 

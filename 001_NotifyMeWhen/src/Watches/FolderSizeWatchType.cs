@@ -35,14 +35,14 @@ namespace NotifyMeWhen.Watches
 
             var fields = new List<WatchField>
             {
-                new("Path", "Folder", "Path", "", null, "e.g. D:\\Queue\\Incoming. A network share needs the computer account to have access.", required: true),
+                new("Path", "Folder", "Path", "", null, "e.g. D:\\Queue\\Incoming. A network share needs the computer account to have access.", Required: true),
                 new("Pattern", "File names", "Text", "*", null, "Wildcards, e.g. *.xml  or  *.csv;*.txt"),
                 new("SubFolders", "Include sub-folders", "Bool", "false"),
                 new("Measure", "Measure", "Choice", MeasureCount, Measures.ToList(), "'Age of the oldest file' catches a queue that has stopped being processed even when it is small."),
                 new("Rule", "Email me when it", "Choice", RuleAbove, Rules.ToList()),
-                new("Limit", "Limit", "Number", "1000", null, "Files, MB or minutes, depending on the measure. For 'grows', the amount it may grow by.", required: true, minValue: 1, maxValue: 1_000_000_000),
-                new("WithinMinutes", "...within (minutes)", "Number", "30", null, "Only used by 'Grows by more than the limit'.", minValue: 1, maxValue: 10080),
-                new("ConsecutiveChecks", "Must be true for (checks in a row)", "Number", "2", null, "Alerts once when it has been true this many checks in a row, and once when it is back to normal.", minValue: 1, maxValue: 100),
+                new("Limit", "Limit", "Number", "1000", null, "Files, MB or minutes, depending on the measure. For 'grows', the amount it may grow by.", Required: true, Min: 1, Max: 1_000_000_000),
+                new("WithinMinutes", "...within (minutes)", "Number", "30", null, "Only used by 'Grows by more than the limit'.", Min: 1, Max: 10080),
+                new("ConsecutiveChecks", "Must be true for (checks in a row)", "Number", "2", null, "Alerts once when it has been true this many checks in a row, and once when it is back to normal.", Min: 1, Max: 100),
             };
 
             return new WatchTypeInfo(type, name, summary, minutes, throttle, fields, "Only the number, size and age of files are looked at. File names and contents are never read or sent.");

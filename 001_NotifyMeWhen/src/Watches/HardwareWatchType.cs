@@ -19,8 +19,8 @@ public sealed class HardwareWatchType : IWatchType
         Type: Type,
         DisplayName: "Hardware and power health",
         Description: "Email when a disk predicts its own failure, the PC runs on battery or a UPS, it overheats, or BitLocker is switched off.",
-        DefaultIntervalSeconds: 120,
-        MinIntervalSeconds: 15,
+        DefaultCheckSeconds: 120,
+        MinCheckSeconds: 15,
         Fields:
         [
             new("CheckSmart", "A disk predicts failure (SMART)", "Bool", "true"),
@@ -33,7 +33,7 @@ public sealed class HardwareWatchType : IWatchType
             new("CheckBitLocker", "BitLocker protection switched off", "Bool", "false", null,
                 "Only reports a drive that WAS protected and no longer is.")
         ],
-        Notes: "Reads what Windows already knows about the hardware; nothing is changed. A USB-connected UPS shows up as a battery only if its software exposes it to Windows.");
+        Notice: "Reads what Windows already knows about the hardware; nothing is changed. A USB-connected UPS shows up as a battery only if its software exposes it to Windows.");
 
     /// <summary>
     /// The defaults here must match the ones HardwareRuntime reads, or a watch could pass this

@@ -26,16 +26,16 @@ public sealed partial class HeartbeatWatchType : IWatchType
         Type,
         "Check-in (dead-man's switch)",
         "Email when something that should call in regularly goes quiet: a nightly job, a script, another server.",
-        GetIntervalSeconds: 60, DefaultTimeoutSeconds: 10,
+        DefaultCheckSeconds: 60, MinCheckSeconds: 10,
         Fields: new List<WatchField>
         {
-            new WatchField("Key", "Secret key", "Text", DefaultValue: Guid.NewGuid().ToString("N"),
-                HelpText: "Part of the web address that is called. Anyone who knows it can check in, so keep it private. 16-100 letters, digits, '-' or '_'.",
-                ShowValue: true),
-            new WatchField("MaxMinutes", "Alert when nothing has called for (minutes)", "Number", DefaultValue: "1500",   // > 24h for a daily job
-                HelpText: "A daily job: a little over 1440 (1500 gives an hour of slack).", ShowValue: true, Min: 1, Max: 525600),
+            new WatchField("Key", "Secret key", "Text", Default: Guid.NewGuid().ToString("N"),
+                Hint: "Part of the web address that is called. Anyone who knows it can check in, so keep it private. 16-100 letters, digits, '-' or '_'."
+                ),
+            new WatchField("MaxMinutes", "Alert when nothing has called for (minutes)", "Number", Default: "1500",   // > 24h for a daily job
+                Hint: "A daily job: a little over 1440 (1500 gives an hour of slack).", Min: 1, Max: 525600),
         },
-        Notes: $"Have the job call  http://{Environment.MachineName}:{PortText()}/api/heartbeat/<your key>  (a GET or POST, no data needed) when it finishes, e.g. with  curl  or  Invoke-WebRequest. "
+        Notice: $"Have the job call  http://{Environment.MachineName}:{PortText()}/api/heartbeat/<your key>  (a GET or POST, no data needed) when it finishes, e.g. with  curl  or  Invoke-WebRequest. "
             + "Calls from other computers need this port allowed in Windows Firewall for the NotifyMeWhen service; the service never answers anything else to other computers. "
             + "The check-in is only recorded for saved watches. The clock starts when the watch is saved.");
 

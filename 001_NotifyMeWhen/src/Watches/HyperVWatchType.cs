@@ -25,18 +25,18 @@ public sealed class HyperVWatchType : IWatchType
         Type,
         "Hyper-V virtual machines",
         "Email when a virtual machine that was running stops (or is paused or saved), or when a checkpoint is left on a VM for too long.",
-        GetIntervalSeconds: 60, DefaultTimeoutSeconds: 15,
+        DefaultCheckSeconds: 60, MinCheckSeconds: 15,
         Fields: new List<WatchField>
         {
-            new WatchField("Mode", "Email me when", "Choice", DefaultValue: ModeStopped, Options: Modes.ToList(),
-                HelpText: null),
-            new WatchField("Names", "Only VMs whose name contains (optional)", "Text", DefaultValue: "",
-                HelpText: "Comma-separated. Empty means every VM on this host."),
-            new WatchField("Days", "Checkpoint older than (days)", "Number", DefaultValue: "7",
-                HelpText: "Used by the checkpoint choice. Long-lived checkpoints slow a VM down and can fill the disk.", Min: 1, Max: 3650),
+            new WatchField("Mode", "Email me when", "Choice", Default: ModeStopped, Choices: Modes.ToList(),
+                Hint: null),
+            new WatchField("Names", "Only VMs whose name contains (optional)", "Text", Default: "",
+                Hint: "Comma-separated. Empty means every VM on this host."),
+            new WatchField("Days", "Checkpoint older than (days)", "Number", Default: "7",
+                Hint: "Used by the checkpoint choice. Long-lived checkpoints slow a VM down and can fill the disk.", Min: 1, Max: 3650),
             SqlWatchFields.Details("VM names", true),
         },
-        Notes: "Runs on the Hyper-V host (the service must run on the host). A VM you shut down on purpose also counts as 'stops'; turn the watch off or filter by name for VMs that are switched off regularly.");
+        Notice: "Runs on the Hyper-V host (the service must run on the host). A VM you shut down on purpose also counts as 'stops'; turn the watch off or filter by name for VMs that are switched off regularly.");
 
     public string? Validate(WatchConfig config)
     {

@@ -23,24 +23,24 @@ public sealed class IdleMachineWatchType : IWatchType
 
     public WatchTypeInfo GetInfo() => new(
         Type,
-        Title: "Idle machine (nobody is using it)",
+        DisplayName: "Idle machine (nobody is using it)",
         Description: "Email when this PC or server has done nothing for days: nobody signed in, almost no CPU, network or disk use. Finds forgotten machines.",
-        DefaultIntervalSeconds: 300, MinIntervalSeconds: 60,
+        DefaultCheckSeconds: 300, MinCheckSeconds: 60,
         Fields:
         [
             new WatchField("IdleDays", "Email when it has been idle for (days)", "Number",
                 Default: "14", Required: true, Min: 1, Max: 365),
             new WatchField("CpuPercent", "Busy when CPU use is at or above (%)", "Number",
                 Default: "3", Min: 1, Max: 50,
-                Help: "The average since the previous check, so a short spike inside five minutes only counts as much as it adds up to."),
+                Hint: "The average since the previous check, so a short spike inside five minutes only counts as much as it adds up to."),
             new WatchField("NetKBps", "Busy when network traffic is at or above (KB/s)", "Number",
                 Default: "20", Min: 1, Max: 1_000_000,
-                Help: "All adapters together, in and out."),
+                Hint: "All adapters together, in and out."),
             new WatchField("DiskKBps", "Busy when disk traffic is at or above (KB/s)", "Number",
                 Default: "100", Min: 1, Max: 1_000_000,
-                Help: "Windows' own background work reads and writes a little, so this is not set to zero."),
+                Hint: "Windows' own background work reads and writes a little, so this is not set to zero."),
         ],
-        Note: "Any signed-in session (including a disconnected Remote Desktop one) counts as use. The idle clock starts at the "
+        Notice: "Any signed-in session (including a disconnected Remote Desktop one) counts as use. The idle clock starts at the "
             + "first reading: the watch cannot know what happened before it started, so a machine that was busy yesterday is "
             + "reported 'idle' only after the full number of days from now. After the email, one more is sent when the PC "
             + "is used again. Reads Windows' own counters; nothing is changed.");

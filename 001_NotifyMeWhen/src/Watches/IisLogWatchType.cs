@@ -24,18 +24,18 @@ namespace NotifyMeWhen.Watches
                 Type: Type,
                 DisplayName: "IIS website errors",
                 Description: "Email when a website on this PC returns a burst of error responses.",
-                DefaultCheckEveryMinutes: 30,
-                MinCheckEveryMinutes: 10,
+                DefaultCheckSeconds: 60 * 30,
+                MinCheckSeconds: 60 * 10,
                 Fields: new List<WatchField>
                 {
                     new("Folder", "IIS log folder", "Path", @"C:\inetpub\logs\LogFiles\W3SVC1", null,
                         "The site's log folder, e.g. C:\\inetpub\\logs\\LogFiles\\W3SVC1 (the number is the site id in IIS Manager).", true),
                     new(
-                        Name: "Rule",
+                        Key: "Rule",
                         Label: "Count",
                         Kind: "Choice",
-                        DefaultValue: Rules[0],
-                        Options: Rules.ToList(),
+                        Default: Rules[0],
+                        Choices: Rules.ToList(),
                         null,
                         false),
                     new("Count", "Alert when at least this many", "Number", "10", null, null, true, Min: 1, Max: 1000000),
@@ -43,7 +43,7 @@ namespace NotifyMeWhen.Watches
                     new("IncludeUrls", "Include the busiest page addresses in the email", "Bool", "false", null,
                         "Page addresses can contain customer identifiers and leave this PC through the SOLMEVIO email relay.", false),
                 },
-                Explanation: "Reads the W3C log format that IIS writes by default. Only lines added after the watch starts are counted. " +
+                Notice: "Reads the W3C log format that IIS writes by default. Only lines added after the watch starts are counted. " +
                              "The log must be switched on and include the status code (it does by default).");
         }
 

@@ -12,18 +12,18 @@ public sealed class ListeningPortsWatchType : IWatchType
     public WatchTypeInfo GetInfo() => new(
         Type: Type, DisplayName: "New listening network port",
         Description: "Email when a program starts accepting connections on a TCP port it wasn't listening on before.",
-        TypicalSeconds: 120, MinAllowedSeconds: 15,
+        DefaultCheckSeconds: 120, MinCheckSeconds: 15,
         Fields:
         [
             new WatchField("NetworkOnly", "Only ports other computers can reach", "Bool", "true",
-                Note: "Ignores programs that listen on this PC only (127.0.0.1)."),
+                Hint: "Ignores programs that listen on this PC only (127.0.0.1)."),
             new WatchField("IgnoreHigh", "Ignore ports from 49152 up", "Bool", "true",
-                Note: "That range is used for short-lived connections and would be noisy."),
+                Hint: "That range is used for short-lived connections and would be noisy."),
             new WatchField("ReportClosed", "Also tell me when a port stops listening", "Bool", "false"),
             new WatchField("IncludeDetails", "Include the program names in the email", "Bool", "true",
-                Note: "Program names leave this PC through the SOLMEVIO email relay."),
+                Hint: "Program names leave this PC through the SOLMEVIO email relay."),
         ],
-        Note: "TCP listeners only. A port that changes owner (a different program takes it over) is reported as changed. "
+        Notice: "TCP listeners only. A port that changes owner (a different program takes it over) is reported as changed. "
             + "Ports already open when the watch starts are not reported.");
 
     public string? Validate(WatchConfig config) => null;

@@ -21,10 +21,10 @@ public sealed class LocalAccountsWatchType : IWatchType
         {
             new("ReportRemoved", "Also tell me when an account is removed or leaves Administrators", "Bool", "false"),
             new("IncludeDetails", "Include the account names in the email", "Bool", "false",
-                Help: "Account names are personal data and leave this PC through the SOLMEVIO email relay. Off: the email only says how many, and which kind of change."),
+                Hint: "Account names are personal data and leave this PC through the SOLMEVIO email relay. Off: the email only says how many, and which kind of change."),
         };
 
-        return new WatchTypeInfo(type, name, about, interval, cooldown, fields, Note:
+        return new WatchTypeInfo(type, name, about, interval, cooldown, fields, Notice:
             "Reads the members of the local Administrators group and the local user accounts of this PC (not the domain). " +
             "Someone added to Administrators is the most important alert. Accounts already there when the watch starts are not reported.");
     }

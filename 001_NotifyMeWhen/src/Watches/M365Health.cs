@@ -32,22 +32,22 @@ public sealed partial class M365HealthWatchType : IWatchType
 
     public WatchTypeInfo GetInfo() => new(
         Type: Type,
-        Name: "Microsoft 365 service health",
+        DisplayName: "Microsoft 365 service health",
         Description: "Email when Microsoft reports an incident with Exchange, Teams, SharePoint or another Microsoft 365 service, and when it is resolved.",
-        DefaultTimeoutSeconds: 300,
-        DefaultIntervalSeconds: 60,
+        DefaultCheckSeconds: 300,
+        MinCheckSeconds: 60,
         Fields:
         [
-            new("TenantId", "Tenant ID", "Text", "", Description: "Directory (tenant) ID of the app registration, or your tenant's domain name."),
+            new("TenantId", "Tenant ID", "Text", "", Hint: "Directory (tenant) ID of the app registration, or your tenant's domain name."),
             new("ClientId", "Application (client) ID", "Text", ""),
-            new("ClientSecret", "Client secret", "Password", "", Description: "Stored encrypted on this PC and never shown again."),
-            new("Services", "Only these services (optional)", "Text", "", IsGroupField: false,
-                Description: "Comma-separated parts of a service name, e.g. Exchange, Teams. Empty means every service."),
-            new("IncludeAdvisories", "Also tell me about advisories", "Bool", "false", IsGroupField: false,
-                Description: "Off: only incidents (service is down or degraded). On: advisories (smaller issues) too."),
-            new("NotifyResolved", "Email me when it is resolved", "Bool", "true", IsGroupField: false),
+            new("ClientSecret", "Client secret", "Password", "", Hint: "Stored encrypted on this PC and never shown again."),
+            new("Services", "Only these services (optional)", "Text", "",
+                Hint: "Comma-separated parts of a service name, e.g. Exchange, Teams. Empty means every service."),
+            new("IncludeAdvisories", "Also tell me about advisories", "Bool", "false",
+                Hint: "Off: only incidents (service is down or degraded). On: advisories (smaller issues) too."),
+            new("NotifyResolved", "Email me when it is resolved", "Bool", "true"),
         ],
-        SetupHelp: "Setup: in Microsoft Entra, register an app, add the Microsoft Graph APPLICATION permission ServiceHealth.Read.All, grant admin consent, and create a client secret. It reads Microsoft's service announcements only. Issues already open when the watch starts are not reported.");
+        Notice: "Setup: in Microsoft Entra, register an app, add the Microsoft Graph APPLICATION permission ServiceHealth.Read.All, grant admin consent, and create a client secret. It reads Microsoft's service announcements only. Issues already open when the watch starts are not reported.");
 
     public string? Validate(WatchConfig config)
     {

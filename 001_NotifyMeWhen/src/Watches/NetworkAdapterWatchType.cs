@@ -27,7 +27,7 @@ namespace NotifyMeWhen.Watches
             Type,
             "Network adapter trouble",
             "Email when a network adapter goes down, drops to a lower speed than it had (a bad cable or port), or starts logging errors.",
-            DefaultIntervalSeconds: 60, DefaultTimeoutSeconds: 10,
+            DefaultCheckSeconds: 60, MinCheckSeconds: 10,
             Fields: new()
             {
                 new("Adapter", "Only adapters whose name contains (optional)", "Text",
@@ -36,11 +36,11 @@ namespace NotifyMeWhen.Watches
                     Hint: "Only for an adapter that was up before."),
                 new("CheckSpeed", "Speed drops below what it was", "Bool", Default: "true"),
                 new("CheckErrors", "Packet errors", "Bool", Default: "true"),
-                new("ErrorCount", "...at least this many errors", "Number", Default: "50", Minimum: 1, Maximum: 100000000),
-                new("ErrorMinutes", "...within (minutes)", "Number", Default: "10", Minimum: 1, Maximum: 1440),
+                new("ErrorCount", "...at least this many errors", "Number", Default: "50", Min: 1, Max: 100000000),
+                new("ErrorMinutes", "...within (minutes)", "Number", Default: "10", Min: 1, Max: 1440),
                 SqlWatchFields.Details("adapter names", defaultOn: true)
             },
-            Note: "An adapter that has never been up since the watch started doesn't alert for being down. A laptop being unplugged from its dock does.");
+            Notice: "An adapter that has never been up since the watch started doesn't alert for being down. A laptop being unplugged from its dock does.");
 
         public string? Validate(WatchConfig config) => null;
 

@@ -17,8 +17,8 @@ public sealed class PagefileWatchType : IWatchType
 		Type: Type,
 		DisplayName: "Memory commit / paging file nearly full",
 		Description: "Email when the PC is close to running out of committed memory (RAM plus paging file), or when the paging file itself is nearly full.",
-		DefaultIntervalMinutes: 60,
-		MinIntervalMinutes: 10,
+		DefaultCheckSeconds: 60 * 60,
+		MinCheckSeconds: 60 * 10,
 		Fields:
 		[
 			new WatchField("CommitPercent", "Committed memory is at or above (%)", "Number", "90", null,
@@ -31,7 +31,7 @@ public sealed class PagefileWatchType : IWatchType
 			new WatchField("IncludeNames", "Name the biggest memory user in the email", "Bool", "true", null,
 				"Program names only; they leave this PC through the SOLMEVIO email relay. Turn off if program names are sensitive."),
 		],
-		Note: "Nothing is changed. Reading each program's memory can be refused for protected programs; those are left out of the 'biggest user' line.");
+		Notice: "Nothing is changed. Reading each program's memory can be refused for protected programs; those are left out of the 'biggest user' line.");
 
 	public string? Validate(WatchConfig config) => null;
 	public IWatchRuntime CreateRuntime(WatchConfig config) => new PagefileRuntime(config, null, null, null);

@@ -15,18 +15,18 @@ public sealed class PrinterWatchType : IWatchType
         Type,
         "Printer queue stuck",
         "Email when print jobs sit in a print queue for too long, or a queued job reports an error (paper out, offline, jammed).",
-        DefaultIntervalSeconds: 120,
-        DefaultTimeoutSeconds: 15,
+        DefaultCheckSeconds: 120,
+        MinCheckSeconds: 15,
         new List<WatchField>
         {
-            new("Printer", "Only printers whose name contains (optional)", Required: false, Help: "Leave empty to watch every printer on this PC."),
+            new("Printer", "Only printers whose name contains (optional)", Required: false, Hint: "Leave empty to watch every printer on this PC."),
             new("StuckMinutes", "Alert when a job has waited longer than (minutes)", "Number", Default: "15", Min: 1, Max: 100000, Required: true),
             new("IncludeDetails", "Include printer names in the email", "Bool", Default: "true", Required: false,
-                Help: "Printer names leave this PC through the SOLMEVIO email relay."),
+                Hint: "Printer names leave this PC through the SOLMEVIO email relay."),
             new("IncludeDocuments", "Include document names in the email", "Bool", Default: "false", Required: false,
-                Help: "Document names can name patients or customers and leave this PC through the SOLMEVIO email relay."),
+                Hint: "Document names can name patients or customers and leave this PC through the SOLMEVIO email relay."),
         },
-        Note: "Works on the print queues of the PC the service runs on, which is the print server when this is "
+        Notice: "Works on the print queues of the PC the service runs on, which is the print server when this is "
             + "one. Printing from a workstation to a shared printer queues on the server.");
 
     public string? Validate(WatchConfig config) => null;

@@ -32,21 +32,21 @@ namespace NotifyMeWhen.Watches
             Type,
             "Program leaking (memory, handles, threads)",
             "Email when a program keeps growing over hours, or passes a hard limit. Catches leaks long before the machine runs out.",
-            DefaultIntervalSeconds: 300, DefaultTimeoutSeconds: 30,
+            DefaultCheckSeconds: 300, MinCheckSeconds: 30,
             Fields: new()
             {
                 new("Process", "Program name", "Text", Required: true,
                     Hint: "The name in Task Manager's Details tab without .exe, e.g. sqlservr or w3wp. If several copies run, they are added together."),
                 new("Metric", "Measure", "Choice", Default: MetricMemory, Choices: Metrics.ToList()),
                 new("GrowthAmount", "Alert when it grows by more than", "Number", Default: "500",
-                    Minimum: 0, Maximum: 100000000,
+                    Min: 0, Max: 100000000,
                     Hint: "MB, handles or threads, depending on the measure. 0 turns the growth check off."),
-                new("WindowHours", "...within (hours)", "Number", Default: "6", Minimum: 1, Maximum: 720),
+                new("WindowHours", "...within (hours)", "Number", Default: "6", Min: 1, Max: 720),
                 new("Limit", "Alert when it passes (hard limit)", "Number", Default: "0",
-                    Minimum: 0, Maximum: 100000000, Hint: "0 turns the limit off."),
+                    Min: 0, Max: 100000000, Hint: "0 turns the limit off."),
                 new("AlertNotRunning", "Also tell me when it is not running", "Bool", Default: "false")
             },
-            Note: "A restart of the program starts the measurement again. The growth check needs half the window of readings before it can judge.");
+            Notice: "A restart of the program starts the measurement again. The growth check needs half the window of readings before it can judge.");
 
         public string? Validate(WatchConfig config)
         {

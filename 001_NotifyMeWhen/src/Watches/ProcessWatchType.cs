@@ -50,12 +50,12 @@ public sealed partial class ProcessWatchType : IWatchType
         Type: Type,
         DisplayName: "Program running / not running / running too long",
         Description: "Email when a program is not running (a service helper that died), is running when it should not be, or has been running far too long (a backup that hangs).",
-        DefaultIntervalSeconds: 60,
-        DefaultTimeoutSeconds: 10,
+        DefaultCheckSeconds: 60, MinCheckSeconds: 10,
+        
         Fields:
         [
             new WatchField(
-                Name: "ProcessName",
+                Key: "ProcessName",
                 Label: "Program name",
                 Kind: "Text",
                 Default: "",
@@ -63,37 +63,37 @@ public sealed partial class ProcessWatchType : IWatchType
                 Hint: "The name in Task Manager's Details tab, with or without .exe, e.g. sqlservr or notepad. Letters, digits, space and . _ - only.",
                 Required: true),
             new WatchField(
-                Name: "Mode",
+                Key: "Mode",
                 Label: "Email me when it",
                 Kind: "Choice",
                 Default: ModeNotRunning,
                 Choices: [.. Modes]),
             new WatchField(
-                Name: "MinInstances",
+                Key: "MinInstances",
                 Label: "...fewer copies than this are running",
                 Kind: "Number",
                 Default: "1",
-                Minimum: 1,
-                Maximum: 1000,
+                Min: 1,
+                Max: 1000,
                 Hint: "Only for 'is not running'. 1 means none at all; 3 means 'I expect three copies and fewer are running'."),
             new WatchField(
-                Name: "Minutes",
+                Key: "Minutes",
                 Label: "...has been running longer than (minutes)",
                 Kind: "Number",
                 Default: "60",
-                Minimum: 1,
-                Maximum: 43200,
+                Min: 1,
+                Max: 43200,
                 Hint: "Only for 'has been running longer'. The oldest copy counts."),
             new WatchField(
-                Name: "ConsecutiveChecks",
+                Key: "ConsecutiveChecks",
                 Label: "Must be true for (checks in a row)",
                 Kind: "Number",
                 Default: "2",
-                Minimum: 1,
-                Maximum: 100,
+                Min: 1,
+                Max: 100,
                 Hint: "2 means a program that restarts between two checks is not reported."),
         ],
-        ImplementationNotes: "Only the program's name is read. For 'running longer', Windows may refuse to say when a protected program started; if no copy's start time can be read you get a 'couldn't read' state, never a false alert.");
+        Notice: "Only the program's name is read. For 'running longer', Windows may refuse to say when a protected program started; if no copy's start time can be read you get a 'couldn't read' state, never a false alert.");
 
     public string? Validate(WatchConfig config)
     {

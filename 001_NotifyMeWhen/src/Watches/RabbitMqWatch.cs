@@ -50,8 +50,8 @@ public sealed class RabbitMqWatchType : IWatchType
         };
         return new WatchTypeInfo(Type, "RabbitMQ queues",
             "Email when a queue holds too many messages, or has messages waiting with no consumer.",
-            DefaultIntervalSeconds: 60, MinimumIntervalSeconds: 15, fields,
-            Note: "Reads queue names, message counts and consumer counts only; message contents are never read.");
+            DefaultCheckSeconds: 60, MinCheckSeconds: 15, fields,
+            Notice: "Reads queue names, message counts and consumer counts only; message contents are never read.");
     }
 
     /// <summary>

@@ -23,22 +23,22 @@ public sealed class RansomwareTripwireWatchType : IWatchType
         var fields = new List<WatchField>
         {
             new("Paths", "Folders to watch (one per line)", "MultiLine", "",
-                Note: $"Full paths, up to {MaxFolders}, e.g. D:\\Shares\\Finance. Sub-folders are included; shortcuts to other folders (junctions and symbolic links) are not followed.",
+                Hint: $"Full paths, up to {MaxFolders}, e.g. D:\\Shares\\Finance. Sub-folders are included; shortcuts to other folders (junctions and symbolic links) are not followed.",
                 Required: true),
             new("MaxFiles", "Alert when more than this many files changed", "Number", "200", Min: 5, Max: 1000000,
-                Note: "Files created or changed inside the time below, counted per folder."),
+                Hint: "Files created or changed inside the time below, counted per folder."),
             new("WithinMinutes", "...within (minutes)", "Number", "5", Min: 1, Max: 1440),
             new("CanaryFiles", "Canary files (optional, one per line)", "MultiLine", "",
-                Note: $"A few harmless files that nobody has a reason to edit, kept inside the watched folders, e.g. D:\\Shares\\Finance\\~do-not-touch.txt. Up to {MaxCanaries}. Ransomware that touches everything touches these too."),
+                Hint: $"A few harmless files that nobody has a reason to edit, kept inside the watched folders, e.g. D:\\Shares\\Finance\\~do-not-touch.txt. Up to {MaxCanaries}. Ransomware that touches everything touches these too."),
             new("ExtraExtensions", "More ransomware file extensions (optional)", "Text", "",
-                Note: "Added to the built-in list (.locked .crypt .encrypted .lockbit .akira ...). Separate with spaces or commas, e.g. .xyz1 .mylock"),
+                Hint: "Added to the built-in list (.locked .crypt .encrypted .lockbit .akira ...). Separate with spaces or commas, e.g. .xyz1 .mylock"),
             new("IncludeNames", "Include example file names in the email", "Bool", "false",
-                Note: "File names can contain customer or patient data, and leave this PC through the SOLMEVIO email relay. Off: the email names the folder and the counts only."),
+                Hint: "File names can contain customer or patient data, and leave this PC through the SOLMEVIO email relay. Off: the email names the folder and the counts only."),
         };
         return new WatchTypeInfo(Type, "Mass file changes (ransomware tripwire)",
             "Email when a great many files in chosen folders change within a few minutes, when a canary file is changed or deleted, or when files with a typical ransomware extension appear.",
             120, 30, fields,
-            Note: "A scan looks at every file under the folders (at most 300,000 files and about a minute for all of them together, so a very big share is only partly covered; the detail says so). A spike is a rise of at least half the limit since the previous scan, so a slow trickle of changes, or a folder that is always busy, is not an alert. Files already there and already changed when the watch starts are the baseline and are not reported.");
+            Notice: "A scan looks at every file under the folders (at most 300,000 files and about a minute for all of them together, so a very big share is only partly covered; the detail says so). A spike is a rise of at least half the limit since the previous scan, so a slow trickle of changes, or a folder that is always busy, is not an alert. Files already there and already changed when the watch starts are the baseline and are not reported.");
     }
 
     private static readonly Regex ExtensionPattern = new("^\\.?[A-Za-z0-9_\\-]{1,20}$", RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(100));

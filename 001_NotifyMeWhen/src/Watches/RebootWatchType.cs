@@ -27,15 +27,15 @@ public sealed class RebootWatchType : IWatchType
 
     public WatchTypeInfo GetInfo() => new(
         Type: Type,
-        Title: "PC restarted",
+        DisplayName: "PC restarted",
         Description: "Email when this PC restarts, or wakes from sleep.",
-        DefaultIntervalSeconds: 60,
-        DefaultTimeoutSeconds: 10,
+        DefaultCheckSeconds: 60, MinCheckSeconds: 10,
+        
         Fields:
         [
             new WatchField("Mode", "Email me when", "Choice", Both, [.. Modes]),
         ],
-        Note: "A restart is noticed the next time the service checks after boot. On desktops, Windows " +
+        Notice: "A restart is noticed the next time the service checks after boot. On desktops, Windows " +
               "'Fast Startup' can make a shutdown look like a continued session; servers are not affected. " +
               "Wake-from-sleep is detected as a gap in the checks.");
 

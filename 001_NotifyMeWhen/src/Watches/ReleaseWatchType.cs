@@ -29,8 +29,8 @@ public sealed partial class ReleaseWatchType : IWatchType
         };
         return new WatchTypeInfo(Type, "New software release",
             "Email when a NuGet package or a GitHub project you depend on publishes a new version.",
-            DefaultIntervalSeconds: 3600, MinimumIntervalSeconds: 300, fields,
-            Note: "Uses the public nuget.org and GitHub APIs without signing in, so there is nothing to set up. " +
+            DefaultCheckSeconds: 3600, MinCheckSeconds: 300, fields,
+            Notice: "Uses the public nuget.org and GitHub APIs without signing in, so there is nothing to set up. " +
                   "GitHub allows 60 requests an hour per network address across everything on it, so keep the check interval at an hour or more. " +
                   "Releases that already exist when the watch starts are not reported.");
     }

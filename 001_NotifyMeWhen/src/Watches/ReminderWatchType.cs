@@ -54,21 +54,21 @@ public sealed class ReminderWatchType : IWatchType
         int maxCheckSeconds = 30;
         List<WatchField> fields =
         [
-            new WatchField("Message", "Message", WatchFieldKind.Text, "", Required: true, HelpText:
+            new WatchField("Message", "Message", WatchFieldKind.Text, "", Required: true, Hint:
                 $"What the email says, up to {MaxMessageLength} characters."),
             new WatchField("Schedule", "Remind me", WatchFieldKind.Choice, Daily, Schedules.ToList()),
-            new WatchField("Weekday", "Weekday", WatchFieldKind.Choice, "Monday", Weekdays.ToList(), HelpText:
+            new WatchField("Weekday", "Weekday", WatchFieldKind.Choice, "Monday", Weekdays.ToList(), Hint:
                 "Used by 'Every week on' and 'The Nth weekday of every month'."),
-            new WatchField("DayOfMonth", "Day of the month", WatchFieldKind.Choice, "1", Days.ToList(), HelpText:
+            new WatchField("DayOfMonth", "Day of the month", WatchFieldKind.Choice, "1", Days.ToList(), Hint:
                 "Used by 'Every month on day'. 'last day' is the 28th, 29th, 30th or 31st, whichever ends the month."),
-            new WatchField("Nth", "Which one", WatchFieldKind.Choice, "first", Nths.ToList(), HelpText:
+            new WatchField("Nth", "Which one", WatchFieldKind.Choice, "first", Nths.ToList(), Hint:
                 "Used by 'The Nth weekday of every month': 'last' is the last of that weekday in the month."),
-            new WatchField("TimeOfDay", "Time of day", WatchFieldKind.Text, "09:00", Required: true, HelpText:
+            new WatchField("TimeOfDay", "Time of day", WatchFieldKind.Text, "09:00", Required: true, Hint:
                 "24-hour clock as HH:mm, in the time zone of this PC, e.g. 09:00 or 17:30."),
-            new WatchField("Date", "Date", WatchFieldKind.Text, "", HelpText:
+            new WatchField("Date", "Date", WatchFieldKind.Text, "", Hint:
                 "Only for 'Once, on a date': yyyy-MM-dd, e.g. 2026-12-24."),
-            new WatchField("GraceHours", "If the service was stopped, still send it up to this many hours late", WatchFieldKind.Number, "12", MinValue: 1, MaxValue: 720,
-                HelpText:
+            new WatchField("GraceHours", "If the service was stopped, still send it up to this many hours late", WatchFieldKind.Number, "12", Min: 1, Max: 720,
+                Hint:
                     "A reminder that came due while the service or the PC was off is sent when it returns, but only within this window; " +
                     "an older one is skipped."),
         ];

@@ -26,13 +26,13 @@ public sealed class RootCertificatesWatchType : IWatchType
         List<WatchField> fields =
         [
             new("AlsoCurrentUser", "Also watch the Trusted Root store of the account running the service", "Bool", "false",
-                HelpText: "The service runs as SYSTEM, so this is SYSTEM's own store, not a person's. Mostly useful when the service runs as a user."),
+                Hint: "The service runs as SYSTEM, so this is SYSTEM's own store, not a person's. Mostly useful when the service runs as a user."),
             new("ReportRemoved", "Also tell me when one is removed", "Bool", "false"),
             new("IncludeDetails", "Include the certificate names in the email", "Bool", "false",
-                HelpText: "Certificate subjects are usually public authority names, but a company's private authority names the company, and they leave this PC through the SOLMEVIO email relay."),
+                Hint: "Certificate subjects are usually public authority names, but a company's private authority names the company, and they leave this PC through the SOLMEVIO email relay."),
         ];
         return new (type, name, description, defaultIntervalSeconds, minimumIntervalSeconds, fields,
-            HowItWorks: "Watches the Trusted Root Certification Authorities store and the AuthRoot store of this PC. This is about new authorities, not about certificates expiring. Windows Update adds well-known public authorities to the AuthRoot store from time to time; those are reported as well, and the email says which store. Certificates already there when the watch starts are not reported.");
+            Notice: "Watches the Trusted Root Certification Authorities store and the AuthRoot store of this PC. This is about new authorities, not about certificates expiring. Windows Update adds well-known public authorities to the AuthRoot store from time to time; those are reported as well, and the email says which store. Certificates already there when the watch starts are not reported.");
     }
 
     public string? Validate(WatchConfig config) => null;

@@ -78,140 +78,140 @@ public sealed class ScheduledReportWatchType : IWatchType
             SqlWatchFields.Server(),
             SqlWatchFields.Database("Optional. The database the query runs in."),
             new(
-                Name: "Query",
+                Key: "Query",
                 Label: "Query",
-                Type: WatchFieldTypes.MultiLine,
-                DefaultValue: string.Empty,
-                Help: "One SELECT (or WITH). Use @names for values, e.g. WHERE OrderDate >= @FromDate AND Region = @Region.",
+                Kind: WatchFieldKind.MultiLine,
+                Default: string.Empty,
+                Hint: "One SELECT (or WITH). Use @names for values, e.g. WHERE OrderDate >= @FromDate AND Region = @Region.",
                 Required: true,
-                Maximum: MaxQueryLength),
+                Max: MaxQueryLength),
             new(
-                Name: "Parameters",
+                Key: "Parameters",
                 Label: "Parameters",
-                Type: WatchFieldTypes.MultiLine,
-                DefaultValue: string.Empty,
-                Help: "One per line: @FromDate = start of last week, @Region = West, @Code varchar = 007. "
+                Kind: WatchFieldKind.MultiLine,
+                Default: string.Empty,
+                Hint: "One per line: @FromDate = start of last week, @Region = West, @Code varchar = 007. "
                       + "Dates: today, yesterday, start/end of this/last week, month or year, N days ago. "
                       + "Text in quotes stays text. Types: int, bigint, bit, decimal, float, date, "
                       + "datetime, datetime2, varchar, nvarchar."),
             new(
-                Name: "WeekStart",
+                Key: "WeekStart",
                 Label: "Week starts on",
-                Type: WatchFieldTypes.Choice,
-                DefaultValue: WeekStarts[0],
+                Kind: WatchFieldKind.Choice,
+                Default: WeekStarts[0],
                 Choices: WeekStarts.ToList()),
             new(
-                Name: "Schedule",
+                Key: "Schedule",
                 Label: "Schedule",
-                Type: WatchFieldTypes.Cron,
-                DefaultValue: DefaultSchedule,
-                Help: "Quartz cron in this PC's local time: seconds minutes hours day month weekday [year]. "
+                Kind: WatchFieldKind.Cron,
+                Default: DefaultSchedule,
+                Hint: "Quartz cron in this PC's local time: seconds minutes hours day month weekday [year]. "
                       + "0 0 7 ? * MON = Mondays at 07:00. Use Build... to pick.",
                 Required: true),
             new(
-                Name: "Output",
+                Key: "Output",
                 Label: "File format",
-                Type: WatchFieldTypes.Choice,
-                DefaultValue: "Excel (.xlsx)",
+                Kind: WatchFieldKind.Choice,
+                Default: "Excel (.xlsx)",
                 Choices: ReportFormats.All.ToList()),
 
             new(
-                Name: "SendRule",
+                Key: "SendRule",
                 Label: "Send",
-                Type: WatchFieldTypes.Choice,
-                DefaultValue: SendAlways,
+                Kind: WatchFieldKind.Choice,
+                Default: SendAlways,
                 Choices: SendRules.ToList()),
             new(
-                Name: "SendEmail",
+                Key: "SendEmail",
                 Label: "Email the file",
-                Type: WatchFieldTypes.Bool,
-                DefaultValue: "true",
-                Help: "Through your own SMTP server (File > Delivery Settings)."),
+                Kind: WatchFieldKind.Bool,
+                Default: "true",
+                Hint: "Through your own SMTP server (File > Delivery Settings)."),
             new(
-                Name: "ReportRecipients",
+                Key: "ReportRecipients",
                 Label: "Report recipients",
-                Type: WatchFieldTypes.Text,
-                DefaultValue: string.Empty,
-                Help: "Who gets the report, separated by commas. Empty = the 'Email to' addresses above, "
+                Kind: WatchFieldKind.Text,
+                Default: string.Empty,
+                Hint: "Who gets the report, separated by commas. Empty = the 'Email to' addresses above, "
                       + "which also get the 'can't run' alerts."),
             new(
-                Name: "PostTeams",
+                Key: "PostTeams",
                 Label: "Post a summary to Teams",
-                Type: WatchFieldTypes.Bool,
-                DefaultValue: "false",
-                Help: "Row count and the first rows. A Teams post can't carry the file."),
+                Kind: WatchFieldKind.Bool,
+                Default: "false",
+                Hint: "Row count and the first rows. A Teams post can't carry the file."),
             new(
-                Name: "TeamsWebhook",
+                Key: "TeamsWebhook",
                 Label: "Teams webhook",
-                Type: WatchFieldTypes.Password,
-                DefaultValue: string.Empty,
-                Help: "Optional: this report's own Workflows webhook URL. Empty = the default Teams "
+                Kind: WatchFieldKind.Password,
+                Default: string.Empty,
+                Hint: "Optional: this report's own Workflows webhook URL. Empty = the default Teams "
                       + "webhook in File > Delivery Settings."),
             new(
-                Name: "PostSlack",
+                Key: "PostSlack",
                 Label: "Post a summary to Slack",
-                Type: WatchFieldTypes.Bool,
-                DefaultValue: "false",
-                Help: "Row count and the first rows, through a Slack incoming webhook."),
+                Kind: WatchFieldKind.Bool,
+                Default: "false",
+                Hint: "Row count and the first rows, through a Slack incoming webhook."),
             new(
-                Name: "SlackWebhook",
+                Key: "SlackWebhook",
                 Label: "Slack webhook",
-                Type: WatchFieldTypes.Password,
-                DefaultValue: string.Empty,
-                Help: "Optional: this report's own https://hooks.slack.com/... URL. Empty = the default "
+                Kind: WatchFieldKind.Password,
+                Default: string.Empty,
+                Hint: "Optional: this report's own https://hooks.slack.com/... URL. Empty = the default "
                       + "Slack webhook in File > Delivery Settings."),
             new(
-                Name: "UploadSharePoint",
+                Key: "UploadSharePoint",
                 Label: "Save to SharePoint/OneDrive",
-                Type: WatchFieldTypes.Bool,
-                DefaultValue: "false",
-                Help: "Uses the Entra app in File > Delivery Settings."),
+                Kind: WatchFieldKind.Bool,
+                Default: "false",
+                Hint: "Uses the Entra app in File > Delivery Settings."),
             new(
-                Name: "SharePointSite",
+                Key: "SharePointSite",
                 Label: "SharePoint site",
-                Type: WatchFieldTypes.Text,
-                DefaultValue: string.Empty,
-                Help: "https://contoso.sharepoint.com/sites/Finance, or a user's email address for their "
+                Kind: WatchFieldKind.Text,
+                Default: string.Empty,
+                Hint: "https://contoso.sharepoint.com/sites/Finance, or a user's email address for their "
                       + "OneDrive."),
             new(
-                Name: "SharePointLibrary",
+                Key: "SharePointLibrary",
                 Label: "Library",
-                Type: WatchFieldTypes.Text,
-                DefaultValue: "Documents",
-                Help: "The document library on that site (ignored for OneDrive)."),
+                Kind: WatchFieldKind.Text,
+                Default: "Documents",
+                Hint: "The document library on that site (ignored for OneDrive)."),
             new(
-                Name: "SharePointFolder",
+                Key: "SharePointFolder",
                 Label: "Folder",
-                Type: WatchFieldTypes.Text,
-                DefaultValue: string.Empty,
-                Help: "For example Reports/Weekly. Missing folders are created."),
+                Kind: WatchFieldKind.Text,
+                Default: string.Empty,
+                Hint: "For example Reports/Weekly. Missing folders are created."),
             new(
-                Name: "FileName",
+                Key: "FileName",
                 Label: "File name",
-                Type: WatchFieldTypes.Text,
-                DefaultValue: "{name}_{date}",
-                Help: "{name} = this report's name, {date} = run date (or {date:yyyy-MM}), {time} = HHmm. "
+                Kind: WatchFieldKind.Text,
+                Default: "{name}_{date}",
+                Hint: "{name} = this report's name, {date} = run date (or {date:yyyy-MM}), {time} = HHmm. "
                       + "The extension is added."),
             new(
-                Name: "QueryTimeout",
+                Key: "QueryTimeout",
                 Label: "Query timeout (seconds)",
-                Type: WatchFieldTypes.Number,
-                DefaultValue: "300",
-                Minimum: 10,
-                Maximum: 3600),
+                Kind: WatchFieldKind.Number,
+                Default: "300",
+                Min: 10,
+                Max: 3600),
             new(
-                Name: "ReadOnlyIntent",
+                Key: "ReadOnlyIntent",
                 Label: "Read-only intent",
-                Type: WatchFieldTypes.Bool,
-                DefaultValue: "true",
-                Help: "Asks an Availability Group listener for a readable secondary. Turn off if this "
+                Kind: WatchFieldKind.Bool,
+                Default: "true",
+                Hint: "Asks an Availability Group listener for a readable secondary. Turn off if this "
                       + "server refuses read-only connections."),
             new(
-                Name: "ConfirmDataRecipients",
+                Key: "ConfirmDataRecipients",
                 Label: "Recipients may get this data",
-                Type: WatchFieldTypes.Bool,
-                DefaultValue: "false",
-                Help: ConfirmLabel + ". Required before the report can be enabled: the file leaves this PC to the "
+                Kind: WatchFieldKind.Bool,
+                Default: "false",
+                Hint: ConfirmLabel + ". Required before the report can be enabled: the file leaves this PC to the "
                       + "recipients, Teams/Slack channel and folder above.")
         };
 
@@ -219,10 +219,10 @@ public sealed class ScheduledReportWatchType : IWatchType
             TypeName,
             Name,
             Description,
-            DefaultCheckIntervalSeconds: Interval,
-            DefaultGracePeriodSeconds: Grace,
+            DefaultCheckSeconds: Interval, MinCheckSeconds: Grace,
+            
             Fields: fields,
-            Notes: "Delivered straight from this PC (your SMTP server, Teams/Slack webhook, SharePoint: "
+            Notice: "Delivered straight from this PC (your SMTP server, Teams/Slack webhook, SharePoint: "
                    + "File > Delivery Settings), never through the SOLMEVIO relay. One read-only SELECT, run "
                    + "in a transaction that is always rolled back. 'Check every' is how often it looks "
                    + "whether a run is due; Test sends nothing.");

@@ -25,11 +25,11 @@ public sealed class ScheduledTaskWatchType : IWatchType
         var fields = new List<WatchField>
         {
             new("TaskName", "Task", "Text", "",
-                Description: "The task's full path as shown in Task Scheduler, e.g. \\NightlyBackup  or  \\Microsoft\\Windows\\Defrag\\ScheduledDefrag."),
+                Hint: "The task's full path as shown in Task Scheduler, e.g. \\NightlyBackup  or  \\Microsoft\\Windows\\Defrag\\ScheduledDefrag."),
             new("Mode", "Email me when", "Choice", ModeFails,
                 Choices: Modes.ToList(), Required: false),
             new("StaleHours", "No run for (hours)", "Number", "25",
-                Description: "Used by 'It hasn't run for a while'.", Required: false, MinNumber: 1, MaxNumber: 8760),
+                Hint: "Used by 'It hasn't run for a while'.", Required: false, Min: 1, Max: 8760),
         };
 
         return new WatchTypeInfo(type, title, description, defaultIntervalSeconds, minIntervalSeconds, fields);

@@ -12,17 +12,17 @@ public sealed class ScheduledTasksChangedWatchType : IWatchType
         var fields = new List<WatchField>
         {
             new("IncludeWindowsTasks", "Also watch Microsoft's own tasks (\\Microsoft\\Windows)", "Bool", "false",
-                Help: "Off: Windows maintains these tasks itself and they change with updates. Task names leave this PC through the SOLMEVIO email relay."),
+                Hint: "Off: Windows maintains these tasks itself and they change with updates. Task names leave this PC through the SOLMEVIO email relay."),
             new("ReportRemoved", "Also tell me when a task is deleted", "Bool", "false"),
             new("IncludeDetails", "Include the task names in the email", "Bool", "true",
-                Help: "Task names can contain user names, and leave this PC through the SOLMEVIO email relay."),
+                Hint: "Task names can contain user names, and leave this PC through the SOLMEVIO email relay."),
             new("IncludeAuthors", "Include who created each task", "Bool", "false",
-                Help: "Author names are personal data and leave this PC through the SOLMEVIO email relay."),
+                Hint: "Author names are personal data and leave this PC through the SOLMEVIO email relay."),
         };
         return new WatchTypeInfo(Type, "New scheduled task created or changed",
             "Email when a scheduled task is created or edited. Any edit counts, because a fingerprint of the whole task definition is compared.",
             300, 30, fields,
-            Note: "Tasks planted to run something later are a common way for malware to stay on a PC. Tasks already there when the watch starts are not reported. To watch one task that must keep running, use the Scheduled task watch instead.");
+            Notice: "Tasks planted to run something later are a common way for malware to stay on a PC. Tasks already there when the watch starts are not reported. To watch one task that must keep running, use the Scheduled task watch instead.");
     }
 
     public string Validate(WatchConfig config) => null;

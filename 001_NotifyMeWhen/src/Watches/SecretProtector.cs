@@ -28,7 +28,7 @@ public static class SecretProtector
         // Empty and null are returned as given, so "no password" is stored as nothing rather than
         // as ciphertext.
         if (string.IsNullOrEmpty(plain)) return plain!;
-        var cipher = ProtectedData.Protect(Encoding.UTF8.GetBytes(plain), Entropy, DataProtectionScope.CurrentUser);
+        var cipher = OperatingSystem.IsWindows() ? ProtectedData.Protect(Encoding.UTF8.GetBytes(plain), Entropy, DataProtectionScope.CurrentUser) : LocalProtectedData.Protect(Encoding.UTF8.GetBytes(plain), Entropy);
         return Prefix + Convert.ToBase64String(cipher);
     }
 
@@ -46,7 +46,7 @@ public static class SecretProtector
         try
         {
             var cipher = Convert.FromBase64String(stored[Prefix.Length..]);
-            var plain = ProtectedData.Unprotect(cipher, Entropy, DataProtectionScope.CurrentUser);
+            var plain = OperatingSystem.IsWindows() ? ProtectedData.Unprotect(cipher, Entropy, DataProtectionScope.CurrentUser) : LocalProtectedData.Unprotect(cipher, Entropy);
             return Encoding.UTF8.GetString(plain);
         }
         catch (Exception ex) when (ex is CryptographicException or FormatException)

@@ -21,17 +21,17 @@ namespace NotifyMeWhen.Watches
             Type,
             "Service stuck starting or stopping",
             "Email when a Windows service stays in the Starting, Stopping, Pausing or Continuing state for too long.",
-            DefaultIntervalSeconds: 30, DefaultTimeoutSeconds: 10,
+            DefaultCheckSeconds: 30, MinCheckSeconds: 10,
             Fields: new()
             {
                 new("Names", "Only services whose name contains (optional)", "Text",
                     Hint: "Comma-separated. Empty means every service on this PC."),
                 new("Minutes", "Alert when it has been in between for more than (minutes)", "Number",
-                    Default: "5", Required: true, Minimum: 1, Maximum: 1440,
+                    Default: "5", Required: true, Min: 1, Max: 1440,
                     Hint: "Some services legitimately take a minute or two, especially just after boot."),
                 SqlWatchFields.Details("service names", defaultOn: true)
             },
-            Note: "The service names are not secret, but they do leave this PC through the SOLMEVIO email relay. Nothing is restarted or stopped.");
+            Notice: "The service names are not secret, but they do leave this PC through the SOLMEVIO email relay. Nothing is restarted or stopped.");
 
         public string? Validate(WatchConfig config) => null;
 

@@ -21,15 +21,15 @@ public sealed class ServicesChangedWatchType : IWatchType
         {
             new("ReportRemoved", "Also tell me when a service is removed", "Bool", "false"),
             new("IncludeDetails", "Include the service names in the email", "Bool", "true",
-                Help: "Service names, and the account each one runs as, leave this PC through the SOLMEVIO email relay."),
+                Hint: "Service names, and the account each one runs as, leave this PC through the SOLMEVIO email relay."),
             // Off by default: a service's image path and command line can carry
             // user and machine names, and what leaves this PC goes through the
             // SOLMEVIO email relay. Service names alone do not.
             new("IncludePaths", "Include the program path of each service", "Bool", "false",
-                Help: "Program paths and command lines can contain user and folder names, and leave this PC through the SOLMEVIO email relay."),
+                Hint: "Program paths and command lines can contain user and folder names, and leave this PC through the SOLMEVIO email relay."),
         };
 
-        return new WatchTypeInfo(type, name, about, interval, cooldown, fields, Note:
+        return new WatchTypeInfo(type, name, about, interval, cooldown, fields, Notice:
             "A new service that you did not install is a common sign of malware. Services that Windows creates per signed-in user are ignored. " +
             "For a service that keeps crashing use the Windows event (ready-made) watch. Services already there when the watch starts are not reported.");
     }

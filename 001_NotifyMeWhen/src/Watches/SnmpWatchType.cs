@@ -13,35 +13,35 @@ public sealed class SnmpWatchType : IWatchType
 
     public WatchTypeInfo GetInfo() => new(
         Type: Type,
-        Name: "SNMP value",
+        DisplayName: "SNMP value",
         Description: "Email when a value read from a network device over SNMP meets a condition: a switch port goes down, "
             + "a UPS runs on battery, a printer reports an error.",
-        DefaultIntervalSeconds: 300,
-        MinIntervalSeconds: 30,
+        DefaultCheckSeconds: 300,
+        MinCheckSeconds: 30,
         Fields:
         [
             new("Host", "Device (host name or IP address)", "Text",
                 Required: true),
             new("Port", "SNMP port", "Number", "161", Min: 1, Max: 65535),
-            new("Community", "Community string", "Password", Help:
+            new("Community", "Community string", "Password", Hint:
                 "The read-only community of the device. Stored encrypted on this PC and sent only to this device. "
                 + "SNMP v2c sends it unencrypted across your network, so use a read-only one.",
                 Required: true),
             new("Oids", "What to read", "MultiLine",
-                Help: "One per line: OID  operator  value  label. Operators: =  !=  <  >  <=  >=  and 'changed' (no value). "
+                Hint: "One per line: OID  operator  value  label. Operators: =  !=  <  >  <=  >=  and 'changed' (no value). "
                     + "Example: 1.3.6.1.2.1.2.2.1.8.3 != 1 Uplink port 3. Alerts when the condition is true. "
                     + "Up to 20 lines. # starts a comment line.",
                 Required: true),
             new("Checks", "Must be true for (checks in a row)", "Number", "2", Min: 1, Max: 100,
-                Help: "One email when a condition has been true this many checks in a row, and one when it clears. "
+                Hint: "One email when a condition has been true this many checks in a row, and one when it clears. "
                     + "'changed' lines email at every change."),
             new("TimeoutSeconds", "Wait for an answer (seconds)", "Number", "3", Min: 1, Max: 10,
-                Help: "Each request is tried three times."),
+                Hint: "Each request is tried three times."),
             new("IncludeValues", "Include the readings in the email", "Bool", "true",
-                Help: "Readings from the device (counts, states, names, text) leave this PC through the SOLMEVIO email relay. "
+                Hint: "Readings from the device (counts, states, names, text) leave this PC through the SOLMEVIO email relay. "
                     + "Off: the email only says which condition is met."),
         ],
-        Notes: "SNMP version 2c, read only (Get requests; it can't send a Set). "
+        Notice: "SNMP version 2c, read only (Get requests; it can't send a Set). "
             + "A device that doesn't answer shows as an error naming the device, not as an alert. "
             + "OIDs must be under 1.3.6.1. "
             + "'changed' lines treat the first reading as the baseline and do not report it. "

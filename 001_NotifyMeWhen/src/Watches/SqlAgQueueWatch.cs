@@ -20,8 +20,8 @@ public sealed class SqlAgQueueWatchType : IWatchType
             Type,
             "SQL Server: Availability Group falling behind",
             "Email when a secondary replica is falling behind: the log send queue or redo queue is bigger than a limit.",
-            DefaultCadence: 60,
-            MinimumCadence: 15,
+            DefaultCheckSeconds: 60,
+            MinCheckSeconds: 15,
             Fields:
             [
                 SqlWatchFields.Server(),
@@ -30,7 +30,7 @@ public sealed class SqlAgQueueWatchType : IWatchType
                 new WatchField("ConsecutiveChecks", "Must be true for (checks in a row)", "Number", "3", null, null, false, 1, 100),
                 SqlWatchFields.Details("replica and database names", defaultOn: true)
             ],
-            Note: "Point this at the primary replica (or the listener) so it can see every replica. Needs VIEW SERVER STATE.");
+            Notice: "Point this at the primary replica (or the listener) so it can see every replica. Needs VIEW SERVER STATE.");
 
     public string? Validate(WatchConfig config) => null;
 

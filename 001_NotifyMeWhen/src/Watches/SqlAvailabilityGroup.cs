@@ -10,12 +10,12 @@ namespace NotifyMeWhen.Watches
         public WatchTypeInfo GetInfo() => new(
             Type, "SQL Server: Availability Group",
             "Email when an Availability Group fails over, or a replica becomes disconnected or unhealthy.",
-            defaultIntervalSeconds: 30, minIntervalSeconds: 10,
-            fields: [
+            DefaultCheckSeconds: 30, MinCheckSeconds: 10,
+            Fields: [
                 SqlWatchFields.Server(),
                 SqlWatchFields.Details("replica and group names", true)
             ],
-            notes: "Point this at the primary replica (or the listener) so the server can see every replica. A secondary " +
+            Notice: "Point this at the primary replica (or the listener) so the server can see every replica. A secondary " +
                    "only reports itself.");
 
         public string? Validate(WatchConfig config) => null;

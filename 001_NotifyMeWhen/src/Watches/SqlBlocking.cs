@@ -11,13 +11,13 @@ namespace NotifyMeWhen.Watches
         public WatchTypeInfo GetInfo() => new(
             Type, "SQL Server: blocking",
             "Email when sessions have been blocked for longer than a limit, and again when the blocking clears.",
-            defaultIntervalSeconds: 30, minIntervalSeconds: 10,
-            fields: [
+            DefaultCheckSeconds: 30, MinCheckSeconds: 10,
+            Fields: [
                 SqlWatchFields.Server(),
-                new WatchField("MinSeconds", "Blocked for at least (sec)", "Number", "30", required: true, minNumber: 1, maxNumber: 86400),
+                new WatchField("MinSeconds", "Blocked for at least (sec)", "Number", "30", Required: true, Min: 1, Max: 86400),
                 SqlWatchFields.Details("login and host names", false)
             ],
-            notes: "Needs the VIEW SERVER STATE permission on the server. Query text is never read.");
+            Notice: "Needs the VIEW SERVER STATE permission on the server. Query text is never read.");
 
         public string? Validate(WatchConfig config) => null;
         public IWatchRuntime CreateRuntime(WatchConfig config) => new SqlBlockingRuntime(config);

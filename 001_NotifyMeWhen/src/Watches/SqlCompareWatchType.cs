@@ -29,11 +29,11 @@ public sealed class SqlCompareWatchType : IWatchType
             new("ServerConfig", "First SQL Server", "Choice", "", WatchSql.ConfigNames(), "Pick a server saved under File > Server Configuration > SQL Server. Use a read-only login.", true),
             new("ServerConfigB", "Second SQL Server", "Choice", "", WatchSql.ConfigNames(), null, true),
             new("Database", "Database on the first server", "Text"),
-            new("DatabaseB", "Database on the second server", "Text", Help: "Empty means the same name as the first."),
+            new("DatabaseB", "Database on the second server", "Text", Hint: "Empty means the same name as the first."),
             new("Query", "Query", "MultiLine", "", null, "One SELECT that returns a number as its first value, e.g. SELECT COUNT(*) FROM Orders.", true),
-            new("Tolerance", "Allowed difference", "Number", "0", Minimum: 0, Maximum: 2_000_000_000, Help: "Rows that may differ before it counts, since two live copies are rarely identical to the row."),
-            new("ConsecutiveChecks", "Must differ for (checks in a row)", "Number", "3", Minimum: 1, Maximum: 100),
-            new("IncludeDetails", "Include the two numbers in the email", "Bool", "false", Help: "Business counts leave this PC through the SOLMEVIO email relay."),
+            new("Tolerance", "Allowed difference", "Number", "0", Min: 0, Max: 2_000_000_000, Hint: "Rows that may differ before it counts, since two live copies are rarely identical to the row."),
+            new("ConsecutiveChecks", "Must differ for (checks in a row)", "Number", "3", Min: 1, Max: 100),
+            new("IncludeDetails", "Include the two numbers in the email", "Bool", "false", Hint: "Business counts leave this PC through the SOLMEVIO email relay."),
         };
 
         return new WatchTypeInfo(

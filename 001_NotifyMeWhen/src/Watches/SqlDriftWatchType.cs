@@ -26,10 +26,10 @@ public sealed class SqlDriftWatchType : IWatchType
         // settings.
         fields.Add(new Monitoring.WatchField("Mode", "Email me when", "Choice", ModeChange, Modes.ToList()));
         fields.Add(SqlWatchFields.Details("database names", defaultValue: true));
-        return new Monitoring.WatchTypeInfo(Type, Name: "SQL Server: setting changed or risky",
+        return new Monitoring.WatchTypeInfo(Type, DisplayName: "SQL Server: setting changed or risky",
             Description: "Email when a server setting or a database option changes (a watch for surprise changes), or when a risky setting is found (auto-close, auto-shrink, no page checksums, untouched memory limit ...).",
-            DefaultIntervalSeconds: 900, MinIntervalSeconds: 60, Fields: fields,
-            Help: "'Changes' compares the server settings (sp_configure values in use) and per-database options (compatibility level, recovery model, auto-close, auto-shrink, page verify, trustworthy, read committed snapshot, target recovery time) with the last look; the first look is the baseline and is not reported. 'Risky' checks fixed rules and reports what it finds on the first look too: auto-close or auto-shrink on, page verify not CHECKSUM, max server memory left at its default, cost threshold for parallelism left at 5, trustworthy on in a user database, compatibility level below the server's. tempdb and offline databases are skipped.");
+            DefaultCheckSeconds: 900, MinCheckSeconds: 60, Fields: fields,
+            Notice: "'Changes' compares the server settings (sp_configure values in use) and per-database options (compatibility level, recovery model, auto-close, auto-shrink, page verify, trustworthy, read committed snapshot, target recovery time) with the last look; the first look is the baseline and is not reported. 'Risky' checks fixed rules and reports what it finds on the first look too: auto-close or auto-shrink on, page verify not CHECKSUM, max server memory left at its default, cost threshold for parallelism left at 5, trustworthy on in a user database, compatibility level below the server's. tempdb and offline databases are skipped.");
     }
 
     public string? Validate(Monitoring.WatchConfig config)

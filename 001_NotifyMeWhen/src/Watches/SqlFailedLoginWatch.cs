@@ -16,8 +16,8 @@ public sealed class SqlFailedLoginWatchType : IWatchType
             Type,
             "SQL Server: failed-login spike",
             "Email when many logins to a SQL Server fail within a short time (password guessing, an expired service password).",
-            DefaultCadence: 60,
-            MinimumCadence: 15,
+            DefaultCheckSeconds: 60,
+            MinCheckSeconds: 15,
             Fields:
             [
                 SqlWatchFields.Server(),
@@ -25,7 +25,7 @@ public sealed class SqlFailedLoginWatchType : IWatchType
                 new WatchField("WithinMinutes", "...within (minutes)", "Number", "10", null, null, true, 1, 1_440),
                 SqlWatchFields.Details("the most common failure text", defaultOn: false)
             ],
-            Note: "Reads the current SQL Server error log, which needs the sysadmin or securityadmin role (or an equivalent grant). Failure text names logins and client addresses, so it is off by default.");
+            Notice: "Reads the current SQL Server error log, which needs the sysadmin or securityadmin role (or an equivalent grant). Failure text names logins and client addresses, so it is off by default.");
 
     public string? Validate(WatchConfig config) => null;
 

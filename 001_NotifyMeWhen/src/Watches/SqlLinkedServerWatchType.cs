@@ -168,7 +168,7 @@ public sealed class SqlLinkedServerRuntime : SqlHealthRuntime
             List<WatchEvent> events = new List<WatchEvent>();
             events.AddRange(WatchText.Reports(ctx, "Stopped working: ", change.Raised, name => IncludeDetails && errors.TryGetValue(name, out var error) && error is not null ? name + ": " + WatchText.Clip(error, 160) : name + ": failed"));
             events.AddRange(WatchText.Reports(ctx, "Works again: ", change.Cleared));
-            return new WatchCheckResult(change.Active.Count > 0 ? WatchState.Alert : WatchState.Ok, $"{names.Count} linked server(s) tested, {change.Active.Count} failing", events.Count > 0 ? events : null);
+            return new WatchCheckResult(change.Active.Count > 0 ? WatchStates.Alert : WatchStates.Ok, $"{names.Count} linked server(s) tested, {change.Active.Count} failing", events.Count > 0 ? events : null);
         }
         catch (OperationCanceledException) when (!ct.IsCancellationRequested)
         {

@@ -35,10 +35,10 @@ public sealed class SqlLogShippingWatchType : IWatchType
             Type,
             "SQL Server: log shipping out of date",
             "Email when log shipping stops: the primary has not backed up the log, or the secondary has not restored it, for longer than a limit.",
-            DefaultCadence: 300,
-            MinimumCadence: 30,
+            DefaultCheckSeconds: 300,
+            MinCheckSeconds: 30,
             Fields: fields,
-            Note: "Point this at the log-shipping primary (for backups) or the secondary (for restores); the information comes from msdb's log shipping monitor tables.");
+            Notice: "Point this at the log-shipping primary (for backups) or the secondary (for restores); the information comes from msdb's log shipping monitor tables.");
     }
 
     /// <summary>

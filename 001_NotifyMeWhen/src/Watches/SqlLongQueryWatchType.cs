@@ -33,10 +33,10 @@ public sealed class SqlLongQueryWatchType : IWatchType
             Type,
             "SQL Server: query running too long",
             "Email when a user query has been running for longer than a limit (a runaway report, a client that stopped reading its results).",
-            DefaultCadence: 60,
-            MinimumCadence: 15,
+            DefaultCheckSeconds: 60,
+            MinCheckSeconds: 15,
             Fields: fields,
-            Note: "Needs VIEW SERVER STATE. The text of the query is never read.");
+            Notice: "Needs VIEW SERVER STATE. The text of the query is never read.");
     }
 
     public string? Validate(WatchConfig config) => null;

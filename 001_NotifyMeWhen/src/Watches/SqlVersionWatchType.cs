@@ -12,11 +12,11 @@ public sealed class SqlVersionWatchType : IWatchType
     public string Type => "sql.version";
 
     public Monitoring.WatchTypeInfo GetInfo() => new(Type,
-        Name: "SQL Server: version or patch level changed",
+        DisplayName: "SQL Server: version or patch level changed",
         Description: "Email when a SQL Server's version, patch level or edition changes: a patch was installed, rolled back, or the server failed over to a replica with a different patch level.",
-        DefaultIntervalSeconds: 900, MinIntervalSeconds: 60,
+        DefaultCheckSeconds: 900, MinCheckSeconds: 60,
         Fields: [SqlWatchFields.Server()],
-        Help: "Reads the product version, level, cumulative update level and edition. The first reading is the baseline and is not reported. For 'is a newer patch available' use the SQL Server patch watch.");
+        Notice: "Reads the product version, level, cumulative update level and edition. The first reading is the baseline and is not reported. For 'is a newer patch available' use the SQL Server patch watch.");
 
     public string? Validate(Monitoring.WatchConfig config) => null;
 

@@ -88,18 +88,18 @@ public sealed class SqlTempdbWatchType : IWatchType
     public WatchTypeInfo GetInfo() => new(Type,
         "SQL Server: tempdb filling up",
         "Email when tempdb is nearly full, or the drive it lives on is running out of room. A full tempdb stops queries.",
-        RunEverySeconds: 60, MaxResultAgeMinutes: 15,
+        DefaultCheckSeconds: 60, MinCheckSeconds: 15,
         Fields: new List<WatchField>
         {
             SqlWatchFields.Server(),
             new("Mode", "Email me when", "Choice", UsedInside, Modes.ToList()),
             new("Percent", "Limit (%)", "Number", "85", null,
                 "For 'nearly full inside its files': percent of tempdb's current size in use. For 'drive low': alert when less than this percent of the drive is free.",
-                IsNumeric: true, NumericMin: 1, NumericMax: 100),
+                Min: 1, Max: 100),
             new("ConsecutiveChecks", "Must be true for (checks in a row)", "Number", "3", null, null,
-                IsNumeric: false, NumericMin: 1, NumericMax: 100),
+                Min: 1, Max: 100),
         },
-        Note: "tempdb grows on demand, so 'in use' is measured against its current size: a high figure with plenty of free drive space is normal. Needs VIEW SERVER STATE.");
+        Notice: "tempdb grows on demand, so 'in use' is measured against its current size: a high figure with plenty of free drive space is normal. Needs VIEW SERVER STATE.");
 
     public string? Validate(WatchConfig config)
         => new WatchSettings(config).ChoiceIndex("Mode", Modes) >= 0 ? null : "Choose when to be emailed.";
@@ -182,14 +182,14 @@ public sealed class SqlDeadlockWatchType : IWatchType
     public WatchTypeInfo GetInfo() => new(Type,
         "SQL Server: deadlock spike",
         "Email when deadlocks happen more often than a limit.",
-        RunEverySeconds: 60, MaxResultAgeMinutes: 15,
+        DefaultCheckSeconds: 60, MinCheckSeconds: 15,
         Fields: new List<WatchField>
         {
             SqlWatchFields.Server(),
-            new("Count", "Alert when at least this many deadlocks", "Number", "5", null, null, IsNumeric: true, NumericMin: 1, NumericMax: 100_000),
-            new("WithinMinutes", "...within (minutes)", "Number", "10", null, null, IsNumeric: true, NumericMin: 1, NumericMax: 1440),
+            new("Count", "Alert when at least this many deadlocks", "Number", "5", null, null, Min: 1, Max: 100_000),
+            new("WithinMinutes", "...within (minutes)", "Number", "10", null, null, Min: 1, Max: 1440),
         },
-        Note: "Counts SQL Server's own deadlock counter between checks. Needs VIEW SERVER STATE. A restart of SQL Server resets the counter and is handled.");
+        Notice: "Counts SQL Server's own deadlock counter between checks. Needs VIEW SERVER STATE. A restart of SQL Server resets the counter and is handled.");
 
     public string? Validate(WatchConfig config) => null;
     public IWatchRuntime CreateRuntime(WatchConfig config) => new SqlDeadlockRuntime(config);
@@ -261,16 +261,16 @@ public sealed class SqlPageLifeWatchType : IWatchType
     public WatchTypeInfo GetInfo() => new(Type,
         "SQL Server: low page life expectancy",
         "Email when pages stay in memory for only a short time (memory pressure): page life expectancy below a limit.",
-        RunEverySeconds: 60, MaxResultAgeMinutes: 15,
+        DefaultCheckSeconds: 60, MinCheckSeconds: 15,
         Fields: new List<WatchField>
         {
             SqlWatchFields.Server(),
             new("MinSeconds", "Alert when page life expectancy is below (seconds)", "Number", "300", null,
-                "A common rule of thumb is 300 seconds per 4 GB of buffer pool; a server with lots of memory should be well above that.", IsNumeric: true, NumericMin: 1, NumericMax: 1_000_000),
+                "A common rule of thumb is 300 seconds per 4 GB of buffer pool; a server with lots of memory should be well above that.", Min: 1, Max: 1_000_000),
             new("ConsecutiveChecks", "Must be true for (checks in a row)", "Number", "5", null,
-                "It dips briefly after a big scan or a restart; only a sustained low value alerts.", IsNumeric: false, NumericMin: 1, NumericMax: 100),
+                "It dips briefly after a big scan or a restart; only a sustained low value alerts.", Min: 1, Max: 100),
         },
-        Note: "Needs VIEW SERVER STATE.");
+        Notice: "Needs VIEW SERVER STATE.");
 
     public string? Validate(WatchConfig config) => null;
     public IWatchRuntime CreateRuntime(WatchConfig config) => new SqlPageLifeRuntime(config);
@@ -323,16 +323,16 @@ public sealed class SqlDbGrowthWatchType : IWatchType
     public WatchTypeInfo GetInfo() => new(Type,
         "SQL Server: database growing fast",
         "Email when a database's files have grown by more than a limit over a period (a runaway table, a log that is not being truncated).",
-        RunEverySeconds: 900, MaxResultAgeMinutes: 60,
+        DefaultCheckSeconds: 900, MinCheckSeconds: 60,
         Fields: new List<WatchField>
         {
             SqlWatchFields.Server(),
-            new("GrowthMb", "Alert when a database grows by more than (MB)", "Number", "10240", null, null, IsNumeric: true, NumericMin: 1, NumericMax: 100_000_000),
-            new("WindowHours", "...within (hours)", "Number", "24", null, null, IsNumeric: true, NumericMin: 1, NumericMax: 720),
+            new("GrowthMb", "Alert when a database grows by more than (MB)", "Number", "10240", null, null, Min: 1, Max: 100_000_000),
+            new("WindowHours", "...within (hours)", "Number", "24", null, null, Min: 1, Max: 720),
             new("Exclude", "Ignore these databases", "Text", "", null, "Optional, comma-separated names. tempdb is always ignored."),
             SqlWatchFields.Details("database names", defaultChecked: true),
         },
-        Note: "Measures the total size of each database's files (data and log) on every check and compares with the earliest reading in the window. It needs a full window of readings before it can judge, and starts over when the watch is edited.");
+        Notice: "Measures the total size of each database's files (data and log) on every check and compares with the earliest reading in the window. It needs a full window of readings before it can judge, and starts over when the watch is edited.");
 
     public string? Validate(WatchConfig config) => null;
     public IWatchRuntime CreateRuntime(WatchConfig config) => new SqlDbGrowthRuntime(config);

@@ -15,16 +15,16 @@ public sealed class StartupItemsWatchType : IWatchType
     public WatchTypeInfo GetInfo() => new(
         Type: Type, DisplayName: "New program in startup",
         Description: "Email when a program is added to what starts automatically with Windows (the Run keys and the Startup folders).",
-        TypicalSeconds: 300, MinAllowedSeconds: 30,
+        DefaultCheckSeconds: 300, MinCheckSeconds: 30,
         Fields:
         [
             new WatchField("ReportRemoved", "Also tell me when one is removed", "Bool", "false"),
             new WatchField("IncludeDetails", "Include the names in the email", "Bool", "true",
-                Note: "Startup entry names leave this PC through the SOLMEVIO email relay."),
+                Hint: "Startup entry names leave this PC through the SOLMEVIO email relay."),
             new WatchField("IncludeCommands", "Include the command lines", "Bool", "false",
-                Note: "Command lines can contain user names and paths, and leave this PC through the SOLMEVIO email relay."),
+                Hint: "Command lines can contain user names and paths, and leave this PC through the SOLMEVIO email relay."),
         ],
-        Note: "Covers the Run and RunOnce registry keys (machine, and every signed-in user) and the Startup folders. "
+        Notice: "Covers the Run and RunOnce registry keys (machine, and every signed-in user) and the Startup folders. "
             + "Services and scheduled tasks are separate: use the Start / Stop and Scheduled task watches. "
             + "Entries already there when the watch starts are not reported.");
 

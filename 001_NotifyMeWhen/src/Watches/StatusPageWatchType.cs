@@ -17,16 +17,16 @@ namespace NotifyMeWhen.Watches
         public WatchTypeInfo GetInfo() => new(
             Type, "Vendor status page or feed",
             "Email when a vendor's status page reports an incident (and when it is resolved), or when a feed publishes a new entry.",
-            defaultIntervalSeconds: 300, minIntervalSeconds: 60,
-            fields:
+            DefaultCheckSeconds: 300, MinCheckSeconds: 60,
+            Fields:
             [
-                new WatchField("Source", "Watch", "Choice", SourceStatuspage, options: Sources.ToList()),
+                new WatchField("Source", "Watch", "Choice", SourceStatuspage, Choices: Sources.ToList()),
                 new WatchField("Url", "Address", "Text", "",
-                    notes: "A status page: https://www.githubstatus.com  (the address you open in a browser). A feed: the full address of the RSS or Atom file.",
-                    required: true),
-                new WatchField("NotifyResolved", "Email me when an incident is resolved", "Bool", "true", notes: "Status pages only.")
+                    Hint: "A status page: https://www.githubstatus.com  (the address you open in a browser). A feed: the full address of the RSS or Atom file.",
+                    Required: true),
+                new WatchField("NotifyResolved", "Email me when an incident is resolved", "Bool", "true", Hint: "Status pages only.")
             ],
-            notes: "Reads only the public page; incident titles come from the vendor and are included in the email. Incidents already open (or entries " +
+            Notice: "Reads only the public page; incident titles come from the vendor and are included in the email. Incidents already open (or entries " +
                    "already in the feed) when the watch starts are not reported.");
 
         public string? Validate(WatchConfig config)

@@ -24,22 +24,22 @@ public sealed partial class StoreWatchType : IWatchType
         Type,
         "Microsoft Store app",
         "Email when your Microsoft Store app gets a new review, or its submission changes state (certification, failed, published).",
-        DefaultIntervalSeconds: 900,
-        MinimumIntervalSeconds: 120,
+        DefaultCheckSeconds: 900,
+        MinCheckSeconds: 120,
         Fields:
         [
             new WatchField("Mode", "Email me when", "Choice", ModeReview, [.. Modes]),
             new WatchField("TenantId", "Tenant ID", Required: true,
-                Help: "Directory (tenant) ID of the Entra app registration that is linked to Partner Center."),
+                Hint: "Directory (tenant) ID of the Entra app registration that is linked to Partner Center."),
             new WatchField("ClientId", "Application (client) ID", Required: true),
             new WatchField("ClientSecret", "Client secret", "Password", Required: true,
-                Help: "Stored encrypted on this PC and never shown again."),
+                Hint: "Stored encrypted on this PC and never shown again."),
             new WatchField("AppId", "Store ID of the app", Required: true,
-                Help: "The 12-character Store ID in the app's Partner Center address, e.g. 9NBLGGH4NNS1."),
+                Hint: "The 12-character Store ID in the app's Partner Center address, e.g. 9NBLGGH4NNS1."),
             new WatchField("IncludeReviewText", "Include the review text in the email", "Bool", "false",
-                Help: "Review text is written by customers and leaves this PC through the SOLMEVIO email relay. Off: only the star rating.")
+                Hint: "Review text is written by customers and leaves this PC through the SOLMEVIO email relay. Off: only the star rating.")
         ],
-        Notes: "In Partner Center, link an Entra app (Account settings > Tenants / Azure AD applications) "
+        Notice: "In Partner Center, link an Entra app (Account settings > Tenants / Azure AD applications) "
                + "with the Manager role, then create a client secret. Uses the Microsoft Store submission and "
                + "analytics API, which can answer slowly or with a permission error for a new app; the Test "
                + "button shows which. Reviews and states that already exist when the watch starts are not "

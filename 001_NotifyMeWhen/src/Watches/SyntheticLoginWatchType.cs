@@ -27,30 +27,30 @@ public sealed class SyntheticLoginWatchType : IWatchType
         var fields = new List<WatchField>
         {
             new("Url", "Login page address", "Text", "",
-                Description: "https://..., or http:// only for this PC or an address inside your own network. The page that shows the sign-in form."),
+                Hint: "https://..., or http:// only for this PC or an address inside your own network. The page that shows the sign-in form."),
             new("LoginMethod", "Way to sign in", "Choice", MethodForm, Choices: Methods.ToList(), Required: false),
             new("UserFieldName", "Name of the user name box in the form", "Text", "username",
-                Description: "The 'name' of the form field, e.g. username, email or UserName. Find it with your browser's developer tools."),
+                Hint: "The 'name' of the form field, e.g. username, email or UserName. Find it with your browser's developer tools."),
             new("PassFieldName", "Name of the password box in the form", "Text", "password",
-                Description: "e.g. password or Password."),
+                Hint: "e.g. password or Password."),
             new("UserName", "User name", "Text", "",
-                Description: "Use a test account made for this, not a person's. It is sent to the site's login form."),
+                Hint: "Use a test account made for this, not a person's. It is sent to the site's login form."),
             new("Password", "Password", "Password", "",
-                Description: "Stored encrypted on this PC and never shown again. Only ever sent to the site's login form."),
+                Hint: "Stored encrypted on this PC and never shown again. Only ever sent to the site's login form."),
             new("HiddenFields", "Hidden fields to copy (optional)", "Text", "",
-                Required: false, Description: "Comma separated names, e.g. __RequestVerificationToken. Empty: every hidden field of the login form is copied."),
+                Required: false, Hint: "Comma separated names, e.g. __RequestVerificationToken. Empty: every hidden field of the login form is copied."),
             new("AllowOtherHost", "Allow the login form and redirects to go to another site", "Bool", "false",
                 Required: false,
-                Description: "Off: the form, the redirects and the check page must all stay on the login page's own site. " +
+                Hint: "Off: the form, the redirects and the check page must all stay on the login page's own site. " +
                              "Turn on only for single sign-on that really sends you elsewhere; the password then goes to wherever the form says."),
             new("CheckUrl", "Page to check after signing in", "Text", "",
-                Description: "A page that only shows when you are signed in."),
+                Hint: "A page that only shows when you are signed in."),
             new("MustContain", "That page must contain", "Text", "",
-                Description: "Text that proves you are signed in, e.g. Sign out. Not case sensitive."),
+                Hint: "Text that proves you are signed in, e.g. Sign out. Not case sensitive."),
             new("MustNotContain", "That page must not contain (optional)", "Text", "",
-                Required: false, Description: "e.g. Sign in, which means you were sent back to the login page."),
-            new("MaxSeconds", "Everything must take less than (seconds)", "Number", "15", Required: false, MinNumber: 1, MaxNumber: 100),
-            new("ConsecutiveFailures", "Email me after this many failures in a row", "Number", "2", Required: false, MinNumber: 1, MaxNumber: MaxHiddenFields),
+                Required: false, Hint: "e.g. Sign in, which means you were sent back to the login page."),
+            new("MaxSeconds", "Everything must take less than (seconds)", "Number", "15", Required: false, Min: 1, Max: 100),
+            new("ConsecutiveFailures", "Email me after this many failures in a row", "Number", "2", Required: false, Min: 1, Max: MaxHiddenFields),
         };
 
         string notes = "Every check really signs in, with the account you give. Use a dedicated test account and a generous interval: " +

@@ -21,8 +21,8 @@ public sealed class SystemLoadWatchType : IWatchType
         Type,
         "PC load (CPU or memory)",
         "Email when the whole PC's CPU or memory use stays above a limit for several minutes.",
-        DefaultCheckMinutes: 30,
-        MinimumCheckMinutes: 5,
+        DefaultCheckSeconds: 60 * 30,
+        MinCheckSeconds: 60 * 5,
         Fields:
         [
             new("Measure", "Watch", "Choice", MeasureCpu, [.. Measures]),
@@ -32,7 +32,7 @@ public sealed class SystemLoadWatchType : IWatchType
                 "A short spike never alerts; the load has to stay above the limit this long.",
                 true, 1, 1440),
             new("NameProcesses", "Name the busiest programs in the email", "Bool", "true",
-                Note: "Program names only. Turn off if program names are sensitive."),
+                Hint: "Program names only. Turn off if program names are sensitive."),
         ]);
 
     public string? Validate(WatchConfig config)

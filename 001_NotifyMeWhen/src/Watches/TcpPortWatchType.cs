@@ -32,22 +32,22 @@ public sealed class TcpPortWatchType : IWatchType
         Type,
         DisplayName: "A port on another machine stops answering",
         Description: "Email when a TCP port on one or more machines stops accepting connections (a file server, a database, a web server, a VPN gateway), and again when it comes back.",
-        DefaultIntervalSeconds: 60,
-        DefaultCooldownMinutes: 10,
+        DefaultCheckSeconds: 60, MinCheckSeconds: 10,
+        
         Fields:
         [
             new WatchField("Targets", "Machines and ports to check", "MultiLine", "", null,
                 $"One per line, as host:port, e.g. fileserver:445, 10.0.0.5:1433 or [fe80::1]:443. Up to {MaxTargets}.", true),
             new WatchField("TimeoutSeconds", "Wait for a connection (seconds)", "Number", "5", Min: 1, Max: 30),
             new WatchField("FailChecks", "Alert when it fails (checks in a row)", "Number", "2", Min: 1, Max: 100,
-                Help: "One email when a port has failed this many checks in a row, and one when it answers again."),
+                Hint: "One email when a port has failed this many checks in a row, and one when it answers again."),
             new WatchField("SlowMs", "Also alert when connecting takes longer than (ms)", "Number", "0", Min: 0, Max: 60000,
-                Help: "0 turns the slow-connection check off."),
+                Hint: "0 turns the slow-connection check off."),
             new WatchField("SlowChecks", "Slow for (checks in a row)", "Number", "3", Min: 1, Max: 100),
             new WatchField("IncludeNames", "Include the host names in the email", "Bool", "true",
-                Help: "Host names and ports leave this PC through the SOLMEVIO email relay. Off: the email says 'target 2' instead."),
+                Hint: "Host names and ports leave this PC through the SOLMEVIO email relay. Off: the email says 'target 2' instead."),
         ],
-        HowItWorks: "Opens a connection and closes it again; it never sends anything. " +
+        Notice: "Opens a connection and closes it again; it never sends anything. " +
                     "A target that is down when the watch starts is reported once it has failed the set number of checks. " +
                     "The machine running the service must be able to reach the target, so a firewall between them reads as 'down'.");
 

@@ -44,7 +44,7 @@ public sealed class WatchSettings
             ? n
             : fallback;
 
-    public bool Bool(string key, bool fallback) =>
+    public bool Bool(string key, bool fallback = false) =>
         _values.TryGetValue(key, out var raw) && bool.TryParse(raw?.Trim(), out var b) ? b : fallback;
 
     /// <summary>Position in a picker's option list (exact match), -1 for a value no longer offered.</summary>

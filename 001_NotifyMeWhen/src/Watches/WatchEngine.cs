@@ -37,7 +37,7 @@ public sealed class WatchEngine : BackgroundService
     public WatchEngine(IServiceScopeFactory scopes)
     {
         _scopes = scopes;
-        WatchMail.Sender = new RelayMailSender(scopes, null);
+        // WatchMail.Sender = new RelayMailSender(scopes, null); // pending #12
     }
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)

@@ -16,16 +16,16 @@ public static class WatchTypeRegistry
         new SqlBlockingWatchType(),
         new SqlAvailabilityGroupWatchType(),
         new EventLogWatchType(),
-        new LogFileWatchType(),
+        // new LogFileWatchType(), // pending #10
         new ScheduledTaskWatchType(),
         new WebPortWatchType(),
         new RebootWatchType(),
-        new EmailMatchWatchType(),
+        // new EmailMatchWatchType(), // pending #12
         new FolderSizeWatchType(),
         new EventPresetWatchType(),
         new WindowsHealthWatchType(),
         new SystemLoadWatchType(),
-        new PingQualityWatchType(),
+        // new PingQualityWatchType(), // pending #11
         new SqlDatabaseStateWatchType(),
         new SqlFileSizeWatchType(),
         new SqlLongRunningJobWatchType(),
@@ -36,9 +36,9 @@ public static class WatchTypeRegistry
         new ReleaseWatchType(),
         new M365HealthWatchType(),
         new HeartbeatWatchType(),
-        new DiskForecastWatchType(),
-        new TimeDriftWatchType(),
-        new NetworkShareWatchType(),
+        // new DiskForecastWatchType(), // pending #10
+        // new TimeDriftWatchType(), // pending #11
+        // new NetworkShareWatchType(), // pending #11
         new RabbitMqWatchType(),
         new StripeWatchType(),
         new StatusPageWatchType(),
@@ -48,7 +48,7 @@ public static class WatchTypeRegistry
         new SqlDeadlockWatchType(),
         new SqlPageLifeWatchType(),
         new SqlDbGrowthWatchType(),
-        new HangfireWatchType(),
+        // new HangfireWatchType(), // pending #13
         new QuartzWatchType(),
         new HardwareWatchType(),
         new PrinterWatchType(),
@@ -65,11 +65,11 @@ public static class WatchTypeRegistry
         new DiskLatencyWatchType(),
         new SqlMailReplicationWatchType(),
         new SqlCompareWatchType(),
-        new PublicIpWatchType(),
-        new GitHubWatchType(),
-        new MailDnsWatchType(),
+        // new PublicIpWatchType(), // pending #12
+        // new GitHubWatchType(), // pending #12
+        // new MailDnsWatchType(), // pending #11
         new StoreWatchType(),
-        new CommandWatchType(),
+        // new CommandWatchType(), // pending #10
         new LocalAccountsWatchType(),
         new ServicesChangedWatchType(),
         new ScheduledTasksChangedWatchType(),
@@ -77,7 +77,7 @@ public static class WatchTypeRegistry
         new RootCertificatesWatchType(),
         new EnvironmentProxyWatchType(),
         new RansomwareTripwireWatchType(),
-        new RemoteLogonWatchType(),
+        // new RemoteLogonWatchType(), // pending #14
         new ProcessWatchType(),
         new AppCrashWatchType(),
         new BatteryWatchType(),
@@ -87,7 +87,7 @@ public static class WatchTypeRegistry
         new TcpPortWatchType(),
         new DnsRecordWatchType(),
         new SnmpWatchType(),
-        new LanScanWatchType(),
+        // new LanScanWatchType(), // pending #11
         new DhcpScopeWatchType(),
         new SqlMemoryGrantWatchType(),
         new SqlLoginsWatchType(),
@@ -97,13 +97,13 @@ public static class WatchTypeRegistry
         new SqlLinkedServerWatchType(),
         new SqlVersionWatchType(),
         new SqlErrorLogWatchType(),
-        new SqlPatchWatchType(),
-        new HumioWatchType(),
+        // new SqlPatchWatchType(), // pending #13
+        // new HumioWatchType(), // pending #11
         new AzureWatchType(),
-        new JsonValueWatchType(),
-        new FileValueWatchType(),
-        new MailRoundTripWatchType(),
-        new MailboxWatchType(),
+        // new JsonValueWatchType(), // pending #11
+        // new FileValueWatchType(), // pending #10
+        // new MailRoundTripWatchType(), // pending #12
+        // new MailboxWatchType(), // pending #12
         new SyntheticLoginWatchType(),
         new ActiveDirectoryAccountsWatchType(),
         new ActiveDirectoryReplicationWatchType(),

@@ -80,18 +80,18 @@ public sealed partial class WeatherWatchType : IWatchType
         int maxCheckSeconds = 120;
         List<WatchField> fields =
         [
-            new WatchField("Latitude", "Latitude", WatchFieldKind.Text, "", Required: true, HelpText:
+            new WatchField("Latitude", "Latitude", WatchFieldKind.Text, "", Required: true, Hint:
                 "Decimal degrees, e.g. 39.768 (Indianapolis). North is positive."),
-            new WatchField("Longitude", "Longitude", WatchFieldKind.Text, "", Required: true, HelpText:
+            new WatchField("Longitude", "Longitude", WatchFieldKind.Text, "", Required: true, Hint:
                 "Decimal degrees, e.g. -86.158 (Indianapolis). West is negative."),
             new WatchField("MinSeverity", "Only alerts at least this severe", WatchFieldKind.Choice, Severe, Severities.ToList(),
-                HelpText:
+                Hint:
                     "The National Weather Service rates every alert Minor, Moderate, Severe or Extreme."),
-            new WatchField("EventFilter", "Only these kinds of alert (optional)", WatchFieldKind.MultiLine, "", HelpText:
+            new WatchField("EventFilter", "Only these kinds of alert (optional)", WatchFieldKind.MultiLine, "", Hint:
                 $"One per line, e.g. Tornado Warning. " +
                 $"An alert is reported when its name contains one of these (so 'Flood' also catches Flood Warning and Flash Flood Watch). " +
                 $"Empty means every kind. Up to {MaxFilters} lines."),
-            new WatchField("ReportUpdates", "Also email when an alert is updated", WatchFieldKind.Bool, "false", HelpText:
+            new WatchField("ReportUpdates", "Also email when an alert is updated", WatchFieldKind.Bool, "false", Hint:
                 "Off: an alert is emailed once, however often the Weather Service reissues it with new wording. On: every new version is emailed too."),
         ];
 

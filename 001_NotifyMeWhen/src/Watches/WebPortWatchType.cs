@@ -32,10 +32,10 @@ public sealed partial class WebPortWatchType : IWatchType
 
     public WatchTypeInfo GetInfo() => new(
         Type: Type,
-        Title: "Web page or port",
+        DisplayName: "Web page or port",
         Description: "Email when a web page returns an error or the wrong content, or a TCP port stops answering.",
-        DefaultIntervalSeconds: 60,
-        DefaultTimeoutSeconds: 5,
+        DefaultCheckSeconds: 60, MinCheckSeconds: 5,
+        
         Fields:
         [
             new WatchField("Kind", "Check a", "Choice", KindWeb, [.. Kinds]),
@@ -46,7 +46,7 @@ public sealed partial class WebPortWatchType : IWatchType
             new WatchField("TimeoutSeconds", "Give up after (sec)", "Number", "10", Min: 1, Max: 120),
             new WatchField("FailuresToAlert", "Alert after this many failures in a row", "Number", "2", Min: 1, Max: 100, Hint: "Recovery is reported after 2 good checks in a row."),
         ],
-        Note: null);
+        Notice: null);
 
     public string? Validate(WatchConfig config)
     {

@@ -22,78 +22,78 @@ public sealed class WindowsHealthWatchType : IWatchType
     {
         return new WatchTypeInfo(
             Type: Type,
-            Title: "Windows Update and Defender health",
+            DisplayName: "Windows Update and Defender health",
             Description: "Email when a restart has been waiting too long, Windows Update stops installing or keeps failing, or Defender is off or out of date.",
-            MinIntervalSeconds: 60,
-            DefaultIntervalSeconds: 3600,
+            MinCheckSeconds: 60,
+            DefaultCheckSeconds: 3600,
             Fields:
             [
                 new WatchField(
-                    Name: "CheckReboot",
+                    Key: "CheckReboot",
                     Label: "Restart pending too long",
-                    Type: "Bool",
-                    DefaultValue: "true"
+                    Kind: "Bool",
+                    Default: "true"
                 ),
                 new WatchField(
-                    Name: "RebootHours",
+                    Key: "RebootHours",
                     Label: "...pending for more than (hours)",
-                    Type: "Number",
-                    DefaultValue: "72",
+                    Kind: "Number",
+                    Default: "72",
                     Min: 1,
                     Max: 24 * 365
                 ),
                 new WatchField(
-                    Name: "CheckUpdateAge",
+                    Key: "CheckUpdateAge",
                     Label: "No update installed for a long time",
-                    Type: "Bool",
-                    DefaultValue: "true"
+                    Kind: "Bool",
+                    Default: "true"
                 ),
                 new WatchField(
-                    Name: "UpdateDays",
+                    Key: "UpdateDays",
                     Label: "...no update for (days)",
-                    Type: "Number",
-                    DefaultValue: "45",
+                    Kind: "Number",
+                    Default: "45",
                     Min: 1,
                     Max: 365 * 10,
-                    Help: "Defender definition updates are not counted."
+                    Hint: "Defender definition updates are not counted."
                 ),
                 new WatchField(
-                    Name: "CheckUpdateFailures",
+                    Key: "CheckUpdateFailures",
                     Label: "Updates keep failing",
-                    Type: "Bool",
-                    DefaultValue: "true"
+                    Kind: "Bool",
+                    Default: "true"
                 ),
                 new WatchField(
-                    Name: "UpdateFailures",
+                    Key: "UpdateFailures",
                     Label: "...at least this many failures in 7 days",
-                    Type: "Number",
-                    DefaultValue: "3",
+                    Kind: "Number",
+                    Default: "3",
                     Min: 1,
                     Max: 100
                 ),
                 new WatchField(
-                    Name: "CheckDefender",
+                    Key: "CheckDefender",
                     Label: "Defender turned off",
-                    Type: "Bool",
-                    DefaultValue: "true",
-                    Help: "Turn this and the next one off if another antivirus product protects this PC."
+                    Kind: "Bool",
+                    Default: "true",
+                    Hint: "Turn this and the next one off if another antivirus product protects this PC."
                 ),
                 new WatchField(
-                    Name: "CheckSignatures",
+                    Key: "CheckSignatures",
                     Label: "Defender definitions out of date",
-                    Type: "Bool",
-                    DefaultValue: "true"
+                    Kind: "Bool",
+                    Default: "true"
                 ),
                 new WatchField(
-                    Name: "SignatureDays",
+                    Key: "SignatureDays",
                     Label: "...older than (days)",
-                    Type: "Number",
-                    DefaultValue: "3",
+                    Kind: "Number",
+                    Default: "3",
                     Min: 1,
                     Max: 365
                 )
             ],
-            Help: "Reads the PC's own update history, restart flags and Defender status. Nothing is changed and no program names or user data are sent."
+            Notice: "Reads the PC's own update history, restart flags and Defender status. Nothing is changed and no program names or user data are sent."
         );
     }
 
