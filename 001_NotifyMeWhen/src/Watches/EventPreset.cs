@@ -4,5 +4,5 @@ namespace NotifyMeWhen.Watches;
 /// A named starting point for an event log watch; MessageContains is empty unless a preset sets it.
 /// </summary>
 public sealed record EventPreset(string Name, string Alert, string Log, string Source,
-    string Ids, string Note,
+    string Ids, string RunNote,
     string MessageContains = "");

@@ -118,8 +118,8 @@ public sealed class EventPresetWatchType : IWatchType
         {
             new("Preset", "Email me when", "Choice",
                 Default: Presets[0].Name,
-                Choices: Presets.Select(p => p.Name).ToList(),
-                Key: true),
+                Choices: Presets.Select(p => p.Name).ToList()
+                ),
             new("Count", "Alert when at least this many", "Number", "1",
                 Hint: "1 emails for every batch of new events. A higher number alerts once when that many arrive within the time below.",
                 Min: 1, Max: 10000),

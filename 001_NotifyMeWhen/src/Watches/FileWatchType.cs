@@ -34,8 +34,8 @@ public sealed class FileWatchType : IWatchType
         {
             new("Path", "Folder or file", "Path", "",
                 Hint: "A folder (e.g. D:\\Backups) or one file. The service runs as SYSTEM, so a network "
-                    + "share needs the computer account to have access.",
-                Key: true),
+                    + "share needs the computer account to have access."
+                ),
             new("Pattern", "File names", "Text", "*",
                 Hint: "Wildcards, e.g. *.bak  or  *.csv;*.txt  (case-insensitive)."),
             new("SubFolders", "Include sub-folders", "Bool", "false"),

@@ -10,7 +10,7 @@ public sealed class HardwareRuntime : IWatchRuntime
     private readonly TimeSpan _onBatteryFor;
     private readonly double _maxTemp;
     private DateTimeOffset? _onBatterySince;
-    private readonly ConditionSet _conditions = new(minBad: 1, minGood: 1);
+    private readonly ConditionSet _conditions = new(raiseAfter: 1, clearAfter: 1);
     /// <summary>
     /// Drive names are compared without regard to case, so "c:" and "C:" share one entry; the entry
     /// persists for the runtime's lifetime.
@@ -43,7 +43,7 @@ public sealed class HardwareRuntime : IWatchRuntime
         // Turn a condition's change into an alert: one when it starts to hold, one when it stops
         void Step(string key, bool holds, string raised, IEnumerable<string> lines, string cleared)
         {
-            // minBad and minGood of 1 mean a single reading raises or clears the condition.
+            // raiseAfter and clearAfter of 1 mean a single reading raises or clears the condition.
             switch (_conditions.Update(key, holds))
             {
                 case LatchChange.Raised: events.Add(WatchText.Alert(ctx, raised, lines)); break;

@@ -43,8 +43,8 @@ public sealed class LocalAccountsWatchType : IWatchType
         // A test can pass its own read function instead of the Win32 probe. The same options and
         // report callback are used either way.
         return new SnapshotRuntime(read ?? LocalAccountsProbe.Read,
-            new SnapshotOptions("local account", RenameOnDisableReenable: true,
-                ReportRemoved: removed, IsConfigChange: true, IncludeNames: names, ShowRemovedNames: names),
+            new SnapshotOptions("local account", ReportAdded: true,
+                ReportRemoved: removed, ReportChanged: true, ShowLabels: names, ShowDetails: names),
             (ctx, d) => LocalAccountsProbe.Report(ctx, d, removed, names));
     }
 }

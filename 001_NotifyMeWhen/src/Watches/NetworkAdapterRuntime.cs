@@ -46,7 +46,7 @@ public sealed class NetworkAdapterRuntime : IWatchRuntime
     /// A condition has to hold on two checks in a row before it raises, and has to be gone for two
     /// checks before it clears, so a single odd reading never alerts.
     /// </summary>
-    private readonly ConditionSet _conditions = new(sustainTicks: 2, clearTicks: 2);
+    private readonly ConditionSet _conditions = new(raiseAfter: 2, clearAfter: 2);
     private readonly Func<IReadOnlyList<AdapterReading>> _read;
 
     /// <summary>

@@ -77,7 +77,7 @@ namespace NotifyMeWhen.Watches
         private readonly bool _notRunning;
         private readonly Func<string, string, (int Count, double Value)> _measure;
 
-        private readonly ConditionSet _conditions = new(raisedAfter: 2, clearedAfter: 2);
+        private readonly ConditionSet _conditions = new(raiseAfter: 2, clearAfter: 2);
 
         public ProcessLeakRuntime(WatchConfig config, Func<string, string, (int, double)>? measure = null)
         {

@@ -125,3 +125,10 @@ public sealed class QuartzRuntime : SqlWatchRuntime
         return WatchCheckResult.Ok(summary);
     }
 }
+
+/// <summary>Names pasted into scheduler SQL (a Quartz or Hangfire table prefix or schema): letters, digits and _ only.</summary>
+public static class SchedulerNames
+{
+    public static bool IsValid(string? name) =>
+        !string.IsNullOrEmpty(name) && name.Length <= 128 && name.All(c => char.IsAsciiLetterOrDigit(c) || c == '_');
+}

@@ -46,7 +46,7 @@ public sealed class RabbitMqWatchType : IWatchType
                 "'While messages are waiting' ignores queues that are simply empty."),
             new("ConsecutiveChecks", "Must be true for (checks in a row)", "Number", "3", null,
                 "A queue that fills up and drains again between checks never alerts.", false, 1, 100),
-            SqlWatchFields.Details("queue names"),
+            SqlWatchFields.Details("queue names", true),
         };
         return new WatchTypeInfo(Type, "RabbitMQ queues",
             "Email when a queue holds too many messages, or has messages waiting with no consumer.",

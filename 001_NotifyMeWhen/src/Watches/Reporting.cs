@@ -133,12 +133,12 @@ public sealed class SmtpReportSender(TimeSpan? timeout = null) : IReportEmailSen
         };
         try
         {
-            await client.ConnectAsync(settings.SmtpServer.Trim(), settings.SmtpPort, Socket(settings.SmtpSecurity), ct);
+            await client.ConnectAsync(settings.SmtpHost.Trim(), settings.SmtpPort, Socket(settings.SmtpSecurity), ct);
             // Authentication is skipped with no user name, for relays that accept unauthenticated
             // mail.
-            if (!string.IsNullOrWhiteSpace(settings.SmtpUser))
+            if (!string.IsNullOrWhiteSpace(settings.SmtpUserName))
             {
-                await client.AuthenticateAsync(settings.SmtpUser.Trim(), settings.SmtpPassword, ct);
+                await client.AuthenticateAsync(settings.SmtpUserName.Trim(), settings.SmtpPassword, ct);
             }
             await client.SendAsync(message, ct);
             // Disconnecting with quit=true sends QUIT so the server closes the session cleanly.

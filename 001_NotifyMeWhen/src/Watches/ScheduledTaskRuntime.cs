@@ -136,3 +136,7 @@ public sealed class ScheduledTaskRuntime : IWatchRuntime
             : WatchCheckResult.Ok($"Last ran {stamp}", events);
     }
 }
+
+/// <summary>The scheduled task the watch names isn't on this PC; the check reports it as its error.</summary>
+public sealed class TaskMissingException(string what, string detail)
+    : Exception($"Can't check {what}: the watch names {detail}.");

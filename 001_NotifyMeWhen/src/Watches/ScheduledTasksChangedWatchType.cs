@@ -42,12 +42,12 @@ public sealed class ScheduledTasksChangedWatchType : IWatchType
         var removed = s.Bool("ReportRemoved");
         // Unlike the other toggles this defaults to true, matching the "true" default declared in
         // GetInfo.
-        var names = s.Bool("IncludeDetails", defaultValue: true);
+        var names = s.Bool("IncludeDetails", fallback: true);
         var authors = s.Bool("IncludeAuthors");
         return new SnapshotRuntime(
             read ?? (() => ScheduledTasksProbe.Read(windows)),
-            new SnapshotOptions("scheduled task", OnCreate: true, ReportRemoved: removed, Baseline: true,
-                WhenLabel: names, WhenBy: names),
+            new SnapshotOptions("scheduled task", ReportAdded: true, ReportRemoved: removed, ReportChanged: true,
+                ShowLabels: names, ShowDetails: names),
             (ctx, diff) => ScheduledTasksProbe.Report(ctx, diff, removed, names, authors));
     }
 }

@@ -55,8 +55,8 @@ public sealed class ServicesChangedWatchType : IWatchType
         // Without a test reader, ServicesProbe.Read builds the snapshot. Report receives the paths
         // flag separately from names, so the two can be switched independently.
         return new SnapshotRuntime(read ?? ServicesProbe.Read,
-            new SnapshotOptions("service", RenameOnDisableReenable: true,
-                ReportRemoved: removed, IsConfigChange: true, IncludeNames: names, ShowRemovedNames: names),
+            new SnapshotOptions("service", ReportAdded: true,
+                ReportRemoved: removed, ReportChanged: true, ShowLabels: names, ShowDetails: names),
             (ctx, d) => ServicesProbe.Report(ctx, d, removed, names, paths));
     }
 }

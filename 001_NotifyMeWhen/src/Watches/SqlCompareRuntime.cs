@@ -29,7 +29,7 @@ public sealed class SqlCompareRuntime : IWatchRuntime
         _dbB = s.Str("DatabaseB", _dbA);
         _query = s.Str("Query");
         // A negative tolerance is raised to 0, so any difference at all counts as a problem.
-        _tolerance = Math.Max(0, s.Int("Tolerance"));
+        _tolerance = Math.Max(0, s.Int("Tolerance", 0));
         _details = s.Bool("IncludeDetails");
         // At least one check is needed to raise; a zero or negative setting would never raise. The
         // 2 is passed as the latch's second argument.

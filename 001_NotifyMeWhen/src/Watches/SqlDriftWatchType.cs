@@ -25,7 +25,7 @@ public sealed class SqlDriftWatchType : IWatchType
         // The field defaults to ModeChange, so a new watch reports changes rather than risky
         // settings.
         fields.Add(new Monitoring.WatchField("Mode", "Email me when", "Choice", ModeChange, Modes.ToList()));
-        fields.Add(SqlWatchFields.Details("database names", defaultValue: true));
+        fields.Add(SqlWatchFields.Details("database names", defaultOn: true));
         return new Monitoring.WatchTypeInfo(Type, DisplayName: "SQL Server: setting changed or risky",
             Description: "Email when a server setting or a database option changes (a watch for surprise changes), or when a risky setting is found (auto-close, auto-shrink, no page checksums, untouched memory limit ...).",
             DefaultCheckSeconds: 900, MinCheckSeconds: 60, Fields: fields,

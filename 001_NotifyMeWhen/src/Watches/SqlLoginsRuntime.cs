@@ -17,9 +17,9 @@ public sealed class SqlLoginsRuntime : SqlWatchRuntime
         // Only added and changed entries are reported, so a dropped login or a member leaving a
         // role produces no alert. The names flag is read once here and captured by the report
         // callback.
-        _snapshot = new(ReadAsync, new(SnapshotNoun: "login or role entry", Added: true, Removed: false,
-                                       Changed: true, IncludeNames: names), (ctx, diff) => Report(ctx, diff, names),
-            RequiredPermission: "VIEW ANY DEFINITION (or the sysadmin role)");
+        _snapshot = new(ReadAsync, new(Noun: "login or role entry", ReportAdded: true, ReportRemoved: false,
+                                       ReportChanged: true, ShowLabels: names), (ctx, diff) => Report(ctx, diff, names),
+            permission: "VIEW ANY DEFINITION (or the sysadmin role)");
     }
 
     private readonly SqlSnapshotRuntime _snapshot;

@@ -26,8 +26,8 @@ public sealed class SqlVersionWatchType : IWatchType
 public sealed class SqlVersionRuntime : SqlWatchRuntime
 {
     public SqlVersionRuntime(Monitoring.WatchConfig config, Func<string, CancellationToken, Task<DataTable>>? query = null) : base(config, query)
-        => _snapshot = new(ReadAsync, new(SnapshotNoun: "version property", Added: false, Removed: false, Changed: true,
-                                          IncludeNames: true, IncludeDetails: true), Report, RequiredPermission: "VIEW SERVER STATE");
+        => _snapshot = new(ReadAsync, new(Noun: "version property", ReportAdded: false, ReportRemoved: false, ReportChanged: true,
+                                          ShowLabels: true, ShowDetails: true), Report, permission: "VIEW SERVER STATE");
 
     private readonly SqlSnapshotRuntime _snapshot;
 

@@ -330,7 +330,7 @@ public sealed class SqlDbGrowthWatchType : IWatchType
             new("GrowthMb", "Alert when a database grows by more than (MB)", "Number", "10240", null, null, Min: 1, Max: 100_000_000),
             new("WindowHours", "...within (hours)", "Number", "24", null, null, Min: 1, Max: 720),
             new("Exclude", "Ignore these databases", "Text", "", null, "Optional, comma-separated names. tempdb is always ignored."),
-            SqlWatchFields.Details("database names", defaultChecked: true),
+            SqlWatchFields.Details("database names", defaultOn: true),
         },
         Notice: "Measures the total size of each database's files (data and log) on every check and compares with the earliest reading in the window. It needs a full window of readings before it can judge, and starts over when the watch is edited.");
 
@@ -368,7 +368,7 @@ public sealed class SqlDbGrowthRuntime : SqlWatchRuntime
             .ToList();
 
         // Readings per database, kept as "unix seconds=MB" pairs; databases that are gone are forgotten.
-        var all = LoadAll(ReadState());
+        var all = LoadAll(ReadState(ctx));
         // Pruning compares names case-insensitively, matching the dictionary's comparer. A
         // database that has been dropped or newly excluded loses its readings here, so if it
         // reappears it has to build up a full window again.
@@ -419,7 +419,7 @@ public sealed class SqlDbGrowthRuntime : SqlWatchRuntime
         }
         // State is rewritten on every check, so pruning and the new reading are kept even when
         // nothing alerts.
-        WriteState(JsonSerializer.Serialize(all));
+        WriteState(ctx, JsonSerializer.Serialize(all));
 
         var change = _problems.Update(grew.Select(g => g.name));
         var problem = grew.Count == 0 ? "No database has grown by " + WatchText.NumberWithUnit(_growthMb, "MB") + " yet."
@@ -439,6 +439,14 @@ public sealed class SqlDbGrowthRuntime : SqlWatchRuntime
             });
         }
         return grew.Count > 0 ? WatchCheckResult.Alert(problem) : WatchCheckResult.Ok(problem);
+    }
+
+    /// <summary>The readings kept between checks; a test check reads them but never writes them back.</summary>
+    private static string? ReadState(WatchContext ctx) => ctx.State.Get(TrendKey);
+
+    private static void WriteState(WatchContext ctx, string json)
+    {
+        if (!ctx.IsTest) ctx.State.Set(TrendKey, json);
     }
 
     /// <summary>

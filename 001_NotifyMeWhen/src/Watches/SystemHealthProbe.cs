@@ -48,7 +48,7 @@ public sealed class SystemHealthProbe : IWindowsHealthProbe
                 // Only operation 1 counts as an install. Only result code 2 counts as success and
                 // only 4 as a hard failure, so in-progress, with-errors and aborted entries are
                 // neither. The COM date is marked UTC without converting it.
-                list.Add(new UpdateHistoryEntry(DateTime.SpecifyKind(date, DateTimeKind.Utc), Install: op == 1, Success: rc == 2, HardFail: rc == 4, title));
+                list.Add(new UpdateHistoryEntry(DateTime.SpecifyKind(date, DateTimeKind.Utc), IsInstall: op == 1, Succeeded: rc == 2, Failed: rc == 4, title));
                 // Each history item is released as soon as it is read, because the finally block
                 // only releases the collection, the searcher and the session.
                 System.Runtime.InteropServices.Marshal.ReleaseComObject(item);

@@ -169,7 +169,7 @@ internal static partial class WatchSql
       Helpers.dbLock.Wait();
       try
       {
-         using var conn = new SqliteConnection(Settings.x.LocalDBConnString(logErrorDetails: true));
+         using var conn = new SqliteConnection(Settings.x.LocalDBConnString());
          conn.Open();
          var dt = SQLDataMSLite.GetDataTable(conn, "SELECT * FROM SQLServerConfigs ORDER BY ConfigName");
          foreach (DataRow row in dt.Rows)

@@ -32,7 +32,7 @@ public static class WatchTypeRegistry
         new SqlAgQueueWatchType(),
         new SqlFailedLoginWatchType(),
         new SqlLogShippingWatchType(),
-        new AzureDevOpsWatchType(),
+        // new AzureDevOpsWatchType(), // pending #12
         new ReleaseWatchType(),
         new M365HealthWatchType(),
         new HeartbeatWatchType(),
@@ -60,7 +60,7 @@ public static class WatchTypeRegistry
         new InstalledSoftwareWatchType(),
         new FileHashWatchType(),
         new ServiceStuckWatchType(),
-        new ProcessLeakWatchType(),
+        // new ProcessLeakWatchType(), // pending #10
         new NetworkAdapterWatchType(),
         new DiskLatencyWatchType(),
         new SqlMailReplicationWatchType(),
@@ -76,17 +76,17 @@ public static class WatchTypeRegistry
         new DefenderExclusionsWatchType(),
         new RootCertificatesWatchType(),
         new EnvironmentProxyWatchType(),
-        new RansomwareTripwireWatchType(),
+        // new RansomwareTripwireWatchType(), // pending #10
         // new RemoteLogonWatchType(), // pending #14
         new ProcessWatchType(),
-        new AppCrashWatchType(),
+        // new AppCrashWatchType(), // pending #14
         new BatteryWatchType(),
         new NetConfigWatchType(),
         new IdleMachineWatchType(),
         new PagefileWatchType(),
         new TcpPortWatchType(),
         new DnsRecordWatchType(),
-        new SnmpWatchType(),
+        // new SnmpWatchType(), // pending #11
         // new LanScanWatchType(), // pending #11
         new DhcpScopeWatchType(),
         new SqlMemoryGrantWatchType(),
@@ -94,21 +94,21 @@ public static class WatchTypeRegistry
         new SqlDriftWatchType(),
         new SqlCheckDbWatchType(),
         new SqlLogReuseWatchType(),
-        new SqlLinkedServerWatchType(),
+        // new SqlLinkedServerWatchType(), // pending #13
         new SqlVersionWatchType(),
         new SqlErrorLogWatchType(),
         // new SqlPatchWatchType(), // pending #13
         // new HumioWatchType(), // pending #11
-        new AzureWatchType(),
+        // new AzureWatchType(), // pending #12
         // new JsonValueWatchType(), // pending #11
         // new FileValueWatchType(), // pending #10
         // new MailRoundTripWatchType(), // pending #12
         // new MailboxWatchType(), // pending #12
-        new SyntheticLoginWatchType(),
+        // new SyntheticLoginWatchType(), // pending #11
         new ActiveDirectoryAccountsWatchType(),
         new ActiveDirectoryReplicationWatchType(),
         new ReminderWatchType(),
-        new WeatherWatchType(),
+        // new WeatherWatchType(), // pending #12
         new ScheduledReportWatchType()
     ];
 
