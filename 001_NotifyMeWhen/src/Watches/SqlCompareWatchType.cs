@@ -1,5 +1,4 @@
 using NotifyMeWhen.Monitoring;
-using SOLMEVIO.NotifyMeWhen;
 
 namespace NotifyMeWhen.Watches;
 

@@ -1,7 +1,6 @@
 using System.Data;
 using System.Globalization;
 using NotifyMeWhen.Monitoring;
-using SOLMEVIO.NotifyMeWhen;
 
 namespace NotifyMeWhen.Watches;
 

@@ -366,6 +366,14 @@ public sealed class WatchEngine : BackgroundService
             var info = type.GetInfo();
             var display = WatchStore.ForDisplay(config, info);
 
+            // Without a monitoring licence the loop runs nothing; the view says why.
+            if (config.Enabled && !NotifyMeWhen.Licensing.MonitoringGate.Allowed())
+            {
+                views.Add(new WatchView(display, info.DisplayName, WatchStates.Error, NotifyMeWhen.Licensing.MonitoringGate.NotLicensedError, null, null));
+
+                continue;
+            }
+
             // A missing runtime, or one built from an older config, shows as "Starting" until the
             // loop catches up. That takes at most about a second after a change is reported.
             if (!_runtimes.TryGetValue(config.Id, out var rt) || rt.Key != Newtonsoft.Json.JsonConvert.SerializeObject(config))
