@@ -21,10 +21,10 @@ public sealed class LocalAccountsWatchType : IWatchType
         {
             new("ReportRemoved", "Also tell me when an account is removed or leaves Administrators", "Bool", "false"),
             new("IncludeDetails", "Include the account names in the email", "Bool", "false",
-                Help: "Account names are personal data and leave this PC through the SOLMEVIO email relay. Off: the email only says how many, and which kind of change."),
+                Hint: "Account names are personal data and leave this PC through the SOLMEVIO email relay. Off: the email only says how many, and which kind of change."),
         };
 
-        return new WatchTypeInfo(type, name, about, interval, cooldown, fields, Note:
+        return new WatchTypeInfo(type, name, about, interval, cooldown, fields, Notice:
             "Reads the members of the local Administrators group and the local user accounts of this PC (not the domain). " +
             "Someone added to Administrators is the most important alert. Accounts already there when the watch starts are not reported.");
     }
@@ -43,8 +43,8 @@ public sealed class LocalAccountsWatchType : IWatchType
         // A test can pass its own read function instead of the Win32 probe. The same options and
         // report callback are used either way.
         return new SnapshotRuntime(read ?? LocalAccountsProbe.Read,
-            new SnapshotOptions("local account", RenameOnDisableReenable: true,
-                ReportRemoved: removed, IsConfigChange: true, IncludeNames: names, ShowRemovedNames: names),
+            new SnapshotOptions("local account", ReportAdded: true,
+                ReportRemoved: removed, ReportChanged: true, ShowLabels: names, ShowDetails: names),
             (ctx, d) => LocalAccountsProbe.Report(ctx, d, removed, names));
     }
 }

@@ -12,17 +12,17 @@ public sealed class ScheduledTasksChangedWatchType : IWatchType
         var fields = new List<WatchField>
         {
             new("IncludeWindowsTasks", "Also watch Microsoft's own tasks (\\Microsoft\\Windows)", "Bool", "false",
-                Help: "Off: Windows maintains these tasks itself and they change with updates. Task names leave this PC through the SOLMEVIO email relay."),
+                Hint: "Off: Windows maintains these tasks itself and they change with updates. Task names leave this PC through the SOLMEVIO email relay."),
             new("ReportRemoved", "Also tell me when a task is deleted", "Bool", "false"),
             new("IncludeDetails", "Include the task names in the email", "Bool", "true",
-                Help: "Task names can contain user names, and leave this PC through the SOLMEVIO email relay."),
+                Hint: "Task names can contain user names, and leave this PC through the SOLMEVIO email relay."),
             new("IncludeAuthors", "Include who created each task", "Bool", "false",
-                Help: "Author names are personal data and leave this PC through the SOLMEVIO email relay."),
+                Hint: "Author names are personal data and leave this PC through the SOLMEVIO email relay."),
         };
         return new WatchTypeInfo(Type, "New scheduled task created or changed",
             "Email when a scheduled task is created or edited. Any edit counts, because a fingerprint of the whole task definition is compared.",
             300, 30, fields,
-            Note: "Tasks planted to run something later are a common way for malware to stay on a PC. Tasks already there when the watch starts are not reported. To watch one task that must keep running, use the Scheduled task watch instead.");
+            Notice: "Tasks planted to run something later are a common way for malware to stay on a PC. Tasks already there when the watch starts are not reported. To watch one task that must keep running, use the Scheduled task watch instead.");
     }
 
     public string Validate(WatchConfig config) => null;
@@ -42,12 +42,12 @@ public sealed class ScheduledTasksChangedWatchType : IWatchType
         var removed = s.Bool("ReportRemoved");
         // Unlike the other toggles this defaults to true, matching the "true" default declared in
         // GetInfo.
-        var names = s.Bool("IncludeDetails", defaultValue: true);
+        var names = s.Bool("IncludeDetails", fallback: true);
         var authors = s.Bool("IncludeAuthors");
         return new SnapshotRuntime(
             read ?? (() => ScheduledTasksProbe.Read(windows)),
-            new SnapshotOptions("scheduled task", OnCreate: true, ReportRemoved: removed, Baseline: true,
-                WhenLabel: names, WhenBy: names),
+            new SnapshotOptions("scheduled task", ReportAdded: true, ReportRemoved: removed, ReportChanged: true,
+                ShowLabels: names, ShowDetails: names),
             (ctx, diff) => ScheduledTasksProbe.Report(ctx, diff, removed, names, authors));
     }
 }

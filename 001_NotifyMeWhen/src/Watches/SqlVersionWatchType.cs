@@ -12,11 +12,11 @@ public sealed class SqlVersionWatchType : IWatchType
     public string Type => "sql.version";
 
     public Monitoring.WatchTypeInfo GetInfo() => new(Type,
-        Name: "SQL Server: version or patch level changed",
+        DisplayName: "SQL Server: version or patch level changed",
         Description: "Email when a SQL Server's version, patch level or edition changes: a patch was installed, rolled back, or the server failed over to a replica with a different patch level.",
-        DefaultIntervalSeconds: 900, MinIntervalSeconds: 60,
+        DefaultCheckSeconds: 900, MinCheckSeconds: 60,
         Fields: [SqlWatchFields.Server()],
-        Help: "Reads the product version, level, cumulative update level and edition. The first reading is the baseline and is not reported. For 'is a newer patch available' use the SQL Server patch watch.");
+        Notice: "Reads the product version, level, cumulative update level and edition. The first reading is the baseline and is not reported. For 'is a newer patch available' use the SQL Server patch watch.");
 
     public string? Validate(Monitoring.WatchConfig config) => null;
 
@@ -26,8 +26,8 @@ public sealed class SqlVersionWatchType : IWatchType
 public sealed class SqlVersionRuntime : SqlWatchRuntime
 {
     public SqlVersionRuntime(Monitoring.WatchConfig config, Func<string, CancellationToken, Task<DataTable>>? query = null) : base(config, query)
-        => _snapshot = new(ReadAsync, new(SnapshotNoun: "version property", Added: false, Removed: false, Changed: true,
-                                          IncludeNames: true, IncludeDetails: true), Report, RequiredPermission: "VIEW SERVER STATE");
+        => _snapshot = new(ReadAsync, new(Noun: "version property", ReportAdded: false, ReportRemoved: false, ReportChanged: true,
+                                          ShowLabels: true, ShowDetails: true), Report, permission: "VIEW SERVER STATE");
 
     private readonly SqlSnapshotRuntime _snapshot;
 

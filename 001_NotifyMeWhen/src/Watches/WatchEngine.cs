@@ -37,7 +37,7 @@ public sealed class WatchEngine : BackgroundService
     public WatchEngine(IServiceScopeFactory scopes)
     {
         _scopes = scopes;
-        WatchMail.Sender = new RelayMailSender(scopes, null);
+        // WatchMail.Sender = new RelayMailSender(scopes, null); // pending #12
     }
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
@@ -365,6 +365,14 @@ public sealed class WatchEngine : BackgroundService
 
             var info = type.GetInfo();
             var display = WatchStore.ForDisplay(config, info);
+
+            // Without a monitoring licence the loop runs nothing; the view says why.
+            if (config.Enabled && !NotifyMeWhen.Licensing.MonitoringGate.Allowed())
+            {
+                views.Add(new WatchView(display, info.DisplayName, WatchStates.Error, NotifyMeWhen.Licensing.MonitoringGate.NotLicensedError, null, null));
+
+                continue;
+            }
 
             // A missing runtime, or one built from an older config, shows as "Starting" until the
             // loop catches up. That takes at most about a second after a change is reported.

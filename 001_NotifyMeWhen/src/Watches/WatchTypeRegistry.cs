@@ -16,29 +16,29 @@ public static class WatchTypeRegistry
         new SqlBlockingWatchType(),
         new SqlAvailabilityGroupWatchType(),
         new EventLogWatchType(),
-        new LogFileWatchType(),
+        // new LogFileWatchType(), // pending #10
         new ScheduledTaskWatchType(),
         new WebPortWatchType(),
         new RebootWatchType(),
-        new EmailMatchWatchType(),
+        // new EmailMatchWatchType(), // pending #12
         new FolderSizeWatchType(),
         new EventPresetWatchType(),
         new WindowsHealthWatchType(),
         new SystemLoadWatchType(),
-        new PingQualityWatchType(),
+        // new PingQualityWatchType(), // pending #11
         new SqlDatabaseStateWatchType(),
         new SqlFileSizeWatchType(),
         new SqlLongRunningJobWatchType(),
         new SqlAgQueueWatchType(),
         new SqlFailedLoginWatchType(),
         new SqlLogShippingWatchType(),
-        new AzureDevOpsWatchType(),
+        // new AzureDevOpsWatchType(), // pending #12
         new ReleaseWatchType(),
         new M365HealthWatchType(),
         new HeartbeatWatchType(),
-        new DiskForecastWatchType(),
-        new TimeDriftWatchType(),
-        new NetworkShareWatchType(),
+        // new DiskForecastWatchType(), // pending #10
+        // new TimeDriftWatchType(), // pending #11
+        // new NetworkShareWatchType(), // pending #11
         new RabbitMqWatchType(),
         new StripeWatchType(),
         new StatusPageWatchType(),
@@ -48,7 +48,7 @@ public static class WatchTypeRegistry
         new SqlDeadlockWatchType(),
         new SqlPageLifeWatchType(),
         new SqlDbGrowthWatchType(),
-        new HangfireWatchType(),
+        // new HangfireWatchType(), // pending #13
         new QuartzWatchType(),
         new HardwareWatchType(),
         new PrinterWatchType(),
@@ -60,55 +60,55 @@ public static class WatchTypeRegistry
         new InstalledSoftwareWatchType(),
         new FileHashWatchType(),
         new ServiceStuckWatchType(),
-        new ProcessLeakWatchType(),
+        // new ProcessLeakWatchType(), // pending #10
         new NetworkAdapterWatchType(),
         new DiskLatencyWatchType(),
         new SqlMailReplicationWatchType(),
         new SqlCompareWatchType(),
-        new PublicIpWatchType(),
-        new GitHubWatchType(),
-        new MailDnsWatchType(),
+        // new PublicIpWatchType(), // pending #12
+        // new GitHubWatchType(), // pending #12
+        // new MailDnsWatchType(), // pending #11
         new StoreWatchType(),
-        new CommandWatchType(),
+        // new CommandWatchType(), // pending #10
         new LocalAccountsWatchType(),
         new ServicesChangedWatchType(),
         new ScheduledTasksChangedWatchType(),
         new DefenderExclusionsWatchType(),
         new RootCertificatesWatchType(),
         new EnvironmentProxyWatchType(),
-        new RansomwareTripwireWatchType(),
-        new RemoteLogonWatchType(),
+        // new RansomwareTripwireWatchType(), // pending #10
+        // new RemoteLogonWatchType(), // pending #14
         new ProcessWatchType(),
-        new AppCrashWatchType(),
+        // new AppCrashWatchType(), // pending #14
         new BatteryWatchType(),
         new NetConfigWatchType(),
         new IdleMachineWatchType(),
         new PagefileWatchType(),
         new TcpPortWatchType(),
         new DnsRecordWatchType(),
-        new SnmpWatchType(),
-        new LanScanWatchType(),
+        // new SnmpWatchType(), // pending #11
+        // new LanScanWatchType(), // pending #11
         new DhcpScopeWatchType(),
         new SqlMemoryGrantWatchType(),
         new SqlLoginsWatchType(),
         new SqlDriftWatchType(),
         new SqlCheckDbWatchType(),
         new SqlLogReuseWatchType(),
-        new SqlLinkedServerWatchType(),
+        // new SqlLinkedServerWatchType(), // pending #13
         new SqlVersionWatchType(),
         new SqlErrorLogWatchType(),
-        new SqlPatchWatchType(),
-        new HumioWatchType(),
-        new AzureWatchType(),
-        new JsonValueWatchType(),
-        new FileValueWatchType(),
-        new MailRoundTripWatchType(),
-        new MailboxWatchType(),
-        new SyntheticLoginWatchType(),
+        // new SqlPatchWatchType(), // pending #13
+        // new HumioWatchType(), // pending #11
+        // new AzureWatchType(), // pending #12
+        // new JsonValueWatchType(), // pending #11
+        // new FileValueWatchType(), // pending #10
+        // new MailRoundTripWatchType(), // pending #12
+        // new MailboxWatchType(), // pending #12
+        // new SyntheticLoginWatchType(), // pending #11
         new ActiveDirectoryAccountsWatchType(),
         new ActiveDirectoryReplicationWatchType(),
         new ReminderWatchType(),
-        new WeatherWatchType(),
+        // new WeatherWatchType(), // pending #12
         new ScheduledReportWatchType()
     ];
 
