@@ -20,7 +20,7 @@ using NotifyMeWhen;
 using Jobs = NotifyMeWhen.Jobs;
 using Notifications = NotifyMeWhen.Notifications;
 using Monitoring = NotifyMeWhen.Monitoring;
-// using Watches = NotifyMeWhen.Watches; // pending #8
+using Watches = NotifyMeWhen.Watches;
 using Licensing = NotifyMeWhen.Licensing;
 using Endpoints = NotifyMeWhen.Endpoints;
 
@@ -237,7 +237,7 @@ public class Program
             // Tables are created before Build so the hosted services find them when they start.
             Monitoring.PingMonitorStore.EnsureTableCreated();
             Monitoring.StartStopWatchStore.EnsureTableCreated();
-            // Watches.WatchStore.EnsureTablesCreated(); // pending #8
+            Watches.WatchStore.EnsureTablesCreated();
 
             // =====================================================================
             //  Background services
@@ -251,8 +251,8 @@ public class Program
             builder.Services.AddHostedService(sp => sp.GetRequiredService<Monitoring.StartStopWatchHostedService>());
 
             // Watches engine (singleton so it is injectable)
-            // builder.Services.AddSingleton<Watches.WatchEngine>(); // pending #8
-            // builder.Services.AddHostedService(sp => sp.GetRequiredService<Watches.WatchEngine>()); // pending #8
+            builder.Services.AddSingleton<Watches.WatchEngine>();
+            builder.Services.AddHostedService(sp => sp.GetRequiredService<Watches.WatchEngine>());
 
             // Licensing: gates the monitoring worker.
             Licensing.MonitoringGate.Allowed = Licensing.AppLicense.MonitoringAllowed;
@@ -283,9 +283,9 @@ public class Program
             // restriction covers them.
             Endpoints.ConfigurationEndpoints.MapConfigurationEndpoints(app);
             Endpoints.MonitorEndpoints.MapMonitorEndpoints(app);
-            // Endpoints.WatchEndpoints.MapWatchEndpoints(app); // pending #8
-            // Endpoints.DeliveryEndpoints.MapDeliveryEndpoints(app); // pending #8
-            // Endpoints.PageWatchEndpoints.MapPageWatchEndpoints(app); // pending #8
+            Endpoints.WatchEndpoints.MapWatchEndpoints(app);
+            Endpoints.DeliveryEndpoints.MapDeliveryEndpoints(app);
+            Endpoints.PageWatchEndpoints.MapPageWatchEndpoints(app);
             Endpoints.HeartbeatEndpoints.MapHeartbeatEndpoints(app);
             Endpoints.LicenseEndpoints.MapLicenseEndpoints(app);
 

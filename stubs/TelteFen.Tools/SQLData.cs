@@ -33,6 +33,23 @@ namespace TelteFen.Tools
                 return dt;
             });
 
+        /// <summary>The query's first result set, read asynchronously.</summary>
+        public static Task<DataTable> rGetDataTableAsync(string connectionString, string query, int timeoutSeconds)
+            => rGetDataTableAsync(connectionString, query, null, timeoutSeconds);
+
+        /// <summary>The query's first result set, read asynchronously under <paramref name="token"/>'s login when given.</summary>
+        public static Task<DataTable> rGetDataTableAsync(string connectionString, string query, SafeAccessTokenHandle token, int timeoutSeconds = 30)
+            => RunAs(token, async () =>
+            {
+                using var cnn = new SqlConnection(connectionString);
+                await cnn.OpenAsync();
+                using var cmd = new SqlCommand(query, cnn) { CommandTimeout = timeoutSeconds };
+                var dt = new DataTable();
+                using (var reader = await cmd.ExecuteReaderAsync())
+                    dt.Load(reader);
+                return dt;
+            });
+
         private static T RunAs<T>(SafeAccessTokenHandle token, Func<T> work)
             => token == null || token.IsInvalid ? work() : WindowsIdentity.RunImpersonated(token, work);
     }

@@ -12,6 +12,10 @@ namespace TelteFen.Tools
         SQLServerAccount,
         /// <summary>The current process's (or impersonated) Windows identity.</summary>
         IntegratedSecurity,
+        /// <summary>The same as WindowsAccount, under the name the watch code uses.</summary>
+        Windows = WindowsAccount,
+        /// <summary>The same as SQLServerAccount, under the name the watch code uses.</summary>
+        SQLServer = SQLServerAccount,
     }
 
     public class SQLServerConn
@@ -23,6 +27,17 @@ namespace TelteFen.Tools
         public string Password { get; set; } = "";
         /// <summary>Connect timeout in seconds.</summary>
         public int ConnectionTimeOut { get; set; } = 15;
+        /// <summary>Shown to the server as the client program's name (empty: the driver's default).</summary>
+        public string ApplicationName { get; set; } = "";
+
+        /// <summary>The connection string for <paramref name="database"/> (empty: <see cref="DatabaseName"/>).</summary>
+        public string ConnectionString(string database)
+        {
+            var builder = new SqlConnectionStringBuilder(ConnectionString());
+            if (!string.IsNullOrEmpty(database)) builder.InitialCatalog = database;
+            if (!string.IsNullOrEmpty(ApplicationName)) builder.ApplicationName = ApplicationName;
+            return builder.ConnectionString;
+        }
 
         public string ConnectionString()
         {

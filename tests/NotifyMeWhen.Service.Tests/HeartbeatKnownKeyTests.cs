@@ -1,4 +1,5 @@
 using System.Net;
+using NotifyMeWhen.Monitoring;
 using NotifyMeWhen.Watches;
 
 namespace NotifyMeWhen.Service.Tests;

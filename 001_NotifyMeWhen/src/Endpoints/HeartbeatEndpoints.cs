@@ -1,7 +1,7 @@
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text;
-// using NotifyMeWhen.Watches; // pending #8
+using NotifyMeWhen.Watches;
 
 namespace NotifyMeWhen.Endpoints;
 
@@ -75,25 +75,25 @@ public static class HeartbeatEndpoints
     {
         // Keys failing the pattern return false without reading the store, yet still count as a
         // miss for the caller.
-        // if (!HeartbeatWatchType.KeyPattern().IsMatch(key)) // pending #8
-            // return false; // pending #8
+        if (!HeartbeatWatchType.KeyPattern().IsMatch(key))
+            return false;
         var wanted = Encoding.UTF8.GetBytes(key);
-        // var configs = await WatchStore.GetAllAsync(); // pending #8
+        var configs = await WatchStore.GetAllAsync();
         var matched = false;
-        // foreach (var config in configs.Where(w => w.Type == "heartbeat")) // pending #8
-        // { // pending #8
+        foreach (var config in configs.Where(w => w.Type == "heartbeat"))
+        {
             // A watch with no "Key" setting compares as empty bytes, which a wanted key of nonzero
             // length can never equal.
-            // var stored = Encoding.UTF8.GetBytes(config.Settings.GetValueOrDefault("Key") ?? ""); // pending #8
+            var stored = Encoding.UTF8.GetBytes(config.Settings.GetValueOrDefault("Key") ?? "");
             // The length check comes first because FixedTimeEquals returns false for unequal
             // lengths anyway; the timing guard is only for keys of equal length.
-            // if (stored.Length != wanted.Length || !CryptographicOperations.FixedTimeEquals(stored, wanted)) // pending #8
-                // continue; // pending #8
+            if (stored.Length != wanted.Length || !CryptographicOperations.FixedTimeEquals(stored, wanted))
+                continue;
             // Every matching watch is stamped, not just the first; the round-trip "O" format keeps
             // the UTC offset in the stored text.
-            // new SqliteWatchStateStore(config.Id).Set("heartbeatLastUtc", now.ToString("O")); // pending #8
-            // matched = true; // pending #8
-        // } // pending #8
+            new SqliteWatchStateStore(config.Id).Set("heartbeatLastUtc", now.ToString("O"));
+            matched = true;
+        }
         return matched;
     }
 

@@ -19,7 +19,7 @@ public sealed class DeliverySettingsStore
     private readonly Func<string> _connectionString;
 
     public DeliverySettingsStore()
-        : this(() => "Data Source=" + Settings.x.LocalDatabasePath + "\\Monitors.db3") { }
+        : this(() => $"Data Source={Path.Combine(Settings.x.LocalDatabasePath, "Monitors.db3")}") { }
 
     public DeliverySettingsStore(Func<string> connectionString) => _connectionString = connectionString;
 

@@ -83,7 +83,7 @@ public sealed class SqlitePageChangeHistory : IPageChangeHistory
     /// The default store is a Monitors.db3 file under the local database path; the second
     /// constructor lets tests point elsewhere.
     /// </summary>
-    public SqlitePageChangeHistory() : this(() => "Data Source=" + Settings.x.LocalDatabasePath + "\\Monitors.db3") { }
+    public SqlitePageChangeHistory() : this(() => $"Data Source={Path.Combine(Settings.x.LocalDatabasePath, "Monitors.db3")}") { }
     public SqlitePageChangeHistory(Func<string> connectionString) => _connectionString = connectionString;
     public void EnsureTableCreated()
     {

@@ -19,7 +19,7 @@ public sealed class SqliteReportRunLog : IReportRunLog
 
     /// <summary>The shared database - <c>Monitors.db3</c> in the local database path.</summary>
     public SqliteReportRunLog()
-        : this(() => "Data Source=" + Settings.x.LocalDatabasePath + "\\Monitors.db3") { }
+        : this(() => $"Data Source={Path.Combine(Settings.x.LocalDatabasePath, "Monitors.db3")}") { }
 
     public SqliteReportRunLog(Func<string> connectionString) => _connectionString = connectionString;
 

@@ -29,7 +29,7 @@ namespace NotifyMeWhen.Watches
         /// <summary>
         /// The path is joined with a backslash, so LocalDatabasePath should not end with one.
         /// </summary>
-        private static string ConnectionString => "Data Source=" + Settings.x.LocalDatabasePath + @"\Monitors.db3";
+        private static string ConnectionString => $"Data Source={Path.Combine(Settings.x.LocalDatabasePath, "Monitors.db3")}";
 
         public static void EnsureTablesCreated()
         {
@@ -290,7 +290,7 @@ ON CONFLICT(Id) DO UPDATE SET
         /// This must name the same file as WatchStore, or the state would be read from one database
         /// and cleared in another.
         /// </summary>
-        private static string ConnectionString => "Data Source=" + Settings.x.LocalDatabasePath + @"\Monitors.db3";
+        private static string ConnectionString => $"Data Source={Path.Combine(Settings.x.LocalDatabasePath, "Monitors.db3")}";
 
         public string Get(string key)
         {
