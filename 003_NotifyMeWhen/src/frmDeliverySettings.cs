@@ -67,7 +67,7 @@ namespace NotifyMeWhen
                        "directly from this PC, never through the SOLMEVIO relay.",
                 ForeColor = SystemColors.GrayText,
                 AutoSize = true,
-                MaximumSize = new System.Drawing.Size(LogicalToDeviceUnits(900), 0),
+                MaximumSize = new System.Drawing.Size(MonoDpi.LogicalToDeviceUnits(this, 900), 0),
                 Margin = new Padding(3, 12, 3, 3)
             };
             // Adding at RowCount and then incrementing places the note on a fresh last row that
@@ -111,7 +111,7 @@ namespace NotifyMeWhen
                     Text = hint,
                     AutoSize = true,
                     ForeColor = SystemColors.GrayText,
-                    MaximumSize = new System.Drawing.Size(LogicalToDeviceUnits(760), 0),
+                    MaximumSize = new System.Drawing.Size(MonoDpi.LogicalToDeviceUnits(this, 760), 0),
                     Margin = new Padding(3, 0, 3, 4)
                 };
                 tblSettings.Controls.Add(tip, 1, tblSettings.RowCount);

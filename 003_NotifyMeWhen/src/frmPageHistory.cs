@@ -17,7 +17,7 @@ public partial class frmPageHistory : Form {
     }
 
     private async void frmPageHistory_Load(object? sender, EventArgs e) {
-        colWhen.Width = LogicalToDeviceUnits(140);
+        colWhen.Width = MonoDpi.LogicalToDeviceUnits(this, 140);
         lvChanges_Resize(null, EventArgs.Empty);
         // Starts with the before and after panes split evenly, never narrower than the first
         // pane's minimum.
@@ -88,6 +88,6 @@ public partial class frmPageHistory : Form {
     private void lvChanges_Resize(object? sender, EventArgs e) {
         // Fills the width left after the date column, minus a few pixels so no horizontal scroll
         // bar appears, but never below 200 logical units.
-        colSummary.Width = Math.Max(LogicalToDeviceUnits(200), lvChanges.ClientSize.Width - colWhen.Width - 4);
+        colSummary.Width = Math.Max(MonoDpi.LogicalToDeviceUnits(this, 200), lvChanges.ClientSize.Width - colWhen.Width - 4);
         }
     }

@@ -152,8 +152,8 @@ namespace NotifyMeWhen
         private async System.Threading.Tasks.Task LoadSQLServerConfigurations()
         {
             await SQLServerConfigUIHelper.LoadConfigurationsIntoComboBoxAsync(cboSavedConfigNames,
-                addSelectOption: true,
-                showDisplayName: true
+                selectFirst: true,
+                showErrorMessages: true
             );
         }
 

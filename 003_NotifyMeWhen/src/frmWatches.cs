@@ -56,7 +56,7 @@ namespace NotifyMeWhen
             // Roughly a fifth of the height, kept between 90 and 200 logical pixels. For example,
             // 710 / 5 = 142, which is left as it is. The next line then fits it between
             // Panel1MinSize and Height - Panel2MinSize - SplitterWidth, which is 80..400 at 710.
-            var distance = Math.Clamp(splitMain.Height / 5, LogicalToDeviceUnits(90), LogicalToDeviceUnits(200));
+            var distance = Math.Clamp(splitMain.Height / 5, MonoDpi.LogicalToDeviceUnits(this, 90), MonoDpi.LogicalToDeviceUnits(this, 200));
             distance = Math.Max(splitMain.Panel1MinSize, Math.Min(distance, splitMain.Height - splitMain.Panel2MinSize - splitMain.SplitterWidth));
             if (distance <= 0 || distance == splitMain.SplitterDistance) return;
 
@@ -232,8 +232,8 @@ namespace NotifyMeWhen
 
             if (CurrentType?.Type == ReportWatchType)
             {
-                using var dlg = new frmReportRunLog(_currentId, txtName.Text);
-                dlg.ShowDialog(this);
+                // pending #9: using var dlg = new frmReportRunLog(_currentId, txtName.Text);
+                // pending #9: dlg.ShowDialog(this);
             }
             else if (CurrentType?.Type == PageWatchType)
             {
@@ -454,9 +454,9 @@ namespace NotifyMeWhen
                     var build = new Button { Text = "Build...", Dock = DockStyle.Right, Width = 82 };
                     build.Click += (_, _) =>
                     {
-                        using var dlg = new frmCronBuilder(cronText.Text);
-                        if (dlg.ShowDialog(this) == DialogResult.OK)
-                            cronText.Text = dlg.Expression;
+                        // pending #9: using var dlg = new frmCronBuilder(cronText.Text);
+                        // pending #9: if (dlg.ShowDialog(this) == DialogResult.OK)
+                        // pending #9:     cronText.Text = dlg.Expression;
                     };
 
                     row.Controls.Add(cronText);

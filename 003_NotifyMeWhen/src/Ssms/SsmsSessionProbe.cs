@@ -87,15 +87,15 @@ public sealed class SsmsSessionProbe
 
   public async Task<SsmsObservation> ProbeAsync(CancellationToken ct)
   {
-    await using var conn = new SqlConnection(_connectionString);
+    using var conn = new SqlConnection(_connectionString);
     await conn.OpenAsync(ct);
-    await using var cmd = conn.CreateCommand();
+    using var cmd = conn.CreateCommand();
     cmd.CommandText = ProbeSql;
     cmd.CommandTimeout = 10;
     cmd.Parameters.AddWithValue("@spid", _spid);
     cmd.Parameters.AddWithValue("@login", _login);
 
-    await using var reader = await cmd.ExecuteReaderAsync(ct);
+    using var reader = await cmd.ExecuteReaderAsync(ct);
     if (!await reader.ReadAsync(ct))
     {
       return new SsmsObservation(DateTimeOffset.Now, false, false, null, null);

@@ -13,7 +13,10 @@ public sealed class SsmsWatchTracker
   /// </summary>
   public const int IdlePollsToConfirm = 3;
 
-  public SsmsWatchState State { get; private set; } = SsmsWatchState.Idle;
+  public SsmsWatchState State { get; private set; } = SsmsWatchState.WaitingToStart;
+
+  /// <summary>The query was seen running at least once.</summary>
+  public bool WasRunning => StartedAt.HasValue;
 
   public bool IsTerminal => State is SsmsWatchState.Finished or SsmsWatchState.SessionLost;
 
@@ -62,7 +65,7 @@ public sealed class SsmsWatchTracker
     {
       _idlePolls = 0;
       LastRunningAt = o.At;
-      if (State == SsmsWatchState.Idle)
+      if (State == SsmsWatchState.WaitingToStart)
       {
         State = SsmsWatchState.Running;
         StartedAt = o.At - (o.RequestElapsed ?? TimeSpan.Zero);

@@ -54,6 +54,6 @@ public sealed class UiPreferences
 
     /// <summary>Splits a recipient list - comma, semicolon, space, or newline - into its individual addresses.</summary>
     public static List<string> ParseRecipients(string text) =>
-        text.Split([',', ';', ' ', '\r', '\n', '\t'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-            .ToList();
+        text.Split([',', ';', ' ', '\r', '\n', '\t'], StringSplitOptions.RemoveEmptyEntries)
+            .Select(s => s.Trim()).Where(s => s.Length > 0).ToList(); // net48 has no StringSplitOptions.TrimEntries
 }

@@ -1,4 +1,3 @@
-using NotifyMeWhen.UI.ServiceIpc;
 using SOLMEVIO.Tools;
 using SOLMEVIO.Tools.LicensingUI;
 using System.IO;

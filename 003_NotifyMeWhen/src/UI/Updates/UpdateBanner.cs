@@ -106,7 +106,7 @@ internal sealed partial class UpdateBanner : UserControl
             }
             // The cap is scaled with the current DPI, so it stays 200 logical pixels; at 150% that
             // is 300 device pixels.
-            int cap = LogicalToDeviceUnits(MaxLogicalHeight);
+            int cap = MonoDpi.LogicalToDeviceUnits(this, MaxLogicalHeight);
             // NotifyMeWhenDialog shares one content width between the list and this banner, so the
             // banner's own width is the width the list will get.
             int inner = Math.Max(1, Width - Padding.Horizontal);
@@ -114,7 +114,7 @@ internal sealed partial class UpdateBanner : UserControl
             bool scroll = measured > cap;
             // Once the banner scrolls, the vertical scroll bar takes width from the rows, so they
             // are measured again at the narrower width for their wrapping to match.
-            if (scroll) MeasureRows(Math.Max(1, inner - SystemInformation.GetVerticalScrollBarWidthForDpi(DeviceDpi)));
+            if (scroll) MeasureRows(Math.Max(1, inner - MonoDpi.VerticalScrollBarWidthForDpi(MonoDpi.DeviceDpi(this))));
             AutoScroll = scroll;
             Height = scroll ? cap : measured;
             // Any earlier measurement at the full width is replaced by this layout at the final
