@@ -121,10 +121,12 @@ public static class Utils
             {
                 return (string?)form.Invoke(new Func<string?>(() =>
                 {
-                    foreach (var button in form.Controls.OfType<Button>())
-                        if ((int)button.DialogResult == dlgButtonId)
-                            return action(button);
-                    return null;
+                    // Mono's message box buttons carry no DialogResult: they are known by their caption
+                    var label = ((DialogResult)dlgButtonId).ToString();
+                    var buttons = form.Controls.OfType<Button>().ToList();
+                    var button = buttons.FirstOrDefault(b => (int)b.DialogResult == dlgButtonId)
+                                 ?? buttons.FirstOrDefault(b => b.Text.Replace("&", "").StartsWith(label, StringComparison.OrdinalIgnoreCase));
+                    return button is null ? null : action(button);
                 }));
             }
             catch (Exception ex) when (ex is ObjectDisposedException or InvalidOperationException)
