@@ -276,7 +276,7 @@ public partial class frmMain : Form
 
     private void ssmsWatchToolStripMenuItem_Click(object sender, EventArgs e) => ShowMdiChild(new frmSsmsWatch());
 
-    private void pingMonitorToolStripMenuItem_Click(object sender, EventArgs e) { } // pending #7: => ShowMdiChild(new frmPingMonitor());
+    private void pingMonitorToolStripMenuItem_Click(object sender, EventArgs e) => ShowMdiChild(new frmPingMonitor());
 
     private void startStopWatchToolStripMenuItem_Click(object sender, EventArgs e) => ShowMdiChild(new frmStartStopWatch());
 

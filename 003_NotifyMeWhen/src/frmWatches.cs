@@ -232,8 +232,8 @@ namespace NotifyMeWhen
 
             if (CurrentType?.Type == ReportWatchType)
             {
-                // pending #9: using var dlg = new frmReportRunLog(_currentId, txtName.Text);
-                // pending #9: dlg.ShowDialog(this);
+                using var dlg = new frmReportRunLog(_currentId, txtName.Text);
+                dlg.ShowDialog(this);
             }
             else if (CurrentType?.Type == PageWatchType)
             {
@@ -454,9 +454,9 @@ namespace NotifyMeWhen
                     var build = new Button { Text = "Build...", Dock = DockStyle.Right, Width = 82 };
                     build.Click += (_, _) =>
                     {
-                        // pending #9: using var dlg = new frmCronBuilder(cronText.Text);
-                        // pending #9: if (dlg.ShowDialog(this) == DialogResult.OK)
-                        // pending #9:     cronText.Text = dlg.Expression;
+                        using var dlg = new frmCronBuilder(cronText.Text);
+                        if (dlg.ShowDialog(this) == DialogResult.OK)
+                            cronText.Text = dlg.Expression;
                     };
 
                     row.Controls.Add(cronText);
