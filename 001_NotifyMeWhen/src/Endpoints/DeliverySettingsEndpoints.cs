@@ -5,8 +5,6 @@ using NotifyMeWhen.Watches;
 
 namespace NotifyMeWhen.Endpoints;
 
-public sealed record DeliveryTestRequest(string Channel, string To);
-
 public static class DeliveryEndpoints
 {
     public static void MapDeliveryEndpoints(this WebApplication app)
