@@ -198,6 +198,7 @@ public partial class frmPingMonitor : Form
                 return;
             }
             _currentId = result.Value.Id;
+            btnDelete.Enabled = true;
             new UiPreferences { Recipients = txtRecipients.Text.Trim() }.Save();
             await RefreshAsync();
             lblStatus.Text = "Saved '" + config.Name + "'.";

@@ -321,6 +321,9 @@ public partial class frmStartStopWatch : Form
                 return;
             }
             _currentId = result.Value.Id;
+            // The refresh reselects the saved row without raising the selection handler, so Delete
+            // is enabled here, as frmWatches does.
+            btnDelete.Enabled = true;
             // Recipients are remembered only after a successful save; the Load handler prefills
             // them for the next watch.
             new UiPreferences { Recipients = txtRecipients.Text.Trim() }.Save();

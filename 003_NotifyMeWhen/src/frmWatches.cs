@@ -222,6 +222,9 @@ namespace NotifyMeWhen
             btnRunLog.Text = type == PageWatchType ? "History..." : "Run log...";
             // The button only appears for report and page watches.
             btnRunLog.Visible = isReport || isPage;
+            // Mono anchors a hidden control against the form's first size, so once shown it keeps
+            // its seat beside Delete.
+            btnRunLog.Top = btnDelete.Top;
             // The log only exists for a saved watch, so a new one shows the button disabled.
             btnRunLog.Enabled = (isReport || isPage) && _currentId != null;
         }
