@@ -12,7 +12,14 @@ public class MonitorScreenTests
     {
         using var service = new FakeService();
         Ui.TakeErrors();
-        var form = Ui.Invoke(() => { var f = new frmPingMonitor(); f.Show(); return f; });
+        // Opened as the user opens it: File > Ping Monitor in frmMain.
+        var main = Ui.Invoke(() => { var m = new frmMain(); m.Show(); return m; });
+        var form = Ui.Invoke(() =>
+        {
+            main.MainMenuStrip.Items.Cast<ToolStripMenuItem>().SelectMany(i => i.DropDownItems.OfType<ToolStripMenuItem>())
+                .Single(i => i.Name == "pingMonitorToolStripMenuItem").PerformClick();
+            return main.MdiChildren.OfType<frmPingMonitor>().Single();
+        });
         try
         {
             Ui.Invoke(() =>
@@ -24,7 +31,7 @@ public class MonitorScreenTests
                 form.BeginInvoke(new Action(save.PerformClick));
             });
             Form? box = null;
-            Assert.True(Ui.WaitFor(() => (box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != form && f.Text == "Ping Monitor")) != null,
+            Assert.True(Ui.WaitFor(() => (box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != form && f.Text == "Ping Monitor" && f.GetType() != typeof(frmPingMonitor))) != null,
                 TimeSpan.FromSeconds(10)), "no message box");
             // Mono's message box keeps its text in this field.
             var text = Ui.Invoke(() => (string)box!.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(box)!);
@@ -35,7 +42,7 @@ public class MonitorScreenTests
         }
         finally
         {
-            Ui.Invoke(() => { form.Close(); form.Dispose(); });
+            Ui.Invoke(() => { main.Close(); main.Dispose(); });
         }
     }
 
