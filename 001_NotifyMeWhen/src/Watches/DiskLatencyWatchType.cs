@@ -31,7 +31,7 @@ public sealed partial class DiskLatencyWatchType : IWatchType
         "Disk latency or queue",
         "Email when a disk is slow to answer or has a long queue. Slow storage is the usual cause of a SQL "
         + "Server or file server that 'feels slow'.",
-        DefaultCheckSeconds: 30, MinCheckSeconds: 10,
+        DefaultCheckSeconds: 30, MinCheckSeconds: WatchTypeInfo.MinimumIntervalSeconds,
         
         Fields:
         [

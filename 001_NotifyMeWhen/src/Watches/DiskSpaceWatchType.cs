@@ -24,7 +24,7 @@ public sealed class DiskSpaceWatchType : IWatchType
         Type,
         "Disk space",
         "Email when free space on a drive falls below a limit.",
-        DefaultCheckSeconds: 300, MinCheckSeconds: 10,
+        DefaultCheckSeconds: 300, MinCheckSeconds: WatchTypeInfo.MinimumIntervalSeconds,
         
         Fields:
         [

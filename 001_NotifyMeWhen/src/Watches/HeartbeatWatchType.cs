@@ -26,7 +26,7 @@ public sealed partial class HeartbeatWatchType : IWatchType
         Type,
         "Check-in (dead-man's switch)",
         "Email when something that should call in regularly goes quiet: a nightly job, a script, another server.",
-        DefaultCheckSeconds: 60, MinCheckSeconds: 10,
+        DefaultCheckSeconds: 60, MinCheckSeconds: WatchTypeInfo.MinimumIntervalSeconds, DefaultTimeoutSeconds: 10,
         Fields: new List<WatchField>
         {
             new WatchField("Key", "Secret key", "Text", Default: Guid.NewGuid().ToString("N"),

@@ -25,7 +25,7 @@ public sealed class HyperVWatchType : IWatchType
         Type,
         "Hyper-V virtual machines",
         "Email when a virtual machine that was running stops (or is paused or saved), or when a checkpoint is left on a VM for too long.",
-        DefaultCheckSeconds: 60, MinCheckSeconds: 15,
+        DefaultCheckSeconds: 60, MinCheckSeconds: WatchTypeInfo.MinimumIntervalSeconds, DefaultTimeoutSeconds: 15,
         Fields: new List<WatchField>
         {
             new WatchField("Mode", "Email me when", "Choice", Default: ModeStopped, Choices: Modes.ToList(),

@@ -24,7 +24,7 @@ public sealed class LocalAccountsWatchType : IWatchType
                 Hint: "Account names are personal data and leave this PC through the SOLMEVIO email relay. Off: the email only says how many, and which kind of change."),
         };
 
-        return new WatchTypeInfo(type, name, about, interval, cooldown, fields, Notice:
+        return new WatchTypeInfo(type, name, about, interval, WatchTypeInfo.MinimumIntervalSeconds, fields, DefaultCooldownMinutes: cooldown, Notice:
             "Reads the members of the local Administrators group and the local user accounts of this PC (not the domain). " +
             "Someone added to Administrators is the most important alert. Accounts already there when the watch starts are not reported.");
     }

@@ -34,8 +34,8 @@ public sealed partial class M365HealthWatchType : IWatchType
         Type: Type,
         DisplayName: "Microsoft 365 service health",
         Description: "Email when Microsoft reports an incident with Exchange, Teams, SharePoint or another Microsoft 365 service, and when it is resolved.",
-        DefaultCheckSeconds: 300,
-        MinCheckSeconds: 60,
+        DefaultTimeoutSeconds: 300,
+        DefaultCheckSeconds: 60, MinCheckSeconds: WatchTypeInfo.MinimumIntervalSeconds,
         Fields:
         [
             new("TenantId", "Tenant ID", "Text", "", Hint: "Directory (tenant) ID of the app registration, or your tenant's domain name."),

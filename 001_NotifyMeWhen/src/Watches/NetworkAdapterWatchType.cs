@@ -27,7 +27,7 @@ namespace NotifyMeWhen.Watches
             Type,
             "Network adapter trouble",
             "Email when a network adapter goes down, drops to a lower speed than it had (a bad cable or port), or starts logging errors.",
-            DefaultCheckSeconds: 60, MinCheckSeconds: 10,
+            DefaultCheckSeconds: 60, MinCheckSeconds: WatchTypeInfo.MinimumIntervalSeconds, DefaultTimeoutSeconds: 10,
             Fields: new()
             {
                 new("Adapter", "Only adapters whose name contains (optional)", "Text",

@@ -15,9 +15,9 @@ public sealed class PrinterWatchType : IWatchType
         Type,
         "Printer queue stuck",
         "Email when print jobs sit in a print queue for too long, or a queued job reports an error (paper out, offline, jammed).",
-        DefaultCheckSeconds: 120,
-        MinCheckSeconds: 15,
-        new List<WatchField>
+        DefaultCheckSeconds: 120, MinCheckSeconds: WatchTypeInfo.MinimumIntervalSeconds,
+        DefaultTimeoutSeconds: 15,
+        Fields: new List<WatchField>
         {
             new("Printer", "Only printers whose name contains (optional)", Required: false, Hint: "Leave empty to watch every printer on this PC."),
             new("StuckMinutes", "Alert when a job has waited longer than (minutes)", "Number", Default: "15", Min: 1, Max: 100000, Required: true),

@@ -50,8 +50,8 @@ public sealed partial class ProcessWatchType : IWatchType
         Type: Type,
         DisplayName: "Program running / not running / running too long",
         Description: "Email when a program is not running (a service helper that died), is running when it should not be, or has been running far too long (a backup that hangs).",
-        DefaultCheckSeconds: 60, MinCheckSeconds: 10,
-        
+        DefaultCheckSeconds: 60, MinCheckSeconds: WatchTypeInfo.MinimumIntervalSeconds,
+        DefaultTimeoutSeconds: 10,
         Fields:
         [
             new WatchField(

@@ -29,8 +29,8 @@ public sealed class RebootWatchType : IWatchType
         Type: Type,
         DisplayName: "PC restarted",
         Description: "Email when this PC restarts, or wakes from sleep.",
-        DefaultCheckSeconds: 60, MinCheckSeconds: 10,
-        
+        DefaultCheckSeconds: 60, MinCheckSeconds: WatchTypeInfo.MinimumIntervalSeconds,
+        DefaultTimeoutSeconds: 10,
         Fields:
         [
             new WatchField("Mode", "Email me when", "Choice", Both, [.. Modes]),

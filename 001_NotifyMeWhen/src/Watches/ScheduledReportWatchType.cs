@@ -219,8 +219,7 @@ public sealed class ScheduledReportWatchType : IWatchType
             TypeName,
             Name,
             Description,
-            DefaultCheckSeconds: Interval, MinCheckSeconds: Grace,
-            
+            DefaultCheckSeconds: Interval, MinCheckSeconds: WatchTypeInfo.MinimumIntervalSeconds,
             Fields: fields,
             Notice: "Delivered straight from this PC (your SMTP server, Teams/Slack webhook, SharePoint: "
                    + "File > Delivery Settings), never through the SOLMEVIO relay. One read-only SELECT, run "

@@ -21,7 +21,7 @@ namespace NotifyMeWhen.Watches
             Type,
             "Service stuck starting or stopping",
             "Email when a Windows service stays in the Starting, Stopping, Pausing or Continuing state for too long.",
-            DefaultCheckSeconds: 30, MinCheckSeconds: 10,
+            DefaultCheckSeconds: 30, MinCheckSeconds: WatchTypeInfo.MinimumIntervalSeconds, DefaultTimeoutSeconds: 10,
             Fields: new()
             {
                 new("Names", "Only services whose name contains (optional)", "Text",

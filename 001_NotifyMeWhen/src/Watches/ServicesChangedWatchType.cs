@@ -29,7 +29,7 @@ public sealed class ServicesChangedWatchType : IWatchType
                 Hint: "Program paths and command lines can contain user and folder names, and leave this PC through the SOLMEVIO email relay."),
         };
 
-        return new WatchTypeInfo(type, name, about, interval, cooldown, fields, Notice:
+        return new WatchTypeInfo(type, name, about, interval, WatchTypeInfo.MinimumIntervalSeconds, fields, DefaultCooldownMinutes: cooldown, Notice:
             "A new service that you did not install is a common sign of malware. Services that Windows creates per signed-in user are ignored. " +
             "For a service that keeps crashing use the Windows event (ready-made) watch. Services already there when the watch starts are not reported.");
     }

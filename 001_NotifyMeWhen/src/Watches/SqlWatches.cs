@@ -88,7 +88,7 @@ public sealed class SqlTempdbWatchType : IWatchType
     public WatchTypeInfo GetInfo() => new(Type,
         "SQL Server: tempdb filling up",
         "Email when tempdb is nearly full, or the drive it lives on is running out of room. A full tempdb stops queries.",
-        DefaultCheckSeconds: 60, MinCheckSeconds: 15,
+        DefaultCheckSeconds: 60, MinCheckSeconds: WatchTypeInfo.MinimumIntervalSeconds,
         Fields: new List<WatchField>
         {
             SqlWatchFields.Server(),
@@ -182,7 +182,7 @@ public sealed class SqlDeadlockWatchType : IWatchType
     public WatchTypeInfo GetInfo() => new(Type,
         "SQL Server: deadlock spike",
         "Email when deadlocks happen more often than a limit.",
-        DefaultCheckSeconds: 60, MinCheckSeconds: 15,
+        DefaultCheckSeconds: 60, MinCheckSeconds: WatchTypeInfo.MinimumIntervalSeconds,
         Fields: new List<WatchField>
         {
             SqlWatchFields.Server(),
@@ -261,7 +261,7 @@ public sealed class SqlPageLifeWatchType : IWatchType
     public WatchTypeInfo GetInfo() => new(Type,
         "SQL Server: low page life expectancy",
         "Email when pages stay in memory for only a short time (memory pressure): page life expectancy below a limit.",
-        DefaultCheckSeconds: 60, MinCheckSeconds: 15,
+        DefaultCheckSeconds: 60, MinCheckSeconds: WatchTypeInfo.MinimumIntervalSeconds,
         Fields: new List<WatchField>
         {
             SqlWatchFields.Server(),
@@ -323,7 +323,7 @@ public sealed class SqlDbGrowthWatchType : IWatchType
     public WatchTypeInfo GetInfo() => new(Type,
         "SQL Server: database growing fast",
         "Email when a database's files have grown by more than a limit over a period (a runaway table, a log that is not being truncated).",
-        DefaultCheckSeconds: 900, MinCheckSeconds: 60,
+        DefaultCheckSeconds: 900, MinCheckSeconds: WatchTypeInfo.MinimumIntervalSeconds,
         Fields: new List<WatchField>
         {
             SqlWatchFields.Server(),

@@ -32,8 +32,8 @@ public sealed class TcpPortWatchType : IWatchType
         Type,
         DisplayName: "A port on another machine stops answering",
         Description: "Email when a TCP port on one or more machines stops accepting connections (a file server, a database, a web server, a VPN gateway), and again when it comes back.",
-        DefaultCheckSeconds: 60, MinCheckSeconds: 10,
-        
+        DefaultCheckSeconds: 60, MinCheckSeconds: WatchTypeInfo.MinimumIntervalSeconds,
+        DefaultCooldownMinutes: 10,
         Fields:
         [
             new WatchField("Targets", "Machines and ports to check", "MultiLine", "", null,

@@ -34,8 +34,8 @@ public sealed partial class WebPortWatchType : IWatchType
         Type: Type,
         DisplayName: "Web page or port",
         Description: "Email when a web page returns an error or the wrong content, or a TCP port stops answering.",
-        DefaultCheckSeconds: 60, MinCheckSeconds: 5,
-        
+        DefaultCheckSeconds: 60, MinCheckSeconds: WatchTypeInfo.MinimumIntervalSeconds,
+        DefaultTimeoutSeconds: 5,
         Fields:
         [
             new WatchField("Kind", "Check a", "Choice", KindWeb, [.. Kinds]),
