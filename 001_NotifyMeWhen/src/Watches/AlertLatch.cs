@@ -66,6 +66,29 @@ public sealed class AlertLatch
         }
         return LatchChange.None;
     }
+
+    /// <summary>What one run did to a set of named latches.</summary>
+    /// <param name="Raised">Names whose latch went active on this run.</param>
+    /// <param name="Cleared">Names whose latch went quiet on this run.</param>
+    /// <param name="Active">Every name whose latch is active now.</param>
+    public sealed record Change(List<string> Raised, List<string> Cleared, List<string> Active);
+
+    /// <summary>
+    /// Gives each named latch this run's answer (<paramref name="holds"/> null: no answer this run,
+    /// the latch stays as it was) and says which went active, which went quiet and which are active.
+    /// </summary>
+    public static Change Apply(IReadOnlyDictionary<string, AlertLatch> latches, Func<string, bool?> holds)
+    {
+        var change = new Change([], [], []);
+        foreach (var (name, latch) in latches)
+        {
+            var update = holds(name) is { } h ? latch.Update(h) : LatchChange.None;
+            if (update == LatchChange.Raised) change.Raised.Add(name);
+            if (update == LatchChange.Cleared) change.Cleared.Add(name);
+            if (latch.Active) change.Active.Add(name);
+        }
+        return change;
+    }
 }
 
 /// <summary>What <see cref="AlertLatch.Update"/> did about the debounce.</summary>

@@ -170,7 +170,7 @@ namespace NotifyMeWhen.Watches
             const string restartedKey = "__ProcessLeakRuntime.Restarted";
             var sample = WatchAnalytics.Sample(ctx.Data, ProcessLeakWatchType.TrendKey, now, value,
                 loseState: new[] { lastKey, stableKey },
-                betweenWrites: TimeSpan.FromSeconds(WatchAnalytics.DefaultWriteEverySeconds));
+                betweenWrites: TimeSpan.FromSeconds(WatchAnalytics.DefaultWriteEverySeconds), keep: _window);
             // restarted holds only while the Restarted value keeps rising past the value stored on
             // the last check. The store is reset to 0 whenever it doesn't, so it marks a single
             // cycle.

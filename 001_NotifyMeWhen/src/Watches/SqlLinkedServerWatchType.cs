@@ -128,8 +128,7 @@ public sealed class SqlLinkedServerRuntime : SqlHealthRuntime
 
                 try
                 {
-                    // A test that returns null is recorded as null here; the report then falls
-                    // back to the plain "failed" text.
+                    // A test that returns null passed; any text is why that linked server failed.
                     errors[name] = await _test(name, _timeout, budget.Token);
                 }
                 catch (OperationCanceledException) when (!ct.IsCancellationRequested)
@@ -157,9 +156,7 @@ public sealed class SqlLinkedServerRuntime : SqlHealthRuntime
             // Each latch goes active only after FailChecks failures in a row, so one slow answer
             // does not trigger an email; Apply then reports which servers newly started failing
             // and which recovered.
-            AlertLatch.Change change = AlertLatch.Apply(from name in names
-                                                        where latches[name].Active
-                                                        select name);
+            AlertLatch.Change change = AlertLatch.Apply(latches, name => errors.TryGetValue(name, out var error) ? error is not null : null);
             // State is saved as name to [active 0/1, run], the form LoadLatches reads back;
             // servers no longer on the list drop out of it.
             ctx.State.Set(StateKey, System.Text.Json.JsonSerializer.Serialize(latches.ToDictionary(
@@ -173,7 +170,7 @@ public sealed class SqlLinkedServerRuntime : SqlHealthRuntime
         catch (OperationCanceledException) when (!ct.IsCancellationRequested)
         {
             // The whole-list deadline passed with tests still running: report that the list couldn't be gone round rather than declaring any linked server failing.
-            return new WatchCheckResult(WatchState.Errored, $"stopped after {_budget.TotalSeconds:0} seconds, the remaining linked servers went untested");
+            return new WatchCheckResult(WatchStates.Error, $"stopped after {_budget.TotalSeconds:0} seconds, the remaining linked servers went untested");
         }
         finally
         {

@@ -20,6 +20,28 @@ public sealed class WatchContext
     /// Test runs and callers can override the machine name; by default it is the local host.
     /// </summary>
     public string? MachineName { get; init; } = Environment.MachineName;
+
+    /// <summary>Numbers the check keeps between runs, held in <see cref="State"/>.</summary>
+    public WatchData Data => _data ??= new WatchData(State);
+    private WatchData? _data;
+
+    /// <summary>Records a named reading of this run (a trend, a current value) in the watch's state.</summary>
+    public void SetState(string name, string value) => State.Set(name, value);
+}
+
+/// <summary>Typed values in a watch's state store; the store has no delete, so an empty value reads as missing.</summary>
+public sealed class WatchData(IWatchStateStore state)
+{
+    public string? Get(string key) => state.Get(key) is { Length: > 0 } value ? value : null;
+
+    public void Set(string key, string value) => state.Set(key, value);
+
+    public double GetDouble(string key) =>
+        double.TryParse(Get(key), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var d) ? d : 0;
+
+    public void Set(string key, double value) => state.Set(key, value.ToString("R", System.Globalization.CultureInfo.InvariantCulture));
+
+    public void Remove(string key) => state.Set(key, "");
 }
 
 /// <summary>Typed access to a watch's variant-specific settings.</summary>

@@ -60,7 +60,7 @@ public static class WatchTypeRegistry
         new InstalledSoftwareWatchType(),
         new FileHashWatchType(),
         new ServiceStuckWatchType(),
-        // new ProcessLeakWatchType(), // pending #10
+        new ProcessLeakWatchType(),
         new NetworkAdapterWatchType(),
         new DiskLatencyWatchType(),
         new SqlMailReplicationWatchType(),
@@ -94,7 +94,7 @@ public static class WatchTypeRegistry
         new SqlDriftWatchType(),
         new SqlCheckDbWatchType(),
         new SqlLogReuseWatchType(),
-        // new SqlLinkedServerWatchType(), // pending #13
+        new SqlLinkedServerWatchType(),
         new SqlVersionWatchType(),
         new SqlErrorLogWatchType(),
         // new SqlPatchWatchType(), // pending #13
