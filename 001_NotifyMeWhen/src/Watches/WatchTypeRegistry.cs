@@ -77,9 +77,9 @@ public static class WatchTypeRegistry
         new RootCertificatesWatchType(),
         new EnvironmentProxyWatchType(),
         // new RansomwareTripwireWatchType(), // pending #10
-        // new RemoteLogonWatchType(), // pending #14
+        new RemoteLogonWatchType(),
         new ProcessWatchType(),
-        // new AppCrashWatchType(), // pending #14
+        new AppCrashWatchType(),
         new BatteryWatchType(),
         new NetConfigWatchType(),
         new IdleMachineWatchType(),
