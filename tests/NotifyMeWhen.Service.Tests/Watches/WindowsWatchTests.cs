@@ -260,4 +260,30 @@ public class WindowsWatchTests
         var crash = AppCrashRuntime.ToCrash(1, DateTime.UtcNow, eventId, values);
         Assert.Equal(expected, crash is null ? null : $"{crash.Program} {crash.Kind} {crash.Module} {crash.Code} {crash.Path}");
     }
+
+    private sealed class BitLockerProbe : IHardwareProbe
+    {
+        public List<(string Drive, bool Protected)> Drives = [];
+        public IReadOnlyList<string> DisksPredictingFailure() => [];
+        public BatteryReading Battery() => new(false, null, null);
+        public double? TemperatureC() => null;
+        public IReadOnlyList<(string Drive, bool Protected)> BitLocker() => Drives;
+    }
+
+    /// <summary>BitLocker: only a drive seen protected and then not is reported; one never seen protected is not.</summary>
+    [Fact]
+    public async Task BitLocker_switched_off_on_a_drive_that_was_protected_alerts()
+    {
+        var probe = new BitLockerProbe { Drives = [("C:", true), ("D:", false)] };
+        var config = Config("hardware", ("CheckSmart", "false"), ("CheckBattery", "false"), ("CheckBitLocker", "true"));
+        var runtime = new HardwareRuntime(config, probe);
+        var ctx = Context(config);
+
+        var first = await runtime.CheckAsync(ctx, DateTimeOffset.UtcNow, CancellationToken.None);
+        probe.Drives = [("c:", false), ("D:", false)];
+        var off = await runtime.CheckAsync(ctx, DateTimeOffset.UtcNow, CancellationToken.None);
+
+        Assert.Equal(("OK", "ALERT", "BitLocker off on c:"), (first.State, off.State, off.Detail));
+        Assert.Equal(["w: BitLocker protection was switched off"], off.Events!.Select(e => e.Subject));
+    }
 }
