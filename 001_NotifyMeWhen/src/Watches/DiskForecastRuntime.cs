@@ -1,3 +1,4 @@
+using System.Globalization;
 using NotifyMeWhen.Monitoring;
 
 namespace NotifyMeWhen.Watches;
@@ -35,6 +36,74 @@ public sealed class DiskForecastRuntime : IWatchRuntime
         // readings.
         _window = TimeSpan.FromHours(Math.Clamp(w.Int("WindowHours", 24), 2, 720));
         _read = read ?? ReadDrive;
+    }
+
+    /// <summary>At most this many readings are kept; closer ones are merged into the newest.</summary>
+    private const int MaxReadings = 500;
+
+    public Task<WatchCheckResult> CheckAsync(WatchContext context, DateTimeOffset now, CancellationToken ct)
+    {
+        var (free, total) = _read(_drive);
+        var readings = ParseTrend(context.State.Get(DiskForecastWatchType.TrendKey))
+            .Where(r => r.At >= now - _window && r.At <= now).ToList();
+        // A reading closer to the one before than window/MaxReadings replaces the newest, so the series stays short.
+        if (readings.Count >= 2 && now - readings[^2].At < _window / MaxReadings) readings.RemoveAt(readings.Count - 1);
+        readings.Add((now, free));
+        context.State.Set(DiskForecastWatchType.TrendKey,
+            string.Join(";", readings.Select(r => r.At.ToUnixTimeSeconds().ToString(CultureInfo.InvariantCulture) + ":" + r.Free.ToString(CultureInfo.InvariantCulture))));
+
+        var freeText = WatchText.NumberWithUnit(free / 1_073_741_824.0, "GB") + " free of " + WatchText.NumberWithUnit(total / 1_073_741_824.0, "GB");
+        // The trend needs readings over half the window (at most two hours) before it says anything.
+        var needed = TimeSpan.FromTicks(Math.Min(_window.Ticks / 2, TimeSpan.FromHours(2).Ticks));
+        if (now - readings[0].At < needed)
+        {
+            return Task.FromResult(WatchCheckResult.Ok(freeText + "; collecting readings for the trend"));
+        }
+
+        var shrinkPerDay = -SlopePerDay(readings);
+        double? daysLeft = shrinkPerDay >= IgnoreBelowBytesPerDay ? free / shrinkPerDay : null;
+        var detail = freeText + (daysLeft is { } d ? $"; full in about {FormatDays(d)} at the current rate" : "; not filling up");
+        switch (_latch.Update(daysLeft is { } left && left <= _days))
+        {
+            case LatchChange.Raised:
+                return Task.FromResult(WatchCheckResult.Alert(detail, [WatchText.Alert(context,
+                    $"drive {_drive} will be full in about {FormatDays(daysLeft!.Value)}",
+                    [freeText, $"Shrinking by {WatchText.NumberWithUnit(shrinkPerDay / 1_073_741_824.0, "GB")} a day over the last {WatchText.Duration(now - readings[0].At)}."])]));
+            case LatchChange.Cleared:
+                return Task.FromResult(WatchCheckResult.Ok(detail, [WatchText.Alert(context, $"drive {_drive} is no longer filling up", [freeText])]));
+        }
+        return Task.FromResult(_latch.Active ? WatchCheckResult.Alert(detail) : WatchCheckResult.Ok(detail));
+    }
+
+    /// <summary>The least-squares slope of free bytes over time, in bytes a day.</summary>
+    internal static double SlopePerDay(IReadOnlyList<(DateTimeOffset At, long Free)> readings)
+    {
+        var t0 = readings[0].At;
+        var xs = readings.Select(r => (r.At - t0).TotalDays).ToList();
+        var xMean = xs.Average();
+        var yMean = readings.Average(r => (double)r.Free);
+        double num = 0, den = 0;
+        for (var i = 0; i < readings.Count; i++)
+        {
+            num += (xs[i] - xMean) * (readings[i].Free - yMean);
+            den += (xs[i] - xMean) * (xs[i] - xMean);
+        }
+        return den == 0 ? 0 : num / den;
+    }
+
+    private static List<(DateTimeOffset At, long Free)> ParseTrend(string? text)
+    {
+        var list = new List<(DateTimeOffset, long)>();
+        foreach (var pair in (text ?? "").Split(';', StringSplitOptions.RemoveEmptyEntries))
+        {
+            var parts = pair.Split(':');
+            if (parts.Length == 2 && long.TryParse(parts[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out var at)
+                && long.TryParse(parts[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out var free))
+            {
+                list.Add((DateTimeOffset.FromUnixTimeSeconds(at), free));
+            }
+        }
+        return list;
     }
 
     private static (long Free, long Total) ReadDrive(string path)

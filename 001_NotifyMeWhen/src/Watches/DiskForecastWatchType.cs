@@ -22,10 +22,10 @@ public sealed class DiskForecastWatchType : IWatchType
         new List<WatchField>
         {
             new("Drive", "Drive or folder", "Path", @"C:\", Required: true,
-                Help: "A drive letter or any folder on the volume, like D:\\ . Network (UNC) paths aren't supported."),
+                Hint: "A drive letter or any folder on the volume, like D:\\ . Network (UNC) paths aren't supported."),
             new("DaysLeft", "Alert when it would be full within (days)", "Number", "14", Required: true, Min: 1, Max: 3650),
             new("WindowHours", "Look at the last (hours)", "Number", "24", Required: true, Min: 2, Max: 720,
-                Help: "How far back to measure the trend. A longer window ignores one-off spikes (a big copy) better."),
+                Hint: "How far back to measure the trend. A longer window ignores one-off spikes (a big copy) better."),
         },
         "The forecast needs a few hours of readings before it can say anything, and it starts over when the " +
         "watch is edited. A drive that is simply shrinking slowly never alerts.");

@@ -16,7 +16,7 @@ public static class WatchTypeRegistry
         new SqlBlockingWatchType(),
         new SqlAvailabilityGroupWatchType(),
         new EventLogWatchType(),
-        // new LogFileWatchType(), // pending #10
+        new LogFileWatchType(),
         new ScheduledTaskWatchType(),
         new WebPortWatchType(),
         new RebootWatchType(),
@@ -36,7 +36,7 @@ public static class WatchTypeRegistry
         new ReleaseWatchType(),
         new M365HealthWatchType(),
         new HeartbeatWatchType(),
-        // new DiskForecastWatchType(), // pending #10
+        new DiskForecastWatchType(),
         // new TimeDriftWatchType(), // pending #11
         // new NetworkShareWatchType(), // pending #11
         new RabbitMqWatchType(),
@@ -60,7 +60,7 @@ public static class WatchTypeRegistry
         new InstalledSoftwareWatchType(),
         new FileHashWatchType(),
         new ServiceStuckWatchType(),
-        // new ProcessLeakWatchType(), // pending #10
+        // new ProcessLeakWatchType(), // pending #8
         new NetworkAdapterWatchType(),
         new DiskLatencyWatchType(),
         new SqlMailReplicationWatchType(),
@@ -69,14 +69,14 @@ public static class WatchTypeRegistry
         // new GitHubWatchType(), // pending #12
         // new MailDnsWatchType(), // pending #11
         new StoreWatchType(),
-        // new CommandWatchType(), // pending #10
+        new CommandWatchType(),
         new LocalAccountsWatchType(),
         new ServicesChangedWatchType(),
         new ScheduledTasksChangedWatchType(),
         new DefenderExclusionsWatchType(),
         new RootCertificatesWatchType(),
         new EnvironmentProxyWatchType(),
-        // new RansomwareTripwireWatchType(), // pending #10
+        new RansomwareTripwireWatchType(),
         // new RemoteLogonWatchType(), // pending #14
         new ProcessWatchType(),
         // new AppCrashWatchType(), // pending #14
@@ -101,7 +101,7 @@ public static class WatchTypeRegistry
         // new HumioWatchType(), // pending #11
         // new AzureWatchType(), // pending #12
         // new JsonValueWatchType(), // pending #11
-        // new FileValueWatchType(), // pending #10
+        new FileValueWatchType(),
         // new MailRoundTripWatchType(), // pending #12
         // new MailboxWatchType(), // pending #12
         // new SyntheticLoginWatchType(), // pending #11
