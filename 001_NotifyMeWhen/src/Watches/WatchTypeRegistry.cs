@@ -60,7 +60,7 @@ public static class WatchTypeRegistry
         new InstalledSoftwareWatchType(),
         new FileHashWatchType(),
         new ServiceStuckWatchType(),
-        // new ProcessLeakWatchType(), // pending #8
+        // new ProcessLeakWatchType(), // pending #10
         new NetworkAdapterWatchType(),
         new DiskLatencyWatchType(),
         new SqlMailReplicationWatchType(),
