@@ -29,21 +29,21 @@ public sealed partial class EmailMatchWatchType : IWatchType
   /// ms timeout.
   /// </summary>
   [GeneratedRegex(@"^[A-Za-z0-9_\-=+/]{1,300}\z", RegexOptions.None, 250)]
-  private static partial Regex FolderPattern();
+  internal static partial Regex FolderPattern();
 
   public WatchTypeInfo GetInfo()
   {
     var fields = MailCredentials.Fields();
 
-    fields.Add(new WatchField("Folder", "Folder", "Text", "inbox", Help: "inbox, junkemail, sentitems, archive, or a folder ID."));
-    fields.Add(new WatchField("FromContains", "From contains", "Text", "", Help: "Part of the sender's address or name."));
+    fields.Add(new WatchField("Folder", "Folder", "Text", "inbox", Hint: "inbox, junkemail, sentitems, archive, or a folder ID."));
+    fields.Add(new WatchField("FromContains", "From contains", "Text", "", Hint: "Part of the sender's address or name."));
     fields.Add(new WatchField("SubjectContains", "Subject contains", "Text"));
     // Only the first 255 characters of the body are searched, as the help says.
-    fields.Add(new WatchField("TextContains", "Start of message contains", "Text", "", Help: "Searches the first 255 characters of the body."));
+    fields.Add(new WatchField("TextContains", "Start of message contains", "Text", "", Hint: "Searches the first 255 characters of the body."));
     fields.Add(new WatchField("Attachment", "Attachment", "Choice", AttachmentAny, Choices: Attachments.ToList()));
     fields.Add(new WatchField("OnlyUnread", "Only unread messages", "Bool", "false"));
     fields.Add(new WatchField("IncludeDetails", "Include sender and subject in the email", "Bool", "false",
-      Help: "Off: the alert only says that a matching message arrived. On: it also names the sender and subject, which leave this PC through the SOLMEVIO email relay."));
+      Hint: "Off: the alert only says that a matching message arrived. On: it also names the sender and subject, which leave this PC through the SOLMEVIO email relay."));
 
     // The 60 and 30 are passed through as numbers to WatchTypeInfo.
     return new WatchTypeInfo(Type, "Email arrives (Microsoft 365)", "Email when a message matching a filter arrives in a Microsoft 365 mailbox.", 60, 30, fields, "Setup: in Microsoft Entra, register an app, add the Microsoft Graph APPLICATION permission Mail.Read, grant admin consent, and create a client secret. To limit it to one mailbox, add an Exchange application access policy. NotifyMeWhen never changes or deletes mail.");

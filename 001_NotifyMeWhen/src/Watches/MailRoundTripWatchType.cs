@@ -27,11 +27,11 @@ public sealed class MailRoundTripWatchType : IWatchType
    {
       System.Collections.Generic.List<WatchField> fields = MailCredentials.Fields();
       fields.Add(new WatchField("Recipient", "Send the test message to", "Text", "",
-            Help: "Leave empty to send to the mailbox above. Use another address only if it delivers into that mailbox (an alias or a group)."));
+            Hint: "Leave empty to send to the mailbox above. Use another address only if it delivers into that mailbox (an alias or a group)."));
       fields.Add(new WatchField("LateMinutes", "Alert when it has not arrived after (minutes)", "Number", "10", Min: 1, Max: 1440,
-            Help: "A test message is judged at the next check, so the alert comes at the first check after this time has passed."));
+            Hint: "A test message is judged at the next check, so the alert comes at the first check after this time has passed."));
       fields.Add(new WatchField("SlowMinutes", "Also alert when delivery takes longer than (minutes)", "Number", "0", Min: 0, Max: 1440,
-            Help: "0 turns this off. Must be less than the number above."));
+            Hint: "0 turns this off. Must be less than the number above."));
       return new WatchTypeInfo(Type, "Mail round trip", "Email when a test message sent through the SOLMEVIO email relay does not arrive in a mailbox in time, or arrives slowly.",
                                900, 600, fields,
                                $"Every check sends ONE small test message (subject starts with {SubjectPrefix}) from the SOLMEVIO email relay, so the mailbox must accept mail from it. The message holds no data about you. The mailbox is only read, never changed: test messages are NOT deleted and pile up (about 100 a day at the "
@@ -87,6 +87,7 @@ public sealed class MailRoundTripWatchType : IWatchType
 /// <summary>The runnable mail round trip check.</summary>
 public sealed class MailRoundTripRuntime : IWatchRuntime
 {
+   private const string SubjectPrefix = MailRoundTripWatchType.SubjectPrefix;
    private const string PendingKey = "rtPending";
    private const string SentKey = "rtSent";
    private const int MaxPending = 6;

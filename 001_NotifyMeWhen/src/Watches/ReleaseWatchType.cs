@@ -80,5 +80,5 @@ public sealed partial class ReleaseWatchType : IWatchType
     /// Exactly one slash, with 1 to 100 allowed characters on each side.
     /// </summary>
     [GeneratedRegex(@"^[A-Za-z0-9_.\-]{1,100}/[A-Za-z0-9_.\-]{1,100}\z", RegexOptions.None, 250)]
-    private static partial Regex RepoPattern();
+    internal static partial Regex RepoPattern();
 }

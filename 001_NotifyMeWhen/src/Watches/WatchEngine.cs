@@ -37,7 +37,7 @@ public sealed class WatchEngine : BackgroundService
     public WatchEngine(IServiceScopeFactory scopes)
     {
         _scopes = scopes;
-        // WatchMail.Sender = new RelayMailSender(scopes, null); // pending #12
+        WatchMail.Sender = new RelayMailSender(scopes, null);
     }
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)

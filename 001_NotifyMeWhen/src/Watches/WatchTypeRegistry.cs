@@ -20,7 +20,7 @@ public static class WatchTypeRegistry
         new ScheduledTaskWatchType(),
         new WebPortWatchType(),
         new RebootWatchType(),
-        // new EmailMatchWatchType(), // pending #12
+        new EmailMatchWatchType(),
         new FolderSizeWatchType(),
         new EventPresetWatchType(),
         new WindowsHealthWatchType(),
@@ -32,7 +32,7 @@ public static class WatchTypeRegistry
         new SqlAgQueueWatchType(),
         new SqlFailedLoginWatchType(),
         new SqlLogShippingWatchType(),
-        // new AzureDevOpsWatchType(), // pending #12
+        new AzureDevOpsWatchType(),
         new ReleaseWatchType(),
         new M365HealthWatchType(),
         new HeartbeatWatchType(),
@@ -65,8 +65,8 @@ public static class WatchTypeRegistry
         new DiskLatencyWatchType(),
         new SqlMailReplicationWatchType(),
         new SqlCompareWatchType(),
-        // new PublicIpWatchType(), // pending #12
-        // new GitHubWatchType(), // pending #12
+        new PublicIpWatchType(),
+        new GitHubWatchType(),
         // new MailDnsWatchType(), // pending #11
         new StoreWatchType(),
         // new CommandWatchType(), // pending #10
@@ -99,16 +99,16 @@ public static class WatchTypeRegistry
         new SqlErrorLogWatchType(),
         // new SqlPatchWatchType(), // pending #13
         // new HumioWatchType(), // pending #11
-        // new AzureWatchType(), // pending #12
+        new AzureWatchType(),
         // new JsonValueWatchType(), // pending #11
         // new FileValueWatchType(), // pending #10
-        // new MailRoundTripWatchType(), // pending #12
-        // new MailboxWatchType(), // pending #12
+        new MailRoundTripWatchType(),
+        new MailboxWatchType(),
         // new SyntheticLoginWatchType(), // pending #11
         new ActiveDirectoryAccountsWatchType(),
         new ActiveDirectoryReplicationWatchType(),
         new ReminderWatchType(),
-        // new WeatherWatchType(), // pending #12
+        new WeatherWatchType(),
         new ScheduledReportWatchType()
     ];
 

@@ -121,6 +121,25 @@ public sealed partial class WeatherWatchType : IWatchType
         return ParseFilters(s.Str("EventFilter"), out _);
     }
 
+    /// <summary>
+    /// The kind-of-alert filters, one per line, trimmed, blank lines and repeats (any case)
+    /// dropped: null when they are usable, the reason otherwise.
+    /// </summary>
+    public static string ParseFilters(string text, out List<string> filters)
+    {
+        filters = (text ?? string.Empty).Split(['\r', '\n'], StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries)
+            .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+        if (filters.Count > MaxFilters)
+        {
+            return $"Up to {MaxFilters} kinds of alert, one per line.";
+        }
+        if (filters.Any(f => f.Length > MaxFilterLength))
+        {
+            return $"Each kind of alert can be up to {MaxFilterLength} characters.";
+        }
+        return null;
+    }
+
     public IWatchRuntime CreateRuntime(WatchConfig config)
         => new WeatherRuntime(config, null, null);
 }
