@@ -101,8 +101,10 @@ public sealed class AzureRuntime : IWatchRuntime, IDisposable
                                          && !_ignore.Contains(kv.Key, StringComparer.OrdinalIgnoreCase)).ToList();
         var problems = watched.Where(kv => !kv.Value.Equals("running", StringComparison.OrdinalIgnoreCase))
             .Select(kv => $"{kv.Key}: {kv.Value}").ToList();
+        var stopped = problems.Count;
         problems.AddRange(_only.Where(n => !states.ContainsKey(n)).Select(n => $"{n}: not found"));
-        return ($"{problems.Count} of {watched.Count} virtual machine(s) not running", problems);
+        return ($"{stopped} of {watched.Count} virtual machine(s) not running"
+                + (problems.Count > stopped ? $", {problems.Count - stopped} not found" : string.Empty), problems);
     }
 
     /// <summary>The PowerState/... code of a virtual machine's instance view, "unknown" without one.</summary>
