@@ -78,18 +78,14 @@ public class CloudWatchTests
         var config = Config("email", Mail + ";" + filter);
         var body = """{"value":[]}""";
         var http = new Recorded(_ => body);
-        var runtime = new EmailMatchRuntime(config, http);
-        var ctx = Ctx(config);
-        Assert.StartsWith("Connected to alerts@contoso.com.", (await runtime.CheckAsync(ctx, DateTimeOffset.UtcNow, default)).Detail);
-
-        body = """
+        var (first, result) = await TwoChecks(new EmailMatchRuntime(config, http), config, () => body = """
             {"value":[
               {"id":"1","receivedDateTime":"2026-12-13T10:00:00Z","subject":"Invoice 1","from":{"emailAddress":{"name":"Bob","address":"bob@x.com"}},"hasAttachments":true,"isRead":false,"bodyPreview":"urgent"},
               {"id":"2","receivedDateTime":"2026-12-13T10:01:00Z","subject":"Invoice 2","from":{"emailAddress":{"address":"bob@x.com"}},"hasAttachments":false,"isRead":true,"bodyPreview":""},
               {"id":"3","receivedDateTime":"2026-12-13T10:02:00Z","subject":"invoice 3","from":{"emailAddress":{"address":"ann@x.com"}},"isRead":false},
               {"id":"4","receivedDateTime":"2026-12-13T10:03:00Z","subject":"Hello","from":{"emailAddress":{"address":"eve@x.com"}},"isRead":false}]}
-            """;
-        var result = await runtime.CheckAsync(ctx, DateTimeOffset.UtcNow, default);
+            """);
+        Assert.StartsWith("Connected to alerts@contoso.com.", first.Detail);
         Assert.Equal(("ALERT", summary), (result.State, result.Detail));
         Assert.StartsWith("https://graph.microsoft.com/v1.0/users/alerts%40contoso.com/mailFolders/inbox/messages?$filter=receivedDateTime%20ge%20", http.Urls.Last());
     }
@@ -138,17 +134,13 @@ public class CloudWatchTests
         var body = """{"value":[{"id":"EX1","service":"Exchange Online","title":"Mail delayed","status":"serviceDegradation","classification":"incident","isResolved":false}]}""";
         var http = new Recorded(_ => body);
         var config = Config("m365health", Creds);
-        var runtime = new M365HealthRuntime(config, http);
-        var ctx = Ctx(config);
-        Assert.Equal("OK", (await runtime.CheckAsync(ctx, DateTimeOffset.UtcNow, default)).State);
-
-        body = """
+        var (first, result) = await TwoChecks(new M365HealthRuntime(config, http), config, () => body = """
             {"value":[
               {"id":"EX1","service":"Exchange Online","title":"Mail delayed","status":"serviceRestored","classification":"incident","isResolved":true},
               {"id":"TM2","service":"Microsoft Teams","title":"Calls drop","status":"investigating","classification":"incident","isResolved":false},
               {"id":"SP3","service":"SharePoint Online","title":"Slow search","status":"investigating","classification":"advisory","isResolved":false}]}
-            """;
-        var result = await runtime.CheckAsync(ctx, DateTimeOffset.UtcNow, default);
+            """);
+        Assert.Equal("OK", first.State);
         Assert.Equal(new[] { "w: Microsoft 365 incident: Microsoft Teams", "w: Microsoft 365 issue resolved: Exchange Online" }, result.Events!.Select(e => e.Subject));
         Assert.Equal("https://graph.microsoft.com/v1.0/admin/serviceAnnouncement/issues?$top=100", http.Urls.Last());
     }
@@ -195,11 +187,8 @@ public class CloudWatchTests
             : pass == 0 ? """{"value":[{"pullRequestId":7,"reviewers":[{"id":"me-1","vote":0}]}]}"""
             : """{"value":[{"pullRequestId":7,"reviewers":[{"id":"me-1","vote":0}]},{"pullRequestId":8,"reviewers":[{"id":"me-1","vote":0}]},{"pullRequestId":9,"reviewers":[{"id":"me-1","vote":10},{"id":"other","vote":0}]}]}""");
         var config = Config("ado", "Organization=contoso;Project=Web;Pat=pat-1;Branch=;Mode=" + mode);
-        var runtime = new AzureDevOpsRuntime(config, http);
-        var ctx = Ctx(config);
-        Assert.StartsWith("Connected.", (await runtime.CheckAsync(ctx, DateTimeOffset.UtcNow, default)).Detail);
-        pass = 1;
-        var result = await runtime.CheckAsync(ctx, DateTimeOffset.UtcNow, default);
+        var (first, result) = await TwoChecks(new AzureDevOpsRuntime(config, http), config, () => pass = 1);
+        Assert.StartsWith("Connected.", first.Detail);
         Assert.Equal((state, summary), (result.State, result.Detail));
         Assert.StartsWith("https://dev.azure.com/contoso/", http.Urls.Last());
         Assert.Equal("Basic " + Convert.ToBase64String(":pat-1"u8.ToArray()), http.Authorization);
@@ -215,11 +204,9 @@ public class CloudWatchTests
         var versions = "\"1.0.0\",\"1.1.0\"";
         var http = new Recorded(_ => $$"""{"versions":[{{versions}}]}""");
         var config = Config("release", "Package=Newtonsoft.Json;IncludePrerelease=" + prerelease);
-        var runtime = new ReleaseRuntime(config, http);
-        var ctx = Ctx(config);
-        Assert.Equal("Latest version: 1.1.0. Watching for newer ones.", (await runtime.CheckAsync(ctx, DateTimeOffset.UtcNow, default)).Detail);
-        versions += $",\"{next}\"";
-        Assert.Equal(state, (await runtime.CheckAsync(ctx, DateTimeOffset.UtcNow, default)).State);
+        var (first, result) = await TwoChecks(new ReleaseRuntime(config, http), config, () => versions += $",\"{next}\"");
+        Assert.Equal("Latest version: 1.1.0. Watching for newer ones.", first.Detail);
+        Assert.Equal(state, result.State);
         Assert.Equal("https://api.nuget.org/v3-flatcontainer/newtonsoft.json/index.json", http.Urls.Last());
     }
 
@@ -232,12 +219,8 @@ public class CloudWatchTests
         var body = $$"""{"data":[{"id":"evt_1","created":{{now.AddHours(-1).ToUnixTimeSeconds()}}}],"has_more":false}""";
         var http = new Recorded(_ => body);
         var config = Config("stripe", $"Key=rk_test_abcdefghij12;IncludeAmounts=true;Mode={StripeWatchType.Failed}");
-        var runtime = new StripeRuntime(config, http);
-        var ctx = Ctx(config);
-        Assert.StartsWith("Connected to Stripe. 1 matching event(s)", (await runtime.CheckAsync(ctx, now, default)).Detail);
-
-        body = $$"""{"data":[{"id":"evt_2","created":{{now.AddSeconds(10).ToUnixTimeSeconds()}},"data":{"object":{"amount":{{amount}},"currency":"{{currency}}"} } }],"has_more":false}""";
-        var result = await runtime.CheckAsync(ctx, now.AddMinutes(2), default);
+        var (first, result) = await TwoChecks(new StripeRuntime(config, http), config, () => body = $$"""{"data":[{"id":"evt_2","created":{{now.AddSeconds(10).ToUnixTimeSeconds()}},"data":{"object":{"amount":{{amount}},"currency":"{{currency}}"} } }],"has_more":false}""");
+        Assert.StartsWith("Connected to Stripe. 1 matching event(s)", first.Detail);
         Assert.Equal(("ALERT", "1 new event(s)"), (result.State, result.Detail));
         Assert.Contains(total, Assert.Single(result.Events!).Html);
         Assert.Contains("types[]=payment_intent.payment_failed", http.Urls.Last());
@@ -256,11 +239,8 @@ public class CloudWatchTests
             : url.EndsWith("/status") ? (pass == 0 ? """{"status":"CommitStarted"}""" : """{"status":"CertificationFailed"}""")
             : """{"pendingApplicationSubmission":{"id":"1152921504"}}""");
         var config = Config("store", $"{Creds};AppId=9NBLGGH4NNS1;Mode={mode}");
-        var runtime = new StoreRuntime(config, http);
-        var ctx = Ctx(config);
-        Assert.Equal("OK", (await runtime.CheckAsync(ctx, DateTimeOffset.UtcNow, default)).State);
-        pass = 1;
-        var result = await runtime.CheckAsync(ctx, DateTimeOffset.UtcNow, default);
+        var (first, result) = await TwoChecks(new StoreRuntime(config, http), config, () => pass = 1);
+        Assert.Equal("OK", first.State);
         Assert.Equal((state, detail), (result.State, result.Detail));
         Assert.StartsWith("https://manage.devcenter.microsoft.com/v1.0/my/", http.Urls.Last());
     }
@@ -273,11 +253,8 @@ public class CloudWatchTests
         var runs = """{"id":1,"name":"CI","conclusion":"failure"}""";
         var http = new Recorded(_ => $$"""{"total_count":3,"workflow_runs":[{{runs}}]}""");
         var config = Config("github", "Repo=contoso/web;WorkflowContains=" + workflow);
-        var runtime = new GitHubRuntime(config, http);
-        var ctx = Ctx(config);
-        Assert.StartsWith("Connected.", (await runtime.CheckAsync(ctx, DateTimeOffset.UtcNow, default)).Detail);
-        runs = """{"id":2,"name":"CI","conclusion":"failure"},{"id":3,"name":"Deploy","conclusion":"success"},""" + runs;
-        var result = await runtime.CheckAsync(ctx, DateTimeOffset.UtcNow, default);
+        var (first, result) = await TwoChecks(new GitHubRuntime(config, http), config, () => runs = """{"id":2,"name":"CI","conclusion":"failure"},{"id":3,"name":"Deploy","conclusion":"success"},""" + runs);
+        Assert.StartsWith("Connected.", first.Detail);
         Assert.Equal((state, summary), (result.State, result.Detail));
         Assert.Equal("https://api.github.com/repos/contoso/web/actions/runs?status=completed&per_page=30", http.Urls.Last());
     }
@@ -323,6 +300,15 @@ public class CloudWatchTests
         var info = type.GetInfo();
         var normalized = WatchValidator.Normalize(config, info);
         return WatchValidator.Validate(normalized, info) ?? type.Validate(normalized);
+    }
+
+    /// <summary>Two checks sharing the watch's state; between them the recorded answers move on.</summary>
+    private static async Task<(WatchCheckResult First, WatchCheckResult Second)> TwoChecks(IWatchRuntime runtime, WatchConfig config, Action between)
+    {
+        var ctx = Ctx(config);
+        var first = await runtime.CheckAsync(ctx, DateTimeOffset.UtcNow, default);
+        between();
+        return (first, await runtime.CheckAsync(ctx, DateTimeOffset.UtcNow, default));
     }
 
     private static WatchContext Ctx(WatchConfig config) => new() { Config = config, State = new MemoryWatchStateStore() };
