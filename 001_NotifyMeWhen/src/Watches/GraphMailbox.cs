@@ -19,7 +19,7 @@ public sealed class GraphMailbox : IDisposable
         _client = new GraphAppClient(tenant, clientId, secret,
             "The app needs the Microsoft Graph application permission Mail.Read with admin consent, and access to this mailbox if an application access policy limits it.",
             handler,
-            $"Microsoft 365 has no mailbox '{mailbox}', or no folder '{folder}' in it.");
+            $"Microsoft 365 can't find the mailbox '{mailbox}' or the folder it reads ({folder}).");
     }
 
     public string Mailbox { get; }

@@ -282,6 +282,32 @@ public class CloudWatchTests
         Assert.Equal("https://api.weather.gov/alerts/active?point=39.768,-86.158", http.Urls.Last());
     }
 
+    /// <summary>A refusal from the service becomes a check error that says what to fix.</summary>
+    [Theory]
+    [InlineData("email", 404, "Microsoft 365 can't find the mailbox 'alerts@contoso.com' or the folder it reads (inbox).")]
+    [InlineData("m365health", 403, "Access denied (403). The app needs the Microsoft Graph application permission ServiceHealth.Read.All")]
+    [InlineData("azure", 404, "Azure found nothing there (404).")]
+    [InlineData("ado", 203, "Azure DevOps refused the personal access token (203).")]
+    [InlineData("github", 404, "GitHub has no project 'contoso/web'")]
+    [InlineData("weather", 404, "The National Weather Service only covers the United States")]
+    public async Task Cloud_refusals_become_errors_that_say_what_to_fix(string type, int status, string message)
+    {
+        var config = Config(type, $"{Mail};SubjectContains=x;SubscriptionId={Client};Organization=contoso;Project=Web;Pat=p;Repo=contoso/web;Latitude=1;Longitude=2");
+        var http = new Recorded(_ => """{"error":{"message":"no"}}""", (HttpStatusCode)status);
+        IWatchRuntime runtime = type switch
+        {
+            "email" => new EmailMatchRuntime(config, http),
+            "m365health" => new M365HealthRuntime(config, http),
+            "azure" => new AzureRuntime(config, http),
+            "ado" => new AzureDevOpsRuntime(config, http),
+            "github" => new GitHubRuntime(config, http),
+            _ => new WeatherRuntime(config, http),
+        };
+        var result = await runtime.CheckAsync(Ctx(config), DateTimeOffset.UtcNow, default);
+        Assert.Equal("Error", result.State);
+        Assert.StartsWith(message, result.Detail);
+    }
+
     private static WatchConfig Config(string type, string pairs)
     {
         var info = WatchTypeRegistry.Find(type)!.GetInfo();
@@ -314,7 +340,7 @@ public class CloudWatchTests
     private static WatchContext Ctx(WatchConfig config) => new() { Config = config, State = new MemoryWatchStateStore() };
 
     /// <summary>Hands back a recorded answer for each request (a token for Microsoft sign-in) and notes where it went.</summary>
-    private sealed class Recorded(Func<string, string> answer) : HttpMessageHandler
+    private sealed class Recorded(Func<string, string> answer, HttpStatusCode status = HttpStatusCode.OK) : HttpMessageHandler
     {
         public List<string> Urls { get; } = [];
         public string? Authorization { get; private set; }
@@ -322,13 +348,13 @@ public class CloudWatchTests
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
         {
             var url = request.RequestUri!.OriginalString;
-            var body = url.StartsWith("https://login.microsoftonline.com/") ? """{"access_token":"t","expires_in":3600}""" : answer(url);
-            if (!url.StartsWith("https://login.microsoftonline.com/"))
+            if (url.StartsWith("https://login.microsoftonline.com/"))
             {
-                Urls.Add(url);
-                Authorization = request.Headers.Authorization?.ToString();
+                return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent("""{"access_token":"t","expires_in":3600}""") });
             }
-            return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(body) });
+            Urls.Add(url);
+            Authorization = request.Headers.Authorization?.ToString();
+            return Task.FromResult(new HttpResponseMessage(status) { Content = new StringContent(answer(url)) });
         }
     }
 
