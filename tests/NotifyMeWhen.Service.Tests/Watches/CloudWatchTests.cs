@@ -401,3 +401,23 @@ public class CloudWatchTests
         public void Dispose() => _listener.Close();
     }
 }
+
+/// <summary>The mail round trip's test message leaves the way alerts do: through the outbox to the relay, at most six an hour per watch.</summary>
+[Collection("Service")]
+public class CloudMailRelayTests(ServiceFactory service)
+{
+    [Fact]
+    public async Task Round_trip_messages_go_to_the_relay_outbox_six_an_hour()
+    {
+        Assert.NotNull(service.Client());
+        var subject = MailRoundTripWatchType.SubjectPrefix + " " + Guid.NewGuid();
+        var watch = Guid.NewGuid().ToString();
+        var outcomes = new List<MailSendOutcome>();
+        for (var i = 0; i < 7; i++)
+        {
+            outcomes.Add(await WatchMail.Sender!.SendAsync(watch, "ops@example.com", subject, "<p>test</p>", DateTimeOffset.UtcNow, default));
+        }
+        Assert.Equal([.. Enumerable.Repeat(MailSendOutcome.Queued, 6), MailSendOutcome.Throttled], outcomes);
+        Assert.Equal(6, Outbox.Count(subject));
+    }
+}
