@@ -86,7 +86,7 @@ namespace NotifyMeWhen
         // Hydrate the typed shared settings from the host config section.
         public static void AssignSettings_AppConfig(IConfigurationSection s)
         {
-            Settings.x.ServiceAPIPort = int.TryParse(s["ServiceAPIPort"], out var p) ? p : 0;
+            Settings.x.ServiceAPIPort = int.TryParse(s["ServiceAPIPort"], out var p) ? p : Settings.x.ServiceAPIPort;
             Settings.x.emailO365_SenderEmail = s["emailO365_SenderEmail"] ?? string.Empty;
             Settings.x.emailO365_TenantId = s["emailO365_TenantId"] ?? string.Empty;
             Settings.x.emailO365_ClientId = s["emailO365_ClientId"] ?? string.Empty;
@@ -284,8 +284,10 @@ namespace NotifyMeWhen
         /// </summary>
         public static void SaveServicePortToRegistry(int port)
         {
-            // The registry exists only on Windows; elsewhere the port is not persisted.
-            if (Environment.OSVersion.Platform != PlatformID.Win32NT) return;
+#if NET
+            // .NET has the registry only on Windows; elsewhere the port is not persisted.
+            if (!OperatingSystem.IsWindows()) return;
+#endif
             try
             {
                 using (var key = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\NotifyMeWhen"))
