@@ -11,7 +11,9 @@ public sealed record WatchTypeInfo(
     int DefaultCheckSeconds,
     int MinCheckSeconds,
     List<WatchField> Fields,
-    string? Notice = null)
+    string? Notice = null,
+    int? DefaultTimeoutSeconds = null,
+    int? DefaultCooldownMinutes = null)
 {
     /// <summary>The shortest check interval any watch type offers.</summary>
     public const int MinimumIntervalSeconds = 30;

@@ -3,9 +3,11 @@ using System.Net;
 namespace NotifyMeWhen.Watches;
 
 /// <summary>One HTTP answer read in full: its status, body and how long the server asked us to wait.</summary>
-public sealed record HttpAnswer(HttpStatusCode Status, string Body, int? RetryAfterSeconds = null)
+public sealed record HttpAnswer(HttpStatusCode Status, string Body, int? RetryAfterSeconds = null, Uri? Location = null)
 {
     public bool IsSuccess => (int)Status is >= 200 and <= 299;
+
+    public bool IsRedirect => (int)Status is >= 300 and <= 399;
 }
 
 /// <summary>
@@ -44,7 +46,7 @@ public static class BoundedHttp
             var retry = response.Headers.RetryAfter;
             int? wait = retry?.Delta is { } d ? (int)d.TotalSeconds
                 : retry?.Date is { } at ? Math.Max(0, (int)(at - DateTimeOffset.UtcNow).TotalSeconds) : null;
-            return new HttpAnswer(response.StatusCode, body, wait);
+            return new HttpAnswer(response.StatusCode, body, wait, response.Headers.Location);
         }
         catch (HttpRequestException ex)
         {

@@ -40,28 +40,28 @@ public sealed partial class HumioWatchType : IWatchType
         Type,
         "Log search (Humio / Falcon LogScale) finds something",
         "Email when a LogScale search returns results, too few results, or a number that passes your limit.",
-        DefaultTimeoutSeconds: 300, MinimumCheckInterval: 60,
+        DefaultCheckSeconds: 300, MinCheckSeconds: 60, DefaultTimeoutSeconds: 300,
         Fields:
         [
-            new WatchField("Url", "Service address", "Text", ReadOnly: true,
-                HelpText: "The web address of your LogScale, starting with https://, for example https://logscale.yourcompany.com"),
-            new WatchField("Repository", "Repository", "Text", ReadOnly: true,
-                HelpText: "The repository to search. Letters, digits, - and _ only."),
-            new WatchField("Token", "API token", "Password", ReadOnly: true,
-                HelpText: "A LogScale API token that can search this repository. Stored encrypted on this PC and never shown again."),
+            new WatchField("Url", "Service address", "Text", Required: true,
+                Hint: "The web address of your LogScale, starting with https://, for example https://logscale.yourcompany.com"),
+            new WatchField("Repository", "Repository", "Text", Required: true,
+                Hint: "The repository to search. Letters, digits, - and _ only."),
+            new WatchField("Token", "API token", "Password", Required: true,
+                Hint: "A LogScale API token that can search this repository. Stored encrypted on this PC and never shown again."),
             new WatchField("Query", "Search", "MultiLine",
-                HelpText: "LogScale query text, up to 2000 characters, for example  #type=error | count()", ReadOnly: true),
-            new WatchField("LookBackMinutes", "Look back (minutes)", "Number", Default: "15", MinValue: 1, MaxValue: 1440,
-                HelpText: "How far back each check searches."),
+                Hint: "LogScale query text, up to 2000 characters, for example  #type=error | count()", Required: true),
+            new WatchField("LookBackMinutes", "Look back (minutes)", "Number", Default: "15", Min: 1, Max: 1440,
+                Hint: "How far back each check searches."),
             new WatchField("Mode", "Email me when", "Choice", AtLeast, Modes.ToList()),
-            new WatchField("Threshold", "N", "Number", Default: "1", MinValue: 1, MaxValue: 1000000),
+            new WatchField("Threshold", "N", "Number", Default: "1", Min: 1, Max: 1000000),
             new WatchField("FieldName", "Field to read (for the third choice)", "Text",
-                HelpText: "The name of a number in the first result, for example _count when the search ends in | count()."),
-            new WatchField("ConsecutiveChecks", "Must be true for (checks in a row)", "Number", Default: "1", MinValue: 1, MaxValue: 100),
+                Hint: "The name of a number in the first result, for example _count when the search ends in | count()."),
+            new WatchField("ConsecutiveChecks", "Must be true for (checks in a row)", "Number", Default: "1", Min: 1, Max: 100),
             new WatchField("IncludeSamples", "Include up to 3 example events in the email", "Bool", "false",
-                HelpText: "Log lines can hold customer data and leave this PC through the SOLMEVIO email relay. Off: the email gives only the counts and the limit.")
+                Hint: "Log lines can hold customer data and leave this PC through the SOLMEVIO email relay. Off: the email gives only the counts and the limit.")
         ],
-        HelpText: "Create a LogScale personal API token (or a repository token) that may search the repository; " +
+        Notice: "Create a LogScale personal API token (or a repository token) that may search the repository; " +
                   "nothing is changed in LogScale. A search that ends in | count() returns one row whose number is " +
                   "in the field _count: use the third choice with that field name. If the search returns more than " +
                   "4 MB the watch can't read it: end it with | count() or | head(100). Events are counted up to 10,000.");

@@ -25,22 +25,37 @@ public sealed partial class PingQualityWatchType : IWatchType
         Type,
         "Ping: packet loss and latency",
         "Email when a host answers pings but the connection is poor: too many lost replies or slow responses.",
-        DefaultIntervalSeconds: 60,
+        DefaultCheckSeconds: 60,
+        MinCheckSeconds: WatchTypeInfo.MinimumIntervalSeconds,
         DefaultTimeoutSeconds: 10,
-        new List<WatchField>
+        Fields: new List<WatchField>
         {
             new("Host", "Host name or IP address", Required: true),
             new("Probes", "Pings per check", "Number", Default: "10", Min: 2, Max: 50),
             new("TimeoutMs", "Wait for each reply (ms)", "Number", Default: "1000", Min: 100, Max: 10000),
             new("MaxLossPercent", "Alert at packet loss of (%)", "Number", Default: "20", Min: 1, Max: 100),
             new("MaxLatencyMs", "Alert when the average reply is slower than (ms)", "Number", Default: "150", Min: 0, Max: 60000,
-                Help: "0 turns the latency check off."),
+                Hint: "0 turns the latency check off."),
             new("ConsecutiveChecks", "Must be true for (checks in a row)", "Number", Default: "2", Min: 1, Max: 100,
-                Help: "Alerts once when the connection has been poor this many checks in a row, and once when "
+                Hint: "Alerts once when the connection has been poor this many checks in a row, and once when "
                     + "it recovers."),
         },
-        Note: "Each check sends a short burst of pings, so it takes a few seconds. Some networks block pings; a "
+        Notice: "Each check sends a short burst of pings, so it takes a few seconds. Some networks block pings; a "
             + "host that never answers shows as 100% loss.");
+
+    public string? Validate(WatchConfig config)
+    {
+        var host = new WatchSettings(config).Str("Host").Trim();
+        if (host.Length == 0) return "Enter the host name or IP address to ping.";
+        try
+        {
+            return HostPattern().IsMatch(host) ? null : "The host can only contain letters, digits and . : _ - (up to 253).";
+        }
+        catch (RegexMatchTimeoutException)
+        {
+            return "The host can only contain letters, digits and . : _ - (up to 253).";
+        }
+    }
 
     public IWatchRuntime CreateRuntime(WatchConfig config) => new PingQualityRuntime(config);
 }

@@ -65,6 +65,29 @@ public static partial class SnmpCodec
     public static string FormatOid(IEnumerable<uint> arcs) => string.Join('.', arcs);
 
     /// <summary>
+    /// Reads a dotted OID under 1.3.6.1 (a leading dot is allowed), at most MaxArcs numbers. Null
+    /// when it reads, otherwise what is wrong with it; arcs is set only on the null path.
+    /// </summary>
+    public static string? TryParseOid(string text, out uint[] arcs)
+    {
+        arcs = Array.Empty<uint>();
+        var trimmed = (text ?? string.Empty).Trim();
+        if (trimmed.StartsWith('.')) trimmed = trimmed[1..];
+        var parts = trimmed.Split('.');
+        if (parts.Length > MaxArcs) return $"has more than {MaxArcs} numbers.";
+        var parsed = new uint[parts.Length];
+        for (var i = 0; i < parts.Length; i++)
+        {
+            if (!uint.TryParse(parts[i], NumberStyles.None, CultureInfo.InvariantCulture, out parsed[i]))
+                return "must be numbers separated by dots, like 1.3.6.1.2.1.1.3.0.";
+        }
+        if (parsed.Length < 5 || parsed[0] != 1 || parsed[1] != 3 || parsed[2] != 6 || parsed[3] != 1)
+            return "must start with 1.3.6.1 and go on below it.";
+        arcs = parsed;
+        return null;
+    }
+
+    /// <summary>
     /// Definite-length BER form. Below 128 the length is one byte; otherwise 0x81 or 0x82 says how
     /// many length bytes follow. Lengths are never over 65535 here, so two bytes suffice.
     /// </summary>

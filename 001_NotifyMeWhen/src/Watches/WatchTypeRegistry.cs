@@ -25,7 +25,7 @@ public static class WatchTypeRegistry
         new EventPresetWatchType(),
         new WindowsHealthWatchType(),
         new SystemLoadWatchType(),
-        // new PingQualityWatchType(), // pending #11
+        new PingQualityWatchType(),
         new SqlDatabaseStateWatchType(),
         new SqlFileSizeWatchType(),
         new SqlLongRunningJobWatchType(),
@@ -37,8 +37,8 @@ public static class WatchTypeRegistry
         new M365HealthWatchType(),
         new HeartbeatWatchType(),
         // new DiskForecastWatchType(), // pending #10
-        // new TimeDriftWatchType(), // pending #11
-        // new NetworkShareWatchType(), // pending #11
+        new TimeDriftWatchType(),
+        new NetworkShareWatchType(),
         new RabbitMqWatchType(),
         new StripeWatchType(),
         new StatusPageWatchType(),
@@ -67,7 +67,7 @@ public static class WatchTypeRegistry
         new SqlCompareWatchType(),
         // new PublicIpWatchType(), // pending #12
         // new GitHubWatchType(), // pending #12
-        // new MailDnsWatchType(), // pending #11
+        new MailDnsWatchType(),
         new StoreWatchType(),
         // new CommandWatchType(), // pending #10
         new LocalAccountsWatchType(),
@@ -86,8 +86,8 @@ public static class WatchTypeRegistry
         new PagefileWatchType(),
         new TcpPortWatchType(),
         new DnsRecordWatchType(),
-        // new SnmpWatchType(), // pending #11
-        // new LanScanWatchType(), // pending #11
+        new SnmpWatchType(),
+        new LanScanWatchType(),
         new DhcpScopeWatchType(),
         new SqlMemoryGrantWatchType(),
         new SqlLoginsWatchType(),
@@ -98,13 +98,13 @@ public static class WatchTypeRegistry
         new SqlVersionWatchType(),
         new SqlErrorLogWatchType(),
         // new SqlPatchWatchType(), // pending #13
-        // new HumioWatchType(), // pending #11
+        new HumioWatchType(),
         // new AzureWatchType(), // pending #12
-        // new JsonValueWatchType(), // pending #11
+        new JsonValueWatchType(),
         // new FileValueWatchType(), // pending #10
         // new MailRoundTripWatchType(), // pending #12
         // new MailboxWatchType(), // pending #12
-        // new SyntheticLoginWatchType(), // pending #11
+        new SyntheticLoginWatchType(),
         new ActiveDirectoryAccountsWatchType(),
         new ActiveDirectoryReplicationWatchType(),
         new ReminderWatchType(),
