@@ -3,11 +3,11 @@ namespace NotifyMeWhen.Watches;
 /// <summary>Text from a cloud service's answer, made safe to show.</summary>
 public static class CloudText
 {
-    /// <summary>Every occurrence of each secret (non-empty ones) replaced by ***, ignoring case.</summary>
+    /// <summary>Every occurrence of each secret (non-empty ones) replaced by ***.</summary>
     public static string Redact(string text, params string[] secrets)
     {
         foreach (var secret in secrets.Where(s => !string.IsNullOrEmpty(s)).OrderByDescending(s => s.Length))
-            text = text.Replace(secret, "***", StringComparison.OrdinalIgnoreCase);
+            text = text.Replace(secret, "***", StringComparison.Ordinal);
         return text;
     }
 }

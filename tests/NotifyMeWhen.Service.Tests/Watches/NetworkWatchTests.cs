@@ -17,34 +17,29 @@ public class NetworkWatchTests(ServiceFactory service, NetworkWatchTests.LocalSe
 {
     private static readonly string[] Recipients = ["ops@example.com"];
 
-    /// <summary>Good input: each type checks the thing the test started and says what it found.</summary>
+    /// <summary>
+    /// Each type checks the thing the test started and says what it found; then a harmless mistake,
+    /// which the form refuses (400) or the check reports.
+    /// </summary>
     [Theory]
-    [InlineData("web", "Target={http}/health;ExpectText=all good", "OK", "")]
-    [InlineData("tcpport", "Targets=127.0.0.1:{tcp}", "OK", "")]
+    [InlineData("web", "Target={http}/health;ExpectText=all good", "OK", "HTTP 200, contains \"all good\"")]
+    [InlineData("tcpport", "Targets=127.0.0.1:{tcp}", "OK", "1 of 1 answering")]
     [InlineData("ping.quality", "Host=127.0.0.1;Probes=2", "OK", "0% lost")]
-    [InlineData("dnsrecord", "Names=shop.nmw.test;Resolver=127.0.0.1", "OK", "")]
+    [InlineData("dnsrecord", "Names=shop.nmw.test;Resolver=127.0.0.1", "OK", "1 name(s), 1 A record(s)")]
     [InlineData("maildns", "Domain=nmw.test;DnsServer=127.0.0.1", "OK", "SPF and DMARC records are in place")]
     [InlineData("timedrift", "Server=127.0.0.1:{sntp}", "OK", "s behind 127.0.0.1")]
     [InlineData("networkshare", "Path={folder}", "OK", "can be opened")]
-    [InlineData("snmp", "Host=127.0.0.1;Port={snmp};Community=public;Oids=1.3.6.1.2.1.1.3.0 > 5 Uptime", "OK", "")]
-    [InlineData("lanscan", "", "OK", "")]
+    [InlineData("snmp", "Host=127.0.0.1;Port={snmp};Community=public;Oids=1.3.6.1.2.1.1.3.0 > 5 Uptime", "OK", "Uptime = 12345")]
+    [InlineData("lanscan", "", "OK", "device(s) right now")]
     [InlineData("adapter", "", "OK", "")]
     [InlineData("netconfig", "", "OK", "")]
     [InlineData("statuspage", "Url={http}", "ALERT", "1 open incident(s)")]
-    [InlineData("pagechange", "Url={http}/page", "OK", "")]
+    [InlineData("pagechange", "Url={http}/page", "OK", "15 characters of text")]
     [InlineData("jsonvalue", "Url={http}/value.json;Path=queue.items[1].depth;Value=5", "ALERT", "queue.items[1].depth = 7")]
     [InlineData("synthetic", "Url={http}/login;CheckUrl={http}/home;UserName=alice;Password=secret;MustContain=Welcome alice", "OK", "Signed in and checked the page")]
-    [InlineData("rabbitmq", "Url={http};UserName=watcher;Password=secret", "OK", "")]
-    public async Task Type_checks_what_the_test_started(string type, string settings, string state, string detail)
-    {
-        var result = await TestAsync(type, settings);
-        Assert.True(result.State == state, $"{type}: {result.State} {result.Detail} {result.Error}");
-        Assert.Contains(detail, result.Detail ?? result.Error);
-    }
-
-    /// <summary>A harmless mistake: the form refuses it (400) or the check says what went wrong.</summary>
-    [Theory]
-    [InlineData("web", "Target=http://127.0.0.1:{closed}/;FailuresToAlert=1", "ALERT", "")]
+    [InlineData("rabbitmq", "Url={http};UserName=watcher;Password=secret", "OK", "1 queue(s) checked; no problems")]
+    // A harmless mistake each:
+    [InlineData("web", "Target=http://127.0.0.1:{closed}/;FailuresToAlert=1", "ALERT", "Connection refused")]
     [InlineData("ping.quality", "Host=bad host!", "400", "The host can only contain")]
     [InlineData("jsonvalue", "Url=", "400", "'Web address' is required.")]
     [InlineData("jsonvalue", "Url={http}/value.json;Path=queue.items[9].depth;Value=5", "Error", "no value at")]
@@ -55,8 +50,8 @@ public class NetworkWatchTests(ServiceFactory service, NetworkWatchTests.LocalSe
     [InlineData("synthetic", "Url={http}/login;CheckUrl={http}/home;UserName=alice;Password=wrong;MustContain=Welcome alice;ConsecutiveFailures=1", "ALERT", "Failed at text on the check page")]
     [InlineData("humio", "Url=http://127.0.0.1/;Repository=r;Token=tokentoken;Query=x", "400", "https://")]
     [InlineData("statuspage", "Url={http}/page", "Error", "doesn't look like a Statuspage.io status page")]
-    [InlineData("rabbitmq", "Url={http};UserName=watcher;Password=wrong", "Error", "")]
-    public async Task Type_reports_a_mistake(string type, string settings, string state, string detail)
+    [InlineData("rabbitmq", "Url={http};UserName=watcher;Password=wrong", "Error", "didn't accept the user name and password")]
+    public async Task Type_checks_what_the_test_started_and_reports_mistakes(string type, string settings, string state, string detail)
     {
         var result = await TestAsync(type, settings);
         Assert.True(result.State == state, $"{type}: {result.State} {result.Detail} {result.Error}");
