@@ -42,7 +42,7 @@ public sealed class JsonValueWatchType : IWatchType
         var s = new WatchSettings(config);
         var url = ValueUrl.Check(s.Str("Url"));
         if (url is not null) return url;
-        var path = JsonPathReader.TryParse(s.Str("Path"), out _);
+        var path = JsonPathReader.Parse(s.Str("Path"), out _);
         if (path is not null) return path;
         var op = s.ChoiceIndex("Operator", Operators);
         if (op < 0) return "Choose when to be emailed.";
@@ -65,7 +65,7 @@ public sealed class JsonValueRuntime(WatchConfig config, HttpMessageHandler? han
     {
         var url = _s.Str("Url").Trim();
         if (ValueUrl.Check(url) is { } badUrl) return WatchCheckResult.Error(badUrl);
-        if (JsonPathReader.TryParse(_s.Str("Path"), out var segments) is { } badPath) return WatchCheckResult.Error(badPath);
+        if (JsonPathReader.Parse(_s.Str("Path"), out var segments) is { } badPath) return WatchCheckResult.Error(badPath);
         var op = _s.Str("Operator", JsonValueWatchType.Above);
         var limit = _s.Str("Value").Trim();
 

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Text;
 using System.Text.Json;
 using NotifyMeWhen.Monitoring;
 using NotifyMeWhen.Watches;
@@ -71,7 +70,7 @@ public class NetworkRuleTests
     [InlineData("items[x]", "{}", "(bad path)")]
     public void Json_path_finds_the_value(string path, string json, string expected)
     {
-        if (JsonPathReader.TryParse(path, out var segments) is not null) { Assert.Equal("(bad path)", expected); return; }
+        if (JsonPathReader.Parse(path, out var segments) is not null) { Assert.Equal("(bad path)", expected); return; }
         using var document = JsonDocument.Parse(json);
         Assert.Equal(expected, JsonPathReader.TryGet(document.RootElement, segments, out var value) ? JsonPathReader.ToText(value) : "(missing)");
     }
@@ -125,31 +124,5 @@ public class NetworkRuleTests
         static string[] Split(string text) => text.Split('|', StringSplitOptions.RemoveEmptyEntries);
         var problems = MailDnsRuntime.Problems(Split(domainTxt), Split(dmarcTxt));
         Assert.Equal(Split(expected), problems.Select((p, i) => p[..Math.Min(p.Length, Split(expected)[i].Length)]));
-    }
-
-    /// <summary>The LogScale search is posted to the repository's query endpoint with the token, and the first result's field is judged.</summary>
-    [Fact]
-    public async Task Humio_search_reads_the_first_result_field()
-    {
-        var config = Config("humio", ("Url", "https://logs.example.test/"), ("Repository", "app-logs"), ("Token", "tok-12345678"),
-            ("Query", "#type=error | count()"), ("Mode", HumioWatchType.FieldAtLeast), ("FieldName", "_count"), ("Threshold", "10"));
-        Assert.Null(WatchTypeRegistry.Find("humio")!.Validate(config));
-        var handler = new Answer("""[{"_count":"12"}]""");
-        using var runtime = new HumioRuntime(config, handler);
-        var result = await runtime.CheckAsync(Context(config), DateTimeOffset.UtcNow, CancellationToken.None);
-        Assert.Equal("ALERT", result.State);
-        Assert.Equal("_count = 12 in the last 15 min (limit 10)", result.Detail);
-        Assert.Equal("https://logs.example.test/api/v1/repositories/app-logs/query Bearer tok-12345678", handler.Seen);
-    }
-
-    private sealed class Answer(string json) : HttpMessageHandler
-    {
-        public string? Seen;
-
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
-        {
-            Seen = $"{request.RequestUri} {request.Headers.Authorization}";
-            return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(json, Encoding.UTF8, "application/json") });
-        }
     }
 }

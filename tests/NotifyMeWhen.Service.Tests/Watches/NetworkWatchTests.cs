@@ -38,6 +38,7 @@ public class NetworkWatchTests(ServiceFactory service, NetworkWatchTests.LocalSe
     [InlineData("jsonvalue", "Url={http}/value.json;Path=queue.items[1].depth;Value=5", "ALERT", "queue.items[1].depth = 7")]
     [InlineData("synthetic", "Url={http}/login;CheckUrl={http}/home;UserName=alice;Password=secret;MustContain=Welcome alice", "OK", "Signed in and checked the page")]
     [InlineData("rabbitmq", "Url={http};UserName=watcher;Password=secret", "OK", "1 queue(s) checked; no problems")]
+    [InlineData("humio", "Url={http};Repository=app;Token=tok-12345678;Query=#type=error | count();Mode=first result field is at least N;FieldName=_count;Threshold=10", "ALERT", "_count = 12 in the last 15 min (limit 10)")]
     // A harmless mistake each:
     [InlineData("web", "Target=http://127.0.0.1:{closed}/;FailuresToAlert=1", "ALERT", "Connection refused")]
     [InlineData("ping.quality", "Host=bad host!", "400", "The host can only contain")]
@@ -48,7 +49,8 @@ public class NetworkWatchTests(ServiceFactory service, NetworkWatchTests.LocalSe
     [InlineData("networkshare", "Path={folder}/missing;ConsecutiveChecks=1", "ALERT", "can't be opened")]
     [InlineData("snmp", "Host=127.0.0.1;Port={snmp};Community=public;Oids=1.2.3 > 5", "400", "must start with 1.3.6.1")]
     [InlineData("synthetic", "Url={http}/login;CheckUrl={http}/home;UserName=alice;Password=wrong;MustContain=Welcome alice;ConsecutiveFailures=1", "ALERT", "Failed at text on the check page")]
-    [InlineData("humio", "Url=http://127.0.0.1/;Repository=r;Token=tokentoken;Query=x", "400", "https://")]
+    [InlineData("humio", "Url=http://logs.example.test/;Repository=app;Token=tok-12345678;Query=x", "400", "must start with https://")]
+    [InlineData("humio", "Url={http};Repository=app;Token=tok-wrong-1;Query=x", "Error", "didn't accept the API token")]
     [InlineData("statuspage", "Url={http}/page", "Error", "doesn't look like a Statuspage.io status page")]
     [InlineData("rabbitmq", "Url={http};UserName=watcher;Password=wrong", "Error", "didn't accept the user name and password")]
     public async Task Type_checks_what_the_test_started_and_reports_mistakes(string type, string settings, string state, string detail)
@@ -146,6 +148,9 @@ public class NetworkWatchTests(ServiceFactory service, NetworkWatchTests.LocalSe
                     "/api/queues/%2F" when c.Request.Headers["Authorization"] == "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("watcher:secret"))
                         => (200, """[{"name":"orders","messages":5,"consumers":1}]"""),
                     "/api/queues/%2F" => (401, """{"error":"not_authorised"}"""),
+                    "/api/v1/repositories/app/query" when c.Request.Headers["Authorization"] == "Bearer tok-12345678" && body.Contains("\"start\":\"15m\"")
+                        => (200, """[{"_count":"12"}]"""),
+                    "/api/v1/repositories/app/query" => (401, ""),
                     "/login" when c.Request.HttpMethod == "POST" && body == "token=t1&username=alice&password=secret" => (302, "/home"),
                     "/login" => (200, """<form method="post" action="/login"><input type="hidden" name="token" value="t1"><input name="username"><input type="password" name="password"></form>"""),
                     "/home" => (200, signedIn ? "Welcome alice" : "Please sign in"),
