@@ -61,6 +61,18 @@ public class NetworkRuleTests
         Assert.Equal(["aa:bb:cc:dd:ee:01=192.168.1.9"], devices.Select(d => $"{d.Key}={d.Value}"));
     }
 
+    /// <summary>An active look pings the subnet's host addresses only (no network or broadcast address), at most 1,024 of them.</summary>
+    [Theory]
+    [InlineData("10.0.0.5", "255.255.255.252", "10.0.0.5 10.0.0.6", 2)]
+    [InlineData("10.0.0.5", "255.255.255.254", "", 0)]
+    [InlineData("10.1.2.3", "255.255.0.0", "10.1.0.1 10.1.0.2", 1024)]
+    public void Lan_sweep_covers_the_host_addresses(string address, string mask, string first, int count)
+    {
+        var hosts = LanScanProbe.HostsOf(new LocalSubnet(IPAddress.Parse(address), IPAddress.Parse(mask))).ToList();
+        Assert.Equal(first, string.Join(' ', hosts.Take(2)));
+        Assert.Equal(count, hosts.Count);
+    }
+
     [Theory]
     [InlineData("data.items[1].status", """{"data":{"items":[{"status":"a"},{"status":"b"}]}}""", "b")]
     [InlineData("$.count", """{"count":12.50}""", "12.50")]
@@ -113,6 +125,22 @@ public class NetworkRuleTests
         var result = await runtime.CheckAsync(Context(config), DateTimeOffset.UtcNow, CancellationToken.None);
         Assert.Equal(state, result.State);
         Assert.StartsWith(summary, result.Detail);
+    }
+
+    /// <summary>The offset is the server's time less this PC's, halfway through the round trip; only a server reply counts.</summary>
+    [Theory]
+    [InlineData(120, 0x24, "120")]
+    [InlineData(-45, 0x24, "-45")]
+    [InlineData(0, 0x23, "not a reply")]
+    public void Time_drift_offset(int serverAheadSeconds, byte mode, string expected)
+    {
+        var now = DateTime.UtcNow;
+        var reply = NetworkWatchTests.LocalServers.Sntp(now.AddSeconds(serverAheadSeconds));
+        reply[0] = mode;
+        string offset;
+        try { offset = Math.Round(TimeDriftRuntime.Offset(reply, now, now).TotalSeconds).ToString(); }
+        catch (WatchCheckException) { offset = "not a reply"; }
+        Assert.Equal(expected, offset);
     }
 
     [Theory]

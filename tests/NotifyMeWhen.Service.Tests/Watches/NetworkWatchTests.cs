@@ -110,7 +110,7 @@ public class NetworkWatchTests(ServiceFactory service, NetworkWatchTests.LocalSe
             var closed = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
             ClosedPort = ((IPEndPoint)closed.Client.LocalEndPoint!).Port;
             closed.Dispose();
-            SntpPort = Udp(0, _ => Sntp());
+            SntpPort = Udp(0, _ => Sntp(DateTime.UtcNow));
             SnmpPort = Udp(0, Snmp);
             Udp(53, Dns);
             File.WriteAllText(Path.Combine(Folder, "a.txt"), "a");
@@ -168,13 +168,13 @@ public class NetworkWatchTests(ServiceFactory service, NetworkWatchTests.LocalSe
             }
         }
 
-        /// <summary>An SNTP server reply (mode 4) carrying this machine's time as received and sent.</summary>
-        private static byte[] Sntp()
+        /// <summary>An SNTP server reply (mode 4) carrying the time given as received and sent.</summary>
+        public static byte[] Sntp(DateTime at)
         {
             var reply = new byte[48];
             reply[0] = 0x24;
             reply[1] = 1;
-            var since = DateTime.UtcNow - new DateTime(1900, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+            var since = at - new DateTime(1900, 1, 1, 0, 0, 0, DateTimeKind.Utc);
             var stamp = ((ulong)since.TotalSeconds << 32) | (ulong)((since.TotalSeconds % 1) * uint.MaxValue);
             System.Buffers.Binary.BinaryPrimitives.WriteUInt64BigEndian(reply.AsSpan(32), stamp);
             System.Buffers.Binary.BinaryPrimitives.WriteUInt64BigEndian(reply.AsSpan(40), stamp);
