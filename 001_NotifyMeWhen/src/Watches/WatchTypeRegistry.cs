@@ -25,7 +25,7 @@ public static class WatchTypeRegistry
         new EventPresetWatchType(),
         new WindowsHealthWatchType(),
         new SystemLoadWatchType(),
-        // new PingQualityWatchType(), // pending #11
+        new PingQualityWatchType(),
         new SqlDatabaseStateWatchType(),
         new SqlFileSizeWatchType(),
         new SqlLongRunningJobWatchType(),
@@ -37,8 +37,8 @@ public static class WatchTypeRegistry
         new M365HealthWatchType(),
         new HeartbeatWatchType(),
         new DiskForecastWatchType(),
-        // new TimeDriftWatchType(), // pending #11
-        // new NetworkShareWatchType(), // pending #11
+        new TimeDriftWatchType(),
+        new NetworkShareWatchType(),
         new RabbitMqWatchType(),
         new StripeWatchType(),
         new StatusPageWatchType(),
@@ -67,7 +67,7 @@ public static class WatchTypeRegistry
         new SqlCompareWatchType(),
         new PublicIpWatchType(),
         new GitHubWatchType(),
-        // new MailDnsWatchType(), // pending #11
+        new MailDnsWatchType(),
         new StoreWatchType(),
         new CommandWatchType(),
         new LocalAccountsWatchType(),
@@ -86,8 +86,8 @@ public static class WatchTypeRegistry
         new PagefileWatchType(),
         new TcpPortWatchType(),
         new DnsRecordWatchType(),
-        // new SnmpWatchType(), // pending #11
-        // new LanScanWatchType(), // pending #11
+        new SnmpWatchType(),
+        new LanScanWatchType(),
         new DhcpScopeWatchType(),
         new SqlMemoryGrantWatchType(),
         new SqlLoginsWatchType(),
@@ -98,13 +98,13 @@ public static class WatchTypeRegistry
         new SqlVersionWatchType(),
         new SqlErrorLogWatchType(),
         // new SqlPatchWatchType(), // pending #13
-        // new HumioWatchType(), // pending #11
+        new HumioWatchType(),
         new AzureWatchType(),
-        // new JsonValueWatchType(), // pending #11
+        new JsonValueWatchType(),
         new FileValueWatchType(),
         new MailRoundTripWatchType(),
         new MailboxWatchType(),
-        // new SyntheticLoginWatchType(), // pending #11
+        new SyntheticLoginWatchType(),
         new ActiveDirectoryAccountsWatchType(),
         new ActiveDirectoryReplicationWatchType(),
         new ReminderWatchType(),
