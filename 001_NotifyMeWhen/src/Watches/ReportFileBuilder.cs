@@ -272,10 +272,13 @@ public static partial class ReportFileBuilder
             // Checked inside the lock so the font setting is made only once, even when reports
             // build at the same time.
             if (_fontsReady) return;
-            // On Windows PdfSharp maps Arial and friends to the system fonts; elsewhere a host that has none fails here,
-            // loudly, on the first PDF report — an error the run reports in the log, not a wrong file out.
+            // On Windows PdfSharp maps Arial and friends to the system fonts; elsewhere ReportFonts gives the system's
+            // sans-serif font, and a host that has none fails here, loudly, on the first PDF report.
             if (GlobalFontSettings.FontResolver == null)
+            {
                 GlobalFontSettings.UseWindowsFontsUnderWindows = true;
+                if (!OperatingSystem.IsWindows()) GlobalFontSettings.FontResolver = new ReportFonts();
+            }
             _fontsReady = true;
         }
     }

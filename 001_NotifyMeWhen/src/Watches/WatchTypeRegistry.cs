@@ -48,7 +48,7 @@ public static class WatchTypeRegistry
         new SqlDeadlockWatchType(),
         new SqlPageLifeWatchType(),
         new SqlDbGrowthWatchType(),
-        // new HangfireWatchType(), // pending #13
+        new HangfireWatchType(),
         new QuartzWatchType(),
         new HardwareWatchType(),
         new PrinterWatchType(),
@@ -97,7 +97,7 @@ public static class WatchTypeRegistry
         // new SqlLinkedServerWatchType(), // pending #13
         new SqlVersionWatchType(),
         new SqlErrorLogWatchType(),
-        // new SqlPatchWatchType(), // pending #13
+        new SqlPatchWatchType(),
         // new HumioWatchType(), // pending #11
         // new AzureWatchType(), // pending #12
         // new JsonValueWatchType(), // pending #11

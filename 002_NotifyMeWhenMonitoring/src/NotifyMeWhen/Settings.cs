@@ -78,6 +78,7 @@ namespace NotifyMeWhen
         };
         public string RabbitMQ_UserName { get; set; } = "";
         public string RabbitMQ_Password { get; set; } = "";
+        public string SqlVersionService_Url { get; set; } = "";
     }
 
 
@@ -99,6 +100,7 @@ namespace NotifyMeWhen
                 Settings.x.RabbitMQ_Endpoints = endpoints;
             Settings.x.RabbitMQ_UserName = s["RabbitMQ_UserName"] ?? Settings.x.RabbitMQ_UserName;
             Settings.x.RabbitMQ_Password = s["RabbitMQ_Password"] ?? Settings.x.RabbitMQ_Password;
+            Settings.x.SqlVersionService_Url = s["SqlVersionService_Url"] ?? Settings.x.SqlVersionService_Url;
         }
 
         public static ConcurrentDictionary<string, string> dicConfig = new ConcurrentDictionary<string, string>();
