@@ -1,4 +1,6 @@
+using System.Net;
 using System.Net.Http.Json;
+using System.Net.Sockets;
 using System.Text.Json;
 using NotifyMeWhen.Monitoring;
 using NotifyMeWhen.Watches;
@@ -66,5 +68,109 @@ public class SqlWatchTests(ServiceFactory service)
         var result = JsonDocument.Parse(body).RootElement;
         Assert.Equal("Error", result.GetProperty("state").GetString());
         Assert.Contains("error occurred while establishing a connection to SQL Server", result.GetProperty("error").GetString());
+    }
+
+    private WatchConfig Config(string typeKey, params (string Key, string Value)[] set)
+    {
+        var settings = WatchTypeRegistry.Find(typeKey)!.GetInfo().Fields.ToDictionary(f => f.Key, f => Filled.GetValueOrDefault(f.Key) ?? f.Default ?? "");
+        foreach (var (key, value) in set) settings[key] = value;
+        return new WatchConfig { Id = Guid.NewGuid().ToString(), Type = typeKey, Name = "t", Enabled = false, CheckSeconds = 3600, Recipients = ["ops@example.com"], Settings = settings };
+    }
+
+    /// <summary>A field the type refuses is answered with its message before any connection is tried.</summary>
+    [Theory]
+    [InlineData("sql", "Query", "", "'Query' is required.")]
+    [InlineData("sql", "Query", "UPDATE Orders SET Paid = 1", "The query must be one SELECT (or WITH ... SELECT).")]
+    [InlineData("sql.quartz", "Prefix", "QRTZ_]; --", "The prefix can only contain letters, digits and _.")]
+    [InlineData("sql.hangfire", "Schema", "HangFire].[Job", "The schema can only contain letters, digits and _.")]
+    [InlineData("sql.report", "Query", "SELECT * FROM Orders WHERE Day >= @From", "The query uses @From but no value is given under Parameters.")]
+    public async Task Sql_fields_are_validated_before_any_connection(string typeKey, string field, string value, string message)
+    {
+        using var http = service.Client();
+        await SaveUnreachableConfig(http);
+        var answer = await http.PostAsJsonAsync("/api/watches/test", Config(typeKey, (field, value)));
+        Assert.Equal(HttpStatusCode.BadRequest, answer.StatusCode);
+        Assert.Equal(message, (await answer.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("error").GetString());
+    }
+
+    /// <summary>A local stand-in for a web service: answers every request with the body given and keeps what came.</summary>
+    private sealed class LocalHttp : IDisposable
+    {
+        private readonly HttpListener _listener = new();
+        public readonly List<(string Url, string Body)> Received = [];
+
+        public LocalHttp(string answer)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            Url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
+            probe.Stop();
+            _listener.Prefixes.Add(Url);
+            _listener.Start();
+            _ = Task.Run(async () =>
+            {
+                while (_listener.IsListening)
+                {
+                    var c = await _listener.GetContextAsync();
+                    lock (Received) Received.Add((c.Request.Url!.PathAndQuery, new StreamReader(c.Request.InputStream).ReadToEnd()));
+                    var bytes = System.Text.Encoding.UTF8.GetBytes(answer);
+                    c.Response.ContentType = "application/json";
+                    await c.Response.OutputStream.WriteAsync(bytes);
+                    c.Response.Close();
+                }
+            });
+        }
+
+        public string Url { get; }
+        public void Dispose() => _listener.Close();
+    }
+
+    /// <summary>The patch watch sends the server's build to the version service and emails when a newer build is out.</summary>
+    [Theory]
+    [InlineData("16.0.4135.4", "16.0.4175.1", "ALERT", "t: a newer SQL Server patch is out for prod: 16.0.4175.1")]
+    [InlineData("16.0.4175.1", "16.0.4175.1", "OK", null)]
+    [InlineData("16.0.4175.1", "16.0.4135.4", "OK", null)]
+    public async Task Patch_watch_compares_the_build_with_the_newest_the_version_service_names(string build, string latest, string state, string? subject)
+    {
+        using var versions = new LocalHttp($$"""{ "latest": "{{latest}}", "name": "CU18" }""");
+        Settings.x.SqlVersionService_Url = versions.Url;
+        try
+        {
+            var config = Config("sql.patch", ("ServerConfig", "prod"));
+            var patch = new SqlPatchRuntime(config, (sql, ct) => Task.FromResult(SqlWatchRuleTests.Table(["v", "l", "u"], [build, "RTM", "CU14"])));
+            var result = await patch.CheckAsync(new WatchContext { Config = config, State = new MemoryWatchStateStore() }, DateTimeOffset.UtcNow, default);
+
+            Assert.Equal(state, result.State);
+            Assert.Equal(subject is null ? [] : [subject], (result.Events ?? []).Select(e => e.Subject));
+            Assert.Equal("/?version=" + build, Assert.Single(versions.Received).Url);
+        }
+        finally { Settings.x.SqlVersionService_Url = ""; }
+    }
+
+    /// <summary>A due report runs its query, builds the file, posts to its Slack webhook, and the run shows in GET /api/reports/{id}/runs.</summary>
+    [Fact]
+    public async Task Due_report_runs_delivers_by_webhook_and_is_listed_in_its_runs()
+    {
+        using var slack = new LocalHttp("ok");
+        var root = Directory.CreateTempSubdirectory("nmw-report").FullName;
+        var services = new ReportServices
+        {
+            Query = (request, ct) => Task.FromResult(SqlWatchRuleTests.Table(["Customer", "Orders"], ["Acme", 7], ["Zoë Ltd", 3])),
+            LoadSettings = () => new DeliverySettings(),
+            FileRoot = () => root,
+        };
+        var config = Config("sql.report", ("Query", "SELECT Customer, Orders FROM Weekly"), ("SendEmail", "false"), ("PostSlack", "true"), ("SlackWebhook", slack.Url + "hook"));
+        var ctx = new WatchContext { Config = config, State = new MemoryWatchStateStore() };
+        ctx.State.Set(ScheduledReportRuntime.NextDueKey, ReportSchedule.Format(DateTimeOffset.UtcNow.AddMinutes(-1)));
+
+        var result = await new ScheduledReportWatchType(services).CreateRuntime(config).CheckAsync(ctx, DateTimeOffset.UtcNow, default);
+
+        Assert.Equal("OK", result.State);
+        Assert.Contains("2 row(s), sent by Slack", result.Detail);
+        Assert.Contains("Acme", Assert.Single(slack.Received).Body);
+        using var http = service.Client();
+        var run = Assert.Single(await http.GetFromJsonAsync<List<ReportRunView>>($"/api/reports/{config.Id}/runs") ?? []);
+        Assert.Equal((2, "Slack", "Sent"), (run.Rows, run.Deliveries.Single().Channel, run.Deliveries.Single().Status));
+        Directory.Delete(root, true);
     }
 }
