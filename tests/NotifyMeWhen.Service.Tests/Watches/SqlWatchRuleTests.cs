@@ -190,4 +190,41 @@ public class SqlWatchRuleTests
         var change = Assert.Single((await version.CheckAsync(ctx, DateTimeOffset.UtcNow, default)).Events!);
         Assert.Contains(expected, change.Subject);
     }
+
+    /// <summary>Answers Microsoft Graph's calls with the shapes the uploader reads, and keeps the addresses asked for.</summary>
+    private sealed class GraphAnswers : HttpMessageHandler
+    {
+        public readonly List<string> Asked = [];
+
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            var url = request.RequestUri!.ToString();
+            Asked.Add(request.Method + " " + url);
+            var json = url.Contains("/oauth2/") ? """{"access_token":"t","expires_in":3600}"""
+                : url.Contains("/drives?") ? """{"value":[{"id":"d-other","name":"Shared"},{"id":"d1","name":"Reports"}]}"""
+                : url.Contains("/content") ? """{"webUrl":"https://contoso.sharepoint.com/sites/Finance/Reports/Weekly/r.xlsx"}"""
+                : """{"id":"site-1"}""";
+            return Task.FromResult(new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new StringContent(json, System.Text.Encoding.UTF8, "application/json") });
+        }
+    }
+
+    /// <summary>The upload finds the site, then the named library, then puts the file in the folder and gives back its address.</summary>
+    [Fact]
+    public async Task Report_upload_puts_the_file_in_the_named_library_and_folder()
+    {
+        var file = Path.GetTempFileName();
+        try
+        {
+            var graph = new GraphAnswers();
+            var settings = new DeliverySettings { GraphTenantId = "tenant", GraphClientId = "client", GraphClientSecret = "secret" };
+            var item = new ReportDeliveryItem("Weekly", file, "r.xlsx", ReportFormats.Excel, 2, 2, DateTimeOffset.UtcNow, "pc");
+
+            var url = await new GraphReportUploader(graph).UploadAsync(settings, new ReportUploadTarget("contoso.sharepoint.com/sites/Finance", "Reports", "Weekly"), item, default);
+
+            Assert.Equal("https://contoso.sharepoint.com/sites/Finance/Reports/Weekly/r.xlsx", url);
+            Assert.Contains("GET https://graph.microsoft.com/v1.0/sites/contoso.sharepoint.com:/sites/Finance?$select=id", graph.Asked);
+            Assert.Contains(graph.Asked, a => a.StartsWith("PUT https://graph.microsoft.com/v1.0/drives/d1/root:/Weekly/r.xlsx:/content"));
+        }
+        finally { File.Delete(file); }
+    }
 }

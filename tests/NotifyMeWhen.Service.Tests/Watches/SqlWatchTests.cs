@@ -125,6 +125,43 @@ public class SqlWatchTests(ServiceFactory service)
         public void Dispose() => _listener.Close();
     }
 
+    /// <summary>A local mail server that takes one message without encryption or login and keeps its DATA.</summary>
+    private sealed class LocalSmtp : IDisposable
+    {
+        private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
+        public readonly Task<string> Message;
+
+        public LocalSmtp()
+        {
+            _listener.Start();
+            Message = Task.Run(async () =>
+            {
+                using var client = await _listener.AcceptTcpClientAsync();
+                using var stream = client.GetStream();
+                using var reader = new StreamReader(stream);
+                using var writer = new StreamWriter(stream) { NewLine = "\r\n", AutoFlush = true };
+                var data = new System.Text.StringBuilder();
+                await writer.WriteLineAsync("220 localhost ESMTP");
+                for (string? line; (line = await reader.ReadLineAsync()) != null;)
+                {
+                    var verb = line.Split(' ')[0].ToUpperInvariant();
+                    if (verb == "DATA")
+                    {
+                        await writer.WriteLineAsync("354 go on");
+                        for (string? d; (d = await reader.ReadLineAsync()) is not null and not "."; ) data.AppendLine(d);
+                        await writer.WriteLineAsync("250 queued");
+                    }
+                    else if (verb == "QUIT") { await writer.WriteLineAsync("221 bye"); break; }
+                    else await writer.WriteLineAsync("250 ok");
+                }
+                return data.ToString();
+            });
+        }
+
+        public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
+        public void Dispose() => _listener.Stop();
+    }
+
     /// <summary>The patch watch sends the server's build to the version service and emails when a newer build is out.</summary>
     [Theory]
     [InlineData("16.0.4135.4", "16.0.4175.1", "ALERT", "t: a newer SQL Server patch is out for prod: 16.0.4175.1")]
@@ -147,30 +184,35 @@ public class SqlWatchTests(ServiceFactory service)
         finally { Settings.x.SqlVersionService_Url = ""; }
     }
 
-    /// <summary>A due report runs its query, builds the file, posts to its Slack webhook, and the run shows in GET /api/reports/{id}/runs.</summary>
+    /// <summary>A due report runs its query, builds the file, emails it and posts to its Slack webhook, and the run shows in GET /api/reports/{id}/runs.</summary>
     [Fact]
     public async Task Due_report_runs_delivers_by_webhook_and_is_listed_in_its_runs()
     {
         using var slack = new LocalHttp("ok");
+        using var smtp = new LocalSmtp();
         var root = Directory.CreateTempSubdirectory("nmw-report").FullName;
         var services = new ReportServices
         {
             Query = (request, ct) => Task.FromResult(SqlWatchRuleTests.Table(["Customer", "Orders"], ["Acme", 7], ["Zoë Ltd", 3])),
-            LoadSettings = () => new DeliverySettings(),
+            LoadSettings = () => new DeliverySettings { SmtpHost = "127.0.0.1", SmtpPort = smtp.Port, SmtpSecurity = SmtpSecurityModes.None, SmtpFrom = "reports@example.com" },
             FileRoot = () => root,
         };
-        var config = Config("sql.report", ("Query", "SELECT Customer, Orders FROM Weekly"), ("SendEmail", "false"), ("PostSlack", "true"), ("SlackWebhook", slack.Url + "hook"));
+        var config = Config("sql.report", ("Query", "SELECT Customer, Orders FROM Weekly"), ("ReportRecipients", "finance@example.com"), ("PostSlack", "true"), ("SlackWebhook", slack.Url + "hook"));
         var ctx = new WatchContext { Config = config, State = new MemoryWatchStateStore() };
         ctx.State.Set(ScheduledReportRuntime.NextDueKey, ReportSchedule.Format(DateTimeOffset.UtcNow.AddMinutes(-1)));
 
         var result = await new ScheduledReportWatchType(services).CreateRuntime(config).CheckAsync(ctx, DateTimeOffset.UtcNow, default);
 
         Assert.Equal("OK", result.State);
-        Assert.Contains("2 row(s), sent by Slack", result.Detail);
+        Assert.Contains("2 row(s), sent by Email, Slack", result.Detail);
         Assert.Contains("Acme", Assert.Single(slack.Received).Body);
+        var mail = await smtp.Message;
+        Assert.Contains("To: finance@example.com", mail);
+        Assert.Contains("filename=t_", mail);
         using var http = service.Client();
         var run = Assert.Single(await http.GetFromJsonAsync<List<ReportRunView>>($"/api/reports/{config.Id}/runs") ?? []);
-        Assert.Equal((2, "Slack", "Sent"), (run.Rows, run.Deliveries.Single().Channel, run.Deliveries.Single().Status));
+        Assert.Equal(2, run.Rows);
+        Assert.Equal(["Email: Sent", "Slack: Sent"], run.Deliveries.Select(d => d.Channel + ": " + d.Status));
         Directory.Delete(root, true);
     }
 }
