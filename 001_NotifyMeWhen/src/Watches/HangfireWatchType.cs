@@ -81,7 +81,7 @@ public sealed class HangfireRuntime : SqlWatchRuntime
         }
 
         DataTable failed = await QueryAsync(
-            "SELECT TOP (200) Id, CreatedAt FROM [" + _schema + "].[Job] WHERE StateName = N'Failed' ORDER BY Id DESC", ct);
+            "SELECT TOP (200) Id FROM [" + _schema + "].[Job] WHERE StateName = N'Failed' ORDER BY Id DESC", ct);
         foreach (DataRow r in failed.Rows) problems.Add("job " + WatchSql.Str(r[0]));
         what = "failed";
         return Report(ctx, problems, problems.Count == 0 ? "No failed jobs." : $"{problems.Count} failed job(s)", what, lines: null);
@@ -96,7 +96,7 @@ public sealed class HangfireRuntime : SqlWatchRuntime
             List<string> body = lines ?? (IncludeDetails
                 ? WatchText.Capped(ch.New, 10).ToList() : new List<string> { $"{ch.New.Count} job(s)" });
             string subject = _mode == HangfireWatchType.ModeNoServer
-                ? $"No Hangfire server alive on {ServerConfig}"
+                ? $"no Hangfire server alive on {ServerConfig}"
                 : $"{ch.New.Count} Hangfire job(s) {what} on {ServerConfig}";
             return WatchCheckResult.Alert(summary, new List<WatchEvent> { WatchText.Alert(ctx, subject, body) });
         }
