@@ -16,11 +16,11 @@ public static class WatchTypeRegistry
         new SqlBlockingWatchType(),
         new SqlAvailabilityGroupWatchType(),
         new EventLogWatchType(),
-        // new LogFileWatchType(), // pending #10
+        new LogFileWatchType(),
         new ScheduledTaskWatchType(),
         new WebPortWatchType(),
         new RebootWatchType(),
-        // new EmailMatchWatchType(), // pending #12
+        new EmailMatchWatchType(),
         new FolderSizeWatchType(),
         new EventPresetWatchType(),
         new WindowsHealthWatchType(),
@@ -32,11 +32,11 @@ public static class WatchTypeRegistry
         new SqlAgQueueWatchType(),
         new SqlFailedLoginWatchType(),
         new SqlLogShippingWatchType(),
-        // new AzureDevOpsWatchType(), // pending #12
+        new AzureDevOpsWatchType(),
         new ReleaseWatchType(),
         new M365HealthWatchType(),
         new HeartbeatWatchType(),
-        // new DiskForecastWatchType(), // pending #10
+        new DiskForecastWatchType(),
         // new TimeDriftWatchType(), // pending #11
         // new NetworkShareWatchType(), // pending #11
         new RabbitMqWatchType(),
@@ -60,26 +60,26 @@ public static class WatchTypeRegistry
         new InstalledSoftwareWatchType(),
         new FileHashWatchType(),
         new ServiceStuckWatchType(),
-        // new ProcessLeakWatchType(), // pending #10
+        new ProcessLeakWatchType(),
         new NetworkAdapterWatchType(),
         new DiskLatencyWatchType(),
         new SqlMailReplicationWatchType(),
         new SqlCompareWatchType(),
-        // new PublicIpWatchType(), // pending #12
-        // new GitHubWatchType(), // pending #12
+        new PublicIpWatchType(),
+        new GitHubWatchType(),
         // new MailDnsWatchType(), // pending #11
         new StoreWatchType(),
-        // new CommandWatchType(), // pending #10
+        new CommandWatchType(),
         new LocalAccountsWatchType(),
         new ServicesChangedWatchType(),
         new ScheduledTasksChangedWatchType(),
         new DefenderExclusionsWatchType(),
         new RootCertificatesWatchType(),
         new EnvironmentProxyWatchType(),
-        // new RansomwareTripwireWatchType(), // pending #10
-        // new RemoteLogonWatchType(), // pending #14
+        new RansomwareTripwireWatchType(),
+        new RemoteLogonWatchType(),
         new ProcessWatchType(),
-        // new AppCrashWatchType(), // pending #14
+        new AppCrashWatchType(),
         new BatteryWatchType(),
         new NetConfigWatchType(),
         new IdleMachineWatchType(),
@@ -94,21 +94,21 @@ public static class WatchTypeRegistry
         new SqlDriftWatchType(),
         new SqlCheckDbWatchType(),
         new SqlLogReuseWatchType(),
-        // new SqlLinkedServerWatchType(), // pending #13
+        new SqlLinkedServerWatchType(),
         new SqlVersionWatchType(),
         new SqlErrorLogWatchType(),
         new SqlPatchWatchType(),
         // new HumioWatchType(), // pending #11
-        // new AzureWatchType(), // pending #12
+        new AzureWatchType(),
         // new JsonValueWatchType(), // pending #11
-        // new FileValueWatchType(), // pending #10
-        // new MailRoundTripWatchType(), // pending #12
-        // new MailboxWatchType(), // pending #12
+        new FileValueWatchType(),
+        new MailRoundTripWatchType(),
+        new MailboxWatchType(),
         // new SyntheticLoginWatchType(), // pending #11
         new ActiveDirectoryAccountsWatchType(),
         new ActiveDirectoryReplicationWatchType(),
         new ReminderWatchType(),
-        // new WeatherWatchType(), // pending #12
+        new WeatherWatchType(),
         new ScheduledReportWatchType()
     ];
 
