@@ -48,7 +48,7 @@ public static class WatchTypeRegistry
         new SqlDeadlockWatchType(),
         new SqlPageLifeWatchType(),
         new SqlDbGrowthWatchType(),
-        // new HangfireWatchType(), // pending #13
+        new HangfireWatchType(),
         new QuartzWatchType(),
         new HardwareWatchType(),
         new PrinterWatchType(),
@@ -97,7 +97,7 @@ public static class WatchTypeRegistry
         new SqlLinkedServerWatchType(),
         new SqlVersionWatchType(),
         new SqlErrorLogWatchType(),
-        // new SqlPatchWatchType(), // pending #13
+        new SqlPatchWatchType(),
         new HumioWatchType(),
         new AzureWatchType(),
         new JsonValueWatchType(),
