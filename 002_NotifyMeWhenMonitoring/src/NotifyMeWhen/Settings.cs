@@ -78,6 +78,7 @@ namespace NotifyMeWhen
         };
         public string RabbitMQ_UserName { get; set; } = "";
         public string RabbitMQ_Password { get; set; } = "";
+        public string SqlVersionService_Url { get; set; } = "";
     }
 
 
@@ -86,7 +87,7 @@ namespace NotifyMeWhen
         // Hydrate the typed shared settings from the host config section.
         public static void AssignSettings_AppConfig(IConfigurationSection s)
         {
-            Settings.x.ServiceAPIPort = int.TryParse(s["ServiceAPIPort"], out var p) ? p : 0;
+            Settings.x.ServiceAPIPort = int.TryParse(s["ServiceAPIPort"], out var p) ? p : Settings.x.ServiceAPIPort;
             Settings.x.emailO365_SenderEmail = s["emailO365_SenderEmail"] ?? string.Empty;
             Settings.x.emailO365_TenantId = s["emailO365_TenantId"] ?? string.Empty;
             Settings.x.emailO365_ClientId = s["emailO365_ClientId"] ?? string.Empty;
@@ -99,6 +100,7 @@ namespace NotifyMeWhen
                 Settings.x.RabbitMQ_Endpoints = endpoints;
             Settings.x.RabbitMQ_UserName = s["RabbitMQ_UserName"] ?? Settings.x.RabbitMQ_UserName;
             Settings.x.RabbitMQ_Password = s["RabbitMQ_Password"] ?? Settings.x.RabbitMQ_Password;
+            Settings.x.SqlVersionService_Url = s["SqlVersionService_Url"] ?? Settings.x.SqlVersionService_Url;
         }
 
         public static ConcurrentDictionary<string, string> dicConfig = new ConcurrentDictionary<string, string>();
@@ -284,8 +286,10 @@ namespace NotifyMeWhen
         /// </summary>
         public static void SaveServicePortToRegistry(int port)
         {
-            // The registry exists only on Windows; elsewhere the port is not persisted.
-            if (Environment.OSVersion.Platform != PlatformID.Win32NT) return;
+#if NET
+            // .NET has the registry only on Windows; elsewhere the port is not persisted.
+            if (!OperatingSystem.IsWindows()) return;
+#endif
             try
             {
                 using (var key = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\NotifyMeWhen"))
