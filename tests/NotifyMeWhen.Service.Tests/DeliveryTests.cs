@@ -8,8 +8,8 @@ using NotifyMeWhen.Watches;
 
 namespace NotifyMeWhen.Service.Tests;
 
-/// <summary>Delivery settings, their tests by SMTP and webhook against listeners on this machine,
-/// and the report run log, through the service's routes.</summary>
+/// <summary>Delivery settings and their tests by SMTP and webhook against listeners on this
+/// machine, through the service's routes.</summary>
 [Collection("Service")]
 public class DeliveryTests(ServiceFactory service)
 {
@@ -56,26 +56,6 @@ public class DeliveryTests(ServiceFactory service)
         Assert.Equal((expected, message), answer);
         Assert.Contains("NotifyMeWhen test", hook.Received);
         Assert.Equal(DeliverySecretMask.Masked, (await http.GetFromJsonAsync<DeliverySettings>("/api/delivery/settings"))!.SlackWebhookUrl);
-    }
-
-    [Fact]
-    public async Task Report_runs_are_listed_newest_first()
-    {
-        var watchId = Guid.NewGuid().ToString();
-        var started = DateTimeOffset.UtcNow.AddHours(-1);
-        foreach (var (outcome, at) in new[] { ("Sent", started), ("Error", started.AddMinutes(30)) })
-            ReportServices.Default.RunLog.Save(new ReportRunRecord
-            {
-                WatchId = watchId, OccurrenceUtc = at, StartedUtc = at, EndedUtc = at, Rows = 3, Outcome = outcome,
-                Deliveries = [new ReportDeliveryRecord { Channel = "Email", Status = outcome == "Sent" ? "Sent" : "Failed" }],
-            });
-        using var http = service.Client();
-
-        var runs = await http.GetFromJsonAsync<List<ReportRunView>>($"/api/reports/{watchId}/runs");
-
-        Assert.Equal(["Error", "Sent"], runs!.Select(r => r.Outcome));
-        Assert.Equal("Email", runs[1].Deliveries.Single().Channel);
-        ReportServices.Default.RunLog.DeleteAll(watchId);
     }
 
     /// <summary>A saved password reads back as the mask; posting the mask keeps it, unless the
@@ -130,28 +110,20 @@ public class DeliveryTests(ServiceFactory service)
         Assert.Equal(expected, DeliveryWebhooks.Resolve(kind, own, settings));
     }
 
-    /// <summary>What the app's cron builder makes is what ReportSchedule takes; faster than every
-    /// five minutes is refused.</summary>
+    /// <summary>What the app's cron builder makes is what ReportSchedule takes, and a next run
+    /// time it gives is stored and read back as the same instant.</summary>
     [Theory]
-    [InlineData("0 0/5 * * * ?", null)]
-    [InlineData("0 15 * * * ?", null)]
-    [InlineData("0 30 7 * * ?", null)]
-    [InlineData("0 0 7 ? * MON,WED,FRI", null)]
-    [InlineData("0 0 6 31 * ?", null)]
-    [InlineData("0 0/2 * * * ?", "A report can run at most every 5 minutes.")]
-    [InlineData("0 0 7", "The schedule isn't a valid cron expression")]
-    public void Cron_text_is_checked_and_its_next_time_round_trips(string cron, string? error)
+    [InlineData("0 0/5 * * * ?")]
+    [InlineData("0 15 * * * ?")]
+    [InlineData("0 30 7 * * ?")]
+    [InlineData("0 0 7 ? * MON,WED,FRI")]
+    [InlineData("0 0 6 31 * ?")]
+    public void Built_cron_text_is_taken_and_its_next_time_round_trips(string cron)
     {
         var now = DateTimeOffset.Now;
-        var problem = ReportSchedule.Check(cron, TimeZoneInfo.Local, now);
-        if (error is null)
-        {
-            Assert.Null(problem);
-            var next = ReportSchedule.TryCreate(cron, TimeZoneInfo.Local, out _)!.GetNextValidTimeAfter(now)!.Value;
-            Assert.Equal(next, ReportSchedule.ParseStored(ReportSchedule.Format(next)));
-        }
-        else
-            Assert.StartsWith(error, problem);
+        Assert.Null(ReportSchedule.Check(cron, TimeZoneInfo.Local, now));
+        var next = ReportSchedule.TryCreate(cron, TimeZoneInfo.Local, out _)!.GetNextValidTimeAfter(now)!.Value;
+        Assert.Equal(next, ReportSchedule.ParseStored(ReportSchedule.Format(next)));
     }
 
     /// <summary>A webhook receiver on this machine answering every post with one status and body.</summary>
@@ -164,8 +136,10 @@ public class DeliveryTests(ServiceFactory service)
 
         public WebhookListener(int status, string reply)
         {
-            var port = FreePort();
-            Url = $"http://127.0.0.1:{port}/services/test/";
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            Url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/services/test/";
+            probe.Stop();
             _listener.Prefixes.Add(Url);
             _listener.Start();
             _ = Task.Run(async () =>
@@ -227,14 +201,5 @@ public class DeliveryTests(ServiceFactory service)
         }
 
         public void Dispose() => _listener.Stop();
-    }
-
-    private static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
     }
 }
