@@ -27,7 +27,7 @@ public class NetworkWatchTests(ServiceFactory service, NetworkWatchTests.LocalSe
     [InlineData("ping.quality", "Host=127.0.0.1;Probes=2", "OK", "0% lost")]
     [InlineData("dnsrecord", "Names=shop.nmw.test;Resolver=127.0.0.1", "OK", "1 name(s), 1 A record(s)")]
     [InlineData("maildns", "Domain=nmw.test;DnsServer=127.0.0.1", "OK", "SPF and DMARC records are in place")]
-    [InlineData("timedrift", "Server=127.0.0.1:{sntp}", "OK", "s behind 127.0.0.1")]
+    [InlineData("timedrift", "Server=127.0.0.1:{sntp}", "OK", "This PC's clock is")]
     [InlineData("networkshare", "Path={folder}", "OK", "can be opened")]
     [InlineData("snmp", "Host=127.0.0.1;Port={snmp};Community=public;Oids=1.3.6.1.2.1.1.3.0 > 5 Uptime", "OK", "Uptime = 12345")]
     [InlineData("lanscan", "", "OK", "device(s) right now")]
