@@ -116,7 +116,8 @@ public class Program
             // =====================================================================
             //  Port  (Policy: Try a preferred port; we can fall back if that is used by another application)
             // =====================================================================
-            int[] _ports = { 62021, 62022 };
+            // A port saved in the settings (POST /api/config/port) comes first.
+            int[] _ports = Settings.x.ServiceAPIPort > 0 ? [Settings.x.ServiceAPIPort, 62021, 62022] : [62021, 62022];
 
             // The port is chosen before the host is built because Kestrel's Listen call below
             // needs a fixed number.

@@ -31,17 +31,17 @@ namespace NotifyMeWhen
                     SQLServerConn objSQLServerConn = new SQLServerConn
                     {
                         SQLServerName  = configuration["SQLServerName"],
-                        AuthenticationType = configuration["AuthenticationType"] == "Windows" ? AuthType.WindowsAccount : AuthType.SQLServerAccount
+                        AuthenticationType = configuration["AuthType"] == "Windows" ? AuthType.WindowsAccount : AuthType.SQLServerAccount
                     };
 
                     if (objSQLServerConn.AuthenticationType == AuthType.WindowsAccount)
                     {
-                        var logonToken = Util.ImpersonateLogin(configuration["Domain"], configuration["Username"], configuration["Password"]);
+                        var logonToken = Util.ImpersonateLogin(configuration["Domain"], configuration["LoginName"], configuration["Password"]);
                         Result = await SQLData.rExecuteScalerAsync_String(objSQLServerConn.ConnectionString(), "Select 1", logonToken);
                     }
                     else
                     {
-                        objSQLServerConn.UserName = configuration["Username"];
+                        objSQLServerConn.UserName = configuration["LoginName"];
                         objSQLServerConn.Password = configuration["Password"];
                         Result = await SQLData.rExecuteScalerAsync_String(objSQLServerConn.ConnectionString(), "Select 1");                    
                     }
@@ -55,7 +55,7 @@ namespace NotifyMeWhen
                 catch (Exception ex)
                 {
                     Log.Error(ex, "Failed to connect to SQL Server, Test Failed");
-                    return Results.Problem("Failed to connect to SQL Server, Test Failed.");
+                    return Results.Problem("Failed to connect to SQL Server, Test Failed. " + ex.Message);
                 }
             })
             .WithName("TestSQLServerConfig")

@@ -54,6 +54,8 @@ namespace NotifyMeWhen
 
                     Log.Warning($"Port change requested via API: {currentPort} -> {request.NewPort}");
 
+                    RestartSoon(context.RequestServices.GetRequiredService<IHostApplicationLifetime>());
+
                     return Results.Ok(new
                     {
                         Message = $"Port change from {currentPort} to {request.NewPort} saved. Service will restart in 5 seconds...",
@@ -76,5 +78,31 @@ namespace NotifyMeWhen
             .Produces(StatusCodes.Status200OK)
             .Produces(StatusCodes.Status400BadRequest);
         }
+
+        /// <summary>
+        /// The restart the answer announces: after 5 seconds a fresh copy of this process (same
+        /// command line, same environment) starts and binds the saved port, then this one stops.
+        /// </summary>
+        private static void RestartSoon(IHostApplicationLifetime lifetime) => _ = Task.Run(async () =>
+        {
+            await Task.Delay(TimeSpan.FromSeconds(5));
+            try
+            {
+                // Under the dotnet host the first argument is the service's own dll, which the new
+                // copy needs too; an app host is the program itself.
+                var start = new System.Diagnostics.ProcessStartInfo(Environment.ProcessPath!) { UseShellExecute = false };
+                bool dotnetHost = Path.GetFileNameWithoutExtension(Environment.ProcessPath) == "dotnet";
+                foreach (var arg in Environment.GetCommandLineArgs().Skip(dotnetHost ? 0 : 1))
+                    start.ArgumentList.Add(arg);
+                System.Diagnostics.Process.Start(start);
+                Log.Warning("Service restarting on the new port");
+                lifetime.StopApplication();
+            }
+            catch (Exception ex)
+            {
+                // This copy keeps running on the old port; the saved one applies at the next start.
+                Log.Error(ex, "Could not start the service again on the new port");
+            }
+        });
     }
 }

@@ -31,6 +31,11 @@ namespace NotifyMeWhen
                         return Results.BadRequest(new { Error = "Invalid configuration." });
                     }
 
+                    if (string.IsNullOrWhiteSpace(request.GetValueOrDefault("ConfigName")))
+                    {
+                        return Results.BadRequest(new { Error = "A configuration name is required." });
+                    }
+
                     if (request["Action"] == "new")
                     {
                         Query.ClearAppend("Insert Into SQLServerConfigs (ID, ConfigName, SQLServerName, AuthType, Domain, Loginname, Password) Values (");
@@ -73,15 +78,16 @@ namespace NotifyMeWhen
                                 using (SqliteCommand command = db.CreateCommand())
                                 {
                                     command.CommandText = Query.ToString();
-                                    foreach (string key in new[] { "ConfigID", "ConfigurationName", "SQLServerName", "AuthenticationType", "Domain", "Username", "Password" })
+                                    // The parameters keep the SQL's names; the values come under the model's (SQLServerConfiguration) names the app sends.
+                                    foreach (var (key, field) in new[] { ("ConfigID", "Id"), ("ConfigurationName", "ConfigName"), ("SQLServerName", "SQLServerName"), ("AuthenticationType", "AuthType"), ("Domain", "Domain"), ("Username", "LoginName"), ("Password", "Password") })
                                     {
-                                        command.Parameters.AddWithValue("@" + key, request[key] ?? string.Empty);
+                                        command.Parameters.AddWithValue("@" + key, request[field] ?? string.Empty);
                                     }
                                     command.ExecuteNonQuery();
                                 }
                             }
 
-                            Log.Information("SQL Server configuration {Action} successful for ConfigID: {ConfigID}", request["Action"], request["ConfigID"]);
+                            Log.Information("SQL Server configuration {Action} successful for ConfigID: {ConfigID}", request["Action"], request["Id"]);
 
                             return Results.Ok(new { Message = "Complete." });
 

@@ -357,5 +357,5 @@ public partial class frmMain : Form
         Console.WriteLine("Test notification sent to Teams!");
     }
 
-    private void aboutToolStripMenuItem_Click(object sender, EventArgs e) { } // pending #5: => ShowMdiChild(new frmAbout());
+    private void aboutToolStripMenuItem_Click(object sender, EventArgs e) => ShowMdiChild(new frmAbout(_updates.InstalledVersion, _license.StatusText));
 }

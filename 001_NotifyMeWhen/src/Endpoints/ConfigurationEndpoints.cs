@@ -7,7 +7,7 @@ namespace NotifyMeWhen.Endpoints;
 
 /// <summary>
 /// Configuration endpoints: application configuration (info and port) and
-/// SQL Server configurations (get all, get by id, update, test connection).
+/// SQL Server configurations (get all, get by id, update, delete, test connection).
 /// </summary>
 public static class ConfigurationEndpoints
 {
@@ -23,5 +23,6 @@ public static class ConfigurationEndpoints
 		TestSQLServerConfig.MapTestSQLServerConfig(app);
 		GetAllSQLServerConfigsEndpoint.MapGetAllSQLServerConfigs(app);
 		GetSQLServerConfigByIdEndpoint.MapGetSQLServerConfigById(app);
+		DeleteSQLServerConfigEndpoint.MapDeleteSQLServerConfig(app);
 	}
 }

@@ -117,7 +117,8 @@ public static class SQLServerConfigurationService
         return (true, null);
       }
 
-      var error = await response.GetStringAsync();
+      var body = await response.GetStringAsync();
+      var error = NotifyMeWhen.UI.ServiceApiClient.ExtractError(body) ?? body;
       Log.Warning("SQL Server connection test failed: {Server}. Error: {Error}", config.SQLServerName, error);
       return (false, error);
     }

@@ -17,6 +17,15 @@ public static class SsmsWindowFinder
   /// <summary>All query windows (open .sql tabs) across all running SSMS instances.</summary>
   public static IReadOnlyList<SsmsQueryWindow> FindQueryWindows()
   {
+    // Without UI Automation (Mono has none) no SSMS window can be found; the walk below is
+    // compiled only when called, so its missing assemblies surface here.
+    try { return FindAutomationQueryWindows(); }
+    catch (FileNotFoundException) { return []; }
+  }
+
+  [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+  private static IReadOnlyList<SsmsQueryWindow> FindAutomationQueryWindows()
+  {
     var found = new List<SsmsQueryWindow>();
     foreach (var (item, title, pid) in EnumerateTabs())
     {

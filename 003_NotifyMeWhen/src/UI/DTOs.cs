@@ -29,7 +29,7 @@ public record ServiceConfig(
 /// before and after the edit, and when the restart begins.
 /// </summary>
 /// <param name="Message">Confirmation.</param>
-/// <param name="OldPort">The port the service was listening on before the update.</param>
+/// <param name="CurrentPort">The port the service was listening on before the update.</param>
 /// <param name="NewPort">The port the service now listens on.</param>
-/// <param name="RestartingIn">When the deferred restart begins.</param>
-public record PortUpdateResponse(string Message, int OldPort, int NewPort, string RestartingIn);
+/// <param name="RestartDelay">When the deferred restart begins.</param>
+public record PortUpdateResponse(string Message, int CurrentPort, int NewPort, string RestartDelay);

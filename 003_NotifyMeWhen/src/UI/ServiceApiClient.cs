@@ -124,7 +124,7 @@ public static class ServiceApiClient
             var serviceUrl = await DiscoverServiceUrlAsync();
 
             var content = new StringContent(
-                JsonSerializer.Serialize(new { port = newPort }),
+                JsonSerializer.Serialize(new { NewPort = newPort }),
                 Encoding.UTF8,
                 "application/json");
 
@@ -279,7 +279,7 @@ public static class ServiceApiClient
     }
 
     /// <summary>Pulls the service's own message out of a problem-details body, or null when there isn't one.</summary>
-    private static string? ExtractError(string body)
+    internal static string? ExtractError(string body)
     {
         try
         {
@@ -289,8 +289,8 @@ public static class ServiceApiClient
             if (json.RootElement.ValueKind != JsonValueKind.Object) return null;
 
             // The first string property in this order wins, so a body with both error and title
-            // reports error.
-            foreach (var name in new[] { "error", "detail", "title" })
+            // reports error; the service answers {error} or {message}, and problem details.
+            foreach (var name in new[] { "error", "message", "detail", "title" })
                 if (json.RootElement.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String)
                     return value.GetString();
         }

@@ -108,17 +108,17 @@ internal sealed class ServiceLicenseAdapter : ILicenseScreenAdapter
         }
     }
 
-    public string StatusText => _unreachable ?? Str("text") ?? "unknown";
+    public string StatusText => _unreachable ?? Str("statusText") ?? "unknown";
     /// <summary>
     /// A missing or unknown state string gives the enum's default value.
     /// </summary>
-    public LicenseScreenState State => Enum.TryParse(Str("state"), out LicenseScreenState state) ? state : default;
-    public bool IsValid => _snapshot?["isValid"]?.GetValue<bool>() == true;
+    public LicenseScreenState State => Enum.TryParse(Str("screen"), out LicenseScreenState state) ? state : default;
+    public bool IsValid => _snapshot?["allowed"]?.GetValue<bool>() == true;
     public string? ExpiryWarning => Str("expiryWarning");
     /// <summary>
     /// An empty or missing computer name falls back to this machine's name.
     /// </summary>
-    public string ComputerName => Str("computer") is { Length: > 0 } c ? c : Environment.MachineName;
+    public string ComputerName => Str("computerName") is { Length: > 0 } c ? c : Environment.MachineName;
 
     public AppLicenseDetails? Details
     {

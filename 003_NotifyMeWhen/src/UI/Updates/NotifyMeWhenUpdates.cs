@@ -293,6 +293,7 @@ internal sealed class NotifyMeWhenUpdates
 				r.LatestVersionText + " (a newer version is available)",
 			{ Status: UpdateCheckStatus.NoUpdateFound } r =>
 				r.LatestVersionText + " (you have the latest version)",
+			{ Error: { Length: > 0 } error } => "Not known: " + error,
 			_ => "Not known"
 		};
 
