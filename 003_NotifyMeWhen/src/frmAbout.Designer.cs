@@ -46,13 +46,13 @@ partial class frmAbout
         // 
         lblLicense.AutoSize = true;
         lblLicense.Location = new Point(20, 80);
-        lblLicense.MaximumSize = new Size(380, 0);
+        lblLicense.MaximumSize = new Size(520, 0);
         lblLicense.Name = "lblLicense";
         lblLicense.TabIndex = 2;
         // 
         // cmdClose
         // 
-        cmdClose.Location = new Point(315, 140);
+        cmdClose.Location = new Point(455, 140);
         cmdClose.Name = "cmdClose";
         cmdClose.Size = new Size(85, 23);
         cmdClose.TabIndex = 3;
@@ -63,7 +63,7 @@ partial class frmAbout
         // 
         AutoScaleDimensions = new SizeF(7F, 15F);
         AutoScaleMode = AutoScaleMode.Font;
-        ClientSize = new Size(420, 180);
+        ClientSize = new Size(560, 180);
         Controls.Add(lblProduct);
         Controls.Add(lblVersion);
         Controls.Add(lblLicense);
