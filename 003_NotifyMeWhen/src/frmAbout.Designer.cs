@@ -54,7 +54,7 @@ partial class frmAbout
         // 
         cmdClose.Location = new Point(455, 140);
         cmdClose.Name = "cmdClose";
-        cmdClose.Size = new Size(85, 23);
+        cmdClose.Size = new Size(85, 27);
         cmdClose.TabIndex = 3;
         cmdClose.Text = "Close";
         cmdClose.Click += cmdClose_Click;

@@ -12,7 +12,7 @@ public static class SQLServerConfigurationService
   {
     try
     {
-      var configurations = await Settings.x.ServiceAPIBaseURL
+      var configurations = await (await NotifyMeWhen.UI.ServiceApiClient.DiscoverServiceUrlAsync() + "/api/")
         .AppendPathSegment("config/sqlservers")
         .GetJsonAsync<List<SQLServerConfiguration>>();
 
@@ -35,7 +35,7 @@ public static class SQLServerConfigurationService
   {
     try
     {
-      var config = await Settings.x.ServiceAPIBaseURL
+      var config = await (await NotifyMeWhen.UI.ServiceApiClient.DiscoverServiceUrlAsync() + "/api/")
         .AppendPathSegment($"config/sqlservers/{configId}")
         .GetJsonAsync<SQLServerConfiguration>();
 
@@ -63,7 +63,7 @@ public static class SQLServerConfigurationService
   {
     try
     {
-      var response = await Settings.x.ServiceAPIBaseURL
+      var response = await (await NotifyMeWhen.UI.ServiceApiClient.DiscoverServiceUrlAsync() + "/api/")
         .AppendPathSegment("config/sqlserver")
         .AllowAnyHttpStatus()
         .PostJsonAsync(new
@@ -98,7 +98,7 @@ public static class SQLServerConfigurationService
   {
     try
     {
-      var response = await Settings.x.ServiceAPIBaseURL
+      var response = await (await NotifyMeWhen.UI.ServiceApiClient.DiscoverServiceUrlAsync() + "/api/")
         .AppendPathSegment("config/sqlserver/test")
         .AllowAnyHttpStatus()
         .PostJsonAsync(new
@@ -133,7 +133,7 @@ public static class SQLServerConfigurationService
   {
     try
     {
-      var response = await Settings.x.ServiceAPIBaseURL
+      var response = await (await NotifyMeWhen.UI.ServiceApiClient.DiscoverServiceUrlAsync() + "/api/")
         .AppendPathSegment($"config/sqlserver/{configId}")
         .AllowAnyHttpStatus()
         .DeleteAsync();
