@@ -12,7 +12,7 @@ public static class SQLServerConfigurationService
   {
     try
     {
-      var configurations = await Settings.x.ServiceAPIBaseURL
+      var configurations = await (await NotifyMeWhen.UI.ServiceApiClient.DiscoverServiceUrlAsync() + "/api/")
         .AppendPathSegment("config/sqlservers")
         .GetJsonAsync<List<SQLServerConfiguration>>();
 
@@ -35,7 +35,7 @@ public static class SQLServerConfigurationService
   {
     try
     {
-      var config = await Settings.x.ServiceAPIBaseURL
+      var config = await (await NotifyMeWhen.UI.ServiceApiClient.DiscoverServiceUrlAsync() + "/api/")
         .AppendPathSegment($"config/sqlservers/{configId}")
         .GetJsonAsync<SQLServerConfiguration>();
 
@@ -63,7 +63,7 @@ public static class SQLServerConfigurationService
   {
     try
     {
-      var response = await Settings.x.ServiceAPIBaseURL
+      var response = await (await NotifyMeWhen.UI.ServiceApiClient.DiscoverServiceUrlAsync() + "/api/")
         .AppendPathSegment("config/sqlserver")
         .AllowAnyHttpStatus()
         .PostJsonAsync(new
@@ -98,7 +98,7 @@ public static class SQLServerConfigurationService
   {
     try
     {
-      var response = await Settings.x.ServiceAPIBaseURL
+      var response = await (await NotifyMeWhen.UI.ServiceApiClient.DiscoverServiceUrlAsync() + "/api/")
         .AppendPathSegment("config/sqlserver/test")
         .AllowAnyHttpStatus()
         .PostJsonAsync(new
@@ -117,7 +117,8 @@ public static class SQLServerConfigurationService
         return (true, null);
       }
 
-      var error = await response.GetStringAsync();
+      var body = await response.GetStringAsync();
+      var error = NotifyMeWhen.UI.ServiceApiClient.ExtractError(body) ?? body;
       Log.Warning("SQL Server connection test failed: {Server}. Error: {Error}", config.SQLServerName, error);
       return (false, error);
     }
@@ -132,7 +133,7 @@ public static class SQLServerConfigurationService
   {
     try
     {
-      var response = await Settings.x.ServiceAPIBaseURL
+      var response = await (await NotifyMeWhen.UI.ServiceApiClient.DiscoverServiceUrlAsync() + "/api/")
         .AppendPathSegment($"config/sqlserver/{configId}")
         .AllowAnyHttpStatus()
         .DeleteAsync();
