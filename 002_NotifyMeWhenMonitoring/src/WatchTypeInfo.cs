@@ -15,6 +15,6 @@ public sealed record WatchTypeInfo(
     int? DefaultTimeoutSeconds = null,
     int? DefaultCooldownMinutes = null)
 {
-    /// <summary>The shortest check interval any watch type offers.</summary>
+    /// <summary>The minimum check interval of a watch type that names none of its own.</summary>
     public const int MinimumIntervalSeconds = 30;
 }

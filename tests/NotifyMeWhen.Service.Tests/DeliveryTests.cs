@@ -28,15 +28,16 @@ public class DeliveryTests(ServiceFactory service)
     [Fact]
     public async Task Email_test_reaches_a_local_smtp_listener()
     {
-        using var smtp = new SmtpListener();
+        using var smtp = new LocalSmtp();
         using var http = service.Client();
         Assert.Equal(HttpStatusCode.OK, (await Post(http, "/api/delivery/settings", Smtp with { SmtpPort = smtp.Port })).Status);
 
         var answer = await Post(http, "/api/delivery/settings/test", new DeliveryTestRequest("Email", "ops@example.com"));
 
         Assert.Equal((HttpStatusCode.OK, "Test message sent to ops@example.com."), answer);
-        Assert.Contains("RCPT TO:<ops@example.com>", smtp.Received);
-        Assert.Contains("Subject: NotifyMeWhen test message", smtp.Received);
+        var session = await smtp.Message.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Contains("RCPT TO:<ops@example.com>", session);
+        Assert.Contains("Subject: NotifyMeWhen test message", session);
     }
 
     /// <summary>The Slack address is stored by the store itself (the validator takes only
@@ -47,14 +48,14 @@ public class DeliveryTests(ServiceFactory service)
     [InlineData(403, "invalid_token", HttpStatusCode.BadRequest, "The Slack webhook answered HTTP 403: invalid_token")]
     public async Task Slack_test_posts_to_the_saved_webhook(int status, string reply, HttpStatusCode expected, string message)
     {
-        using var hook = new WebhookListener(status, reply);
+        using var hook = new LocalHttp(reply, status, "/services/test/");
         DeliverySettingsStore.Default.Save(new DeliverySettings { SlackWebhookUrl = hook.Url });
         using var http = service.Client();
 
         var answer = await Post(http, "/api/delivery/settings/test", new DeliveryTestRequest("Slack", null));
 
         Assert.Equal((expected, message), answer);
-        Assert.Contains("NotifyMeWhen test", hook.Received);
+        Assert.Contains("NotifyMeWhen test", hook.Bodies);
         Assert.Equal(DeliverySecretMask.Masked, (await http.GetFromJsonAsync<DeliverySettings>("/api/delivery/settings"))!.SlackWebhookUrl);
     }
 
@@ -124,82 +125,5 @@ public class DeliveryTests(ServiceFactory service)
         Assert.Null(ReportSchedule.Check(cron, TimeZoneInfo.Local, now));
         var next = ReportSchedule.TryCreate(cron, TimeZoneInfo.Local, out _)!.GetNextValidTimeAfter(now)!.Value;
         Assert.Equal(next, ReportSchedule.ParseStored(ReportSchedule.Format(next)));
-    }
-
-    /// <summary>A webhook receiver on this machine answering every post with one status and body.</summary>
-    private sealed class WebhookListener : IDisposable
-    {
-        private readonly HttpListener _listener = new();
-        private readonly StringBuilder _received = new();
-        public string Url { get; }
-        public string Received { get { lock (_received) return _received.ToString(); } }
-
-        public WebhookListener(int status, string reply)
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/services/test/";
-            probe.Stop();
-            _listener.Prefixes.Add(Url);
-            _listener.Start();
-            _ = Task.Run(async () =>
-            {
-                while (_listener.IsListening)
-                {
-                    HttpListenerContext ctx;
-                    try { ctx = await _listener.GetContextAsync(); } catch (Exception) { return; }
-                    using (var reader = new StreamReader(ctx.Request.InputStream))
-                    {
-                        var body = await reader.ReadToEndAsync();
-                        lock (_received) _received.Append(body);
-                    }
-                    ctx.Response.StatusCode = status;
-                    var bytes = Encoding.UTF8.GetBytes(reply);
-                    ctx.Response.OutputStream.Write(bytes);
-                    ctx.Response.Close();
-                }
-            });
-        }
-
-        public void Dispose() => _listener.Close();
-    }
-
-    /// <summary>Just enough SMTP on this machine to take one message and keep what it was sent.</summary>
-    private sealed class SmtpListener : IDisposable
-    {
-        private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
-        private readonly StringBuilder _received = new();
-        public int Port { get; }
-        public string Received { get { lock (_received) return _received.ToString(); } }
-
-        public SmtpListener()
-        {
-            _listener.Start();
-            Port = ((IPEndPoint)_listener.LocalEndpoint).Port;
-            _ = Task.Run(async () =>
-            {
-                try
-                {
-                    using var client = await _listener.AcceptTcpClientAsync();
-                    using var stream = client.GetStream();
-                    using var reader = new StreamReader(stream, Encoding.ASCII);
-                    using var writer = new StreamWriter(stream, Encoding.ASCII) { NewLine = "\r\n", AutoFlush = true };
-                    await writer.WriteLineAsync("220 localhost test SMTP");
-                    var inData = false;
-                    while (await reader.ReadLineAsync() is { } line)
-                    {
-                        lock (_received) _received.AppendLine(line);
-                        if (inData) { if (line == ".") { inData = false; await writer.WriteLineAsync("250 queued"); } continue; }
-                        var verb = line.Split(' ')[0].ToUpperInvariant();
-                        if (verb == "DATA") { inData = true; await writer.WriteLineAsync("354 go ahead"); }
-                        else if (verb == "QUIT") { await writer.WriteLineAsync("221 bye"); return; }
-                        else await writer.WriteLineAsync("250 ok");
-                    }
-                }
-                catch (Exception) { }
-            });
-        }
-
-        public void Dispose() => _listener.Stop();
     }
 }

@@ -49,7 +49,7 @@ public class CloudWatchTests
     public async Task PublicIp_reads_the_address_and_alerts_when_it_changes()
     {
         var answer = "203.0.113.7\n";
-        using var site = new LocalSite(() => answer);
+        using var site = new LocalHttp(() => answer);
         var config = Config("publicip", "Url=" + site.Url);
 
         var test = await WatchEngine.TestAsync(config, WatchTypeRegistry.Find("publicip")!, default);
@@ -369,36 +369,6 @@ public class CloudWatchTests
             (Recipient, Subject) = (recipient, subject);
             return Task.FromResult(MailSendOutcome.Queued);
         }
-    }
-
-    /// <summary>A web page on 127.0.0.1 answering with whatever text the test holds at the time.</summary>
-    private sealed class LocalSite : IDisposable
-    {
-        private readonly HttpListener _listener = new();
-
-        public LocalSite(Func<string> text)
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
-            probe.Stop();
-            _listener.Prefixes.Add(Url);
-            _listener.Start();
-            _ = Task.Run(async () =>
-            {
-                while (_listener.IsListening)
-                {
-                    var call = await _listener.GetContextAsync();
-                    var bytes = System.Text.Encoding.UTF8.GetBytes(text());
-                    await call.Response.OutputStream.WriteAsync(bytes);
-                    call.Response.Close();
-                }
-            });
-        }
-
-        public string Url { get; }
-
-        public void Dispose() => _listener.Close();
     }
 }
 
