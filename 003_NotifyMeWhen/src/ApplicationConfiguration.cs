@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Runtime.InteropServices;
 
 namespace NotifyMeWhen;
@@ -16,6 +17,15 @@ internal static class ApplicationConfiguration
     {
         if (Environment.OSVersion.Platform == PlatformID.Win32NT && !MonoDpi.OnMono)
             SetProcessDPIAware();
+        // The forms are laid out for a 7x15 font. Mono's 8.25pt default scales them down until a 23-pixel
+        // button has no room left for its text; Mono has no Application.SetDefaultFont, so its theme's
+        // default font is set to 9pt, which keeps the designed heights.
+        if (MonoDpi.OnMono)
+        {
+            var forms = typeof(Control).Assembly;
+            var theme = forms.GetType("System.Windows.Forms.ThemeEngine").GetProperty("Current", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).GetValue(null);
+            forms.GetType("System.Windows.Forms.Theme").GetField("default_font", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(theme, new Font(FontFamily.GenericSansSerif, 9F));
+        }
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
     }

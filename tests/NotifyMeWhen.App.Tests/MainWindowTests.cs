@@ -66,4 +66,24 @@ public class MainWindowTests
             Close(main);
         }
     }
+
+    /// <summary>The app's start keeps the forms at the size they were laid out for, so under Mono a 23-pixel button keeps room to draw its label.</summary>
+    [Fact]
+    public void Sql_server_screen_buttons_keep_their_designed_height()
+    {
+        using var service = new FakeService();
+        var main = Open();
+        try
+        {
+            Ui.Invoke(() => Item(main, "sQLServerToolStripMenuItem").PerformClick());
+            // the window's Load and its first calls to the service
+            Thread.Sleep(1500);
+            var buttons = Ui.Invoke(() => main.MdiChildren.OfType<frmSQLServerConfig>().Single().Controls.OfType<Button>().Select(b => (b.Text, b.Height)).ToList());
+            Assert.Equal(new[] { ("Save Connection", 23), ("New", 23), ("Edit", 23), ("Test Connection", 23) }, buttons);
+        }
+        finally
+        {
+            Close(main);
+        }
+    }
 }

@@ -18,6 +18,8 @@ internal static class Ui
         {
             Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
             Application.ThreadException += (_, e) => { lock (Errors) Errors.Add(e.Exception); };
+            // As Program.Main does before its first window.
+            typeof(frmMain).Assembly.GetType("NotifyMeWhen.ApplicationConfiguration")!.GetMethod("Initialize")!.Invoke(null, null);
             marshal = new Control();
             marshal.CreateControl();
             ready.Set();

@@ -13,6 +13,7 @@ public class ConfigurationEndpointTests(ServiceFactory service)
         var config = JsonDocument.Parse(await http.GetStringAsync("/api/config")).RootElement;
 
         Assert.Equal(service.Port, config.GetProperty("serviceAPIPort").GetInt32());
-        Assert.Equal(Settings.x.ProgramDataPath, config.GetProperty("programDataPath").GetString());
+        Assert.Equal(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "NotifyMeWhen"),
+            config.GetProperty("programDataPath").GetString());
     }
 }

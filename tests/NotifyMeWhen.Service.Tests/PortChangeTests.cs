@@ -18,6 +18,7 @@ public class PortChangeTests
     public async Task The_service_restarts_on_the_new_port()
     {
         int oldPort = PortFallbackTests.FreePort(), newPort = PortFallbackTests.FreePort();
+        Directory.CreateDirectory(Path.GetDirectoryName(SettingsFile)!);
         File.WriteAllText(SettingsFile, $$"""{ "AppConfiguration": { "ServiceAPIPort": {{oldPort}}, "RabbitMQ_Endpoints": [] } }""");
         var start = new ProcessStartInfo("dotnet") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
         start.ArgumentList.Add(typeof(Program).Assembly.Location);

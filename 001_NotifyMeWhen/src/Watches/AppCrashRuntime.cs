@@ -135,7 +135,7 @@ public sealed class AppCrashRuntime : IWatchRuntime
     {
         var sources = "(Provider[@Name='Application Error'] and EventID=1000) or (Provider[@Name='Application Hang'] and EventID=1002)";
         if (reports) sources += " or (Provider[@Name='Windows Error Reporting'] and EventID=1001)";
-        return $"*[System[({sources}) and TimeCreated[@SystemTime>='{sinceUtc:yyyy-MM-dd'T'HH:mm:ss.fff'Z'}']]]";
+        return $"*[System[({sources}) and TimeCreated[@SystemTime>='{sinceUtc.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture)}']]]";
     }
 
     /// <summary>

@@ -48,8 +48,8 @@ public sealed partial class AppCrashWatchType : IWatchType
             Type: Type,
             DisplayName: "Program crashed or stopped responding",
             Description: "Email when a program crashes or hangs (from the Windows Application log), or when a program's window is frozen ('Not responding') right now.",
-            DefaultCheckSeconds: 60, MinCheckSeconds: 15,
-            
+            DefaultCheckSeconds: 60, MinCheckSeconds: WatchTypeInfo.MinimumIntervalSeconds,
+            DefaultCooldownMinutes: 15,
             Fields: fields,
             Notice: "Crashes and hangs are read from the Application log; the first look is the baseline and is not reported. " +
                   "The 'frozen window' check can only see programs whose windows Windows shows to this service, which runs as SYSTEM: programs on a signed-in user's desktop may be invisible to it, and the state text says how many it could see rather than claiming everything is fine.");

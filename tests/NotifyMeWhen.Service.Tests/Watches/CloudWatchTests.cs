@@ -6,7 +6,7 @@ using NotifyMeWhen.Watches;
 namespace NotifyMeWhen.Service.Tests.Watches;
 
 /// <summary>
-/// The cloud watch types (issue 12). Where the code fixes the host, the check runs through the
+/// The cloud watch types. Where the code fixes the host, the check runs through the
 /// runtime against recorded answers handed back by a local handler; the public IP lookup takes
 /// its address from a field and runs against a listener on 127.0.0.1.
 /// </summary>
@@ -379,7 +379,6 @@ public class CloudMailRelayTests(ServiceFactory service)
     [Fact]
     public async Task Round_trip_messages_go_to_the_relay_outbox_six_an_hour()
     {
-        Assert.NotNull(service.Client());
         var subject = MailRoundTripWatchType.SubjectPrefix + " " + Guid.NewGuid();
         var watch = Guid.NewGuid().ToString();
         var outcomes = new List<MailSendOutcome>();

@@ -8,7 +8,7 @@ using NotifyMeWhen.Watches;
 namespace NotifyMeWhen.Service.Tests.Watches;
 
 /// <summary>
-/// The network and web watch types (issue 11) through the running service's POST /api/watches/test,
+/// The network and web watch types through the running service's POST /api/watches/test,
 /// each against something this test starts here: an HTTP listener, a TCP listener, DNS / SNTP / SNMP
 /// answered on loopback UDP, a folder. Nothing leaves this machine.
 /// </summary>
@@ -31,8 +31,8 @@ public class NetworkWatchTests(ServiceFactory service, NetworkWatchTests.LocalSe
     [InlineData("networkshare", "Path={folder}", "OK", "can be opened")]
     [InlineData("snmp", "Host=127.0.0.1;Port={snmp};Community=public;Oids=1.3.6.1.2.1.1.3.0 > 5 Uptime", "OK", "Uptime = 12345")]
     [InlineData("lanscan", "", "OK", "device(s) right now")]
-    [InlineData("adapter", "", "OK", "")]
-    [InlineData("netconfig", "", "OK", "")]
+    [InlineData("adapter", "Adapter=nmw-no-such-adapter", "OK", "No physical network adapter found.")]
+    [InlineData("netconfig", "", "OK", "network setting(s) right now")]
     [InlineData("statuspage", "Url={http}", "ALERT", "1 open incident(s)")]
     [InlineData("pagechange", "Url={http}/page", "OK", "15 characters of text")]
     [InlineData("jsonvalue", "Url={http}/value.json;Path=queue.items[1].depth;Value=5", "ALERT", "queue.items[1].depth = 7")]

@@ -25,9 +25,9 @@ public class SqlWatchTests(ServiceFactory service)
         if (saved0!.Any(c => c.GetProperty("configName").GetString() == Unreachable)) return;
         var saved = await http.PostAsJsonAsync("/api/config/sqlserver", new Dictionary<string, string>
         {
-            ["Action"] = "new", ["ConfigID"] = Guid.NewGuid().ToString(), ["ConfigurationName"] = Unreachable,
-            ["SQLServerName"] = "127.0.0.1,1", ["AuthenticationType"] = "SQLServer", ["Domain"] = "",
-            ["Username"] = "watch", ["Password"] = "pw",
+            ["Action"] = "new", ["Id"] = Guid.NewGuid().ToString(), ["ConfigName"] = Unreachable,
+            ["SQLServerName"] = "127.0.0.1,1", ["AuthType"] = "SQL", ["Domain"] = "",
+            ["LoginName"] = "watch", ["Password"] = "pw",
         });
         saved.EnsureSuccessStatusCode();
     }

@@ -3,7 +3,7 @@ using NotifyMeWhen.Watches;
 
 namespace NotifyMeWhen.Service.Tests.Watches;
 
-/// <summary>The Windows-only watch types (issue 14): their checks off Windows, and the rules they rest on that need no Windows.</summary>
+/// <summary>The Windows-only watch types: their checks off Windows, and the rules they rest on that need no Windows.</summary>
 public class WindowsWatchTests
 {
     private static WatchConfig Config(string type, params (string Key, string Value)[] settings)
@@ -46,8 +46,8 @@ public class WindowsWatchTests
     [InlineData("dhcpscope", "", "ServiceController")]
     [InlineData("adaccounts", "", "netapi32")]
     [InlineData("adreplication", "", "netapi32")]
-    [InlineData("rootcerts", "", "")]
-    public async Task Windows_only_check_comes_back_as_the_engine_error_off_Windows(string type, string setting, string error)
+    [InlineData("rootcerts", "", "trusted root certificate(s) right now", "OK")]
+    public async Task Windows_only_check_comes_back_as_the_engine_error_off_Windows(string type, string setting, string text, string state = "Error")
     {
         var watchType = WatchTypeRegistry.Find(type)!;
         var config = setting.Length == 0 ? Config(type) : Config(type, (setting.Split('=')[0], setting.Split('=')[1]));
@@ -55,8 +55,8 @@ public class WindowsWatchTests
 
         var result = await WatchEngine.TestAsync(config, watchType, CancellationToken.None);
 
-        Assert.Equal(error.Length == 0 ? "OK" : "Error", result.State);
-        Assert.Contains(error, result.Error ?? "");
+        Assert.Equal(state, result.State);
+        Assert.Contains(text, result.Error ?? result.Detail);
     }
 
     /// <summary>WMI dates carry the wall clock and the offset from UTC in minutes; anything else is no date.</summary>
