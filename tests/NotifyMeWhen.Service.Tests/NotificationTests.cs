@@ -74,7 +74,8 @@ public class NotificationTests(ServiceFactory service)
 
             Assert.Equal(available, result);
             Assert.Equal(available, NotificationRelay.Available);
-            Assert.Equal(retried, clock.Elapsed >= TimeSpan.FromSeconds(3));
+            // Task.Delay's timer may end a few milliseconds before the stopwatch reads 3 s.
+            Assert.Equal(retried, clock.Elapsed >= TimeSpan.FromSeconds(2.9));
             if (reason is null) Assert.Null(NotificationRelay.Reason);
             else Assert.StartsWith(reason, NotificationRelay.Reason);
         }
