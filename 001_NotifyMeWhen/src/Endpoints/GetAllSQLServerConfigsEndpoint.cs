@@ -48,10 +48,6 @@ public static class GetAllSQLServerConfigsEndpoint
                     });
                 }
             }
-            catch (Exception)
-            {
-                Serilog.Log.Information("Retrieved {Count} SQL Server configurations", configurations.Count);
-            }
             finally
             {
                 Helpers.dbLock.Release();
