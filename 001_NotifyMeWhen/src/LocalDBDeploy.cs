@@ -514,8 +514,8 @@ public static class LocalDBDeploy
 
    /// <summary>
    /// Replaces the whole table with a single row holding jsonString in its jsonObject column, then
-   /// returns the row count read back. The count is 1 on success, and 0 after a logged failure or
-   /// an exception.
+   /// returns the row count read back. With OnlyIfEmpty, a table that already holds rows is left
+   /// as is. The count is 1 after a load, and 0 after a logged failure or an exception.
    /// </summary>
    public static async Task<int> Load_TableAsJsonObject(string tableName, string jsonString, bool OnlyIfEmpty = false)
    {
@@ -535,7 +535,10 @@ public static class LocalDBDeploy
                cnn.Open();
                // The delete and the insert are sent as one command string, so the table is emptied
                // right before it is refilled.
-               SQLDataMSLite.SQLExecute(cnn, $"  Delete From {safeTable};  Insert Into {safeTable}(jsonObject) Select '{jsonString.ToDBString()}'; ");
+               if (!OnlyIfEmpty || SQLDataMSLite.ExecuteScaler_Int(cnn, $" Select Count(*) From {safeTable};") == 0)
+                  {
+                  SQLDataMSLite.SQLExecute(cnn, $"  Delete From {safeTable};  Insert Into {safeTable}(jsonObject) Select '{jsonString.ToDBString()}'; ");
+                  }
                }
             }
          finally
