@@ -8,6 +8,7 @@ using Microsoft.AspNetCore.Server.Kestrel.Core;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Configuration.Json;
 using Microsoft.Extensions.Hosting.WindowsServices;
+using Microsoft.Extensions.Primitives;
 using Serilog;
 using Serilog.Sinks.Humio;
 using Quartz;
@@ -126,15 +127,13 @@ public class Program
             Log.Information($"Service will use port {Settings.x.ServiceAPIPort}");
 
             // Handle config reload
-            var reloadToken = configuration.GetReloadToken();
             // Reapplies the AppConfiguration section to Settings.x whenever the reload token
             // fires.
-            reloadToken.RegisterChangeCallback(async state =>
+            ChangeToken.OnChange(configuration.GetReloadToken, () =>
             {
-                configuration.Reload();
                 var updatedSettings = configuration.GetSection("AppConfiguration");
                 Helpers.AssignSettings_AppConfig(updatedSettings);
-            }, null);
+            });
 
             // Add services
             builder.Services.AddOpenApi();
