@@ -91,11 +91,14 @@ namespace NotifyMeWhen.Watches
                     ct.ThrowIfCancellationRequested();
                     // Any file that isn't the one the offset belongs to is read from byte 0.
                     if (file != lastFile) offset = 0;
+                    var start = offset;
                     offset = ReadNew(file, offset, hits, ctx.State, ct);
                     // The position is saved after each file, so if reading the next file fails,
                     // the first one is not read twice.
                     ctx.State.Set(FileKey, file);
                     ctx.State.Set(OffsetKey, offset.ToString(CultureInfo.InvariantCulture));
+                    // An older file that had more than one check's worth pending is finished on later checks before the new one.
+                    if (file != newest && new FileInfo(file).Length - start > MaxBytesPerCheck) break;
                 }
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException)
