@@ -179,10 +179,10 @@ public sealed class NetworkAdapterRuntime : IWatchRuntime
             {
                 // If the counter goes backwards, for example after a driver reset, or this is the
                 // first reading, the new count is 0 and the counter is taken as the new baseline.
-                // A vanished adapter's 0 works the same way.
+                // A vanished adapter adds nothing and keeps its last baseline.
                 long fresh = _lastErrors.TryGetValue(a.Id, out var prev) && a.ErrorPackets >= prev
                     ? a.ErrorPackets - prev : 0;
-                _lastErrors[a.Id] = a.ErrorPackets;
+                if (listed.Contains(a.Id)) _lastErrors[a.Id] = a.ErrorPackets;
 
                 if (!_recentErrors.TryGetValue(a.Id, out var queue)) _recentErrors[a.Id] = queue = new Queue<(DateTimeOffset At, long Count)>();
                 if (fresh > 0) queue.Enqueue((now, fresh));
