@@ -9,7 +9,7 @@ namespace NotifyMeWhen.Watches;
 /// Watches a Stripe account through its Events list, the one place every money and
 /// subscription change shows up. A key that can read events is all the watch needs.
 ///
-/// Up to three pages of events per check, newest events since the last high-water mark; the first
+/// Every page of events since the last high-water mark is read per check; the first
 /// run only records that point so an account's history isn't dumped as alerts.
 /// </summary>
 public sealed class StripeRuntime : IWatchRuntime, IDisposable
@@ -20,7 +20,6 @@ public sealed class StripeRuntime : IWatchRuntime, IDisposable
     private const string Host = "https://api.stripe.com/";
     private const string SinceKey = "stripeSince";
     private const string SeenKey = "stripeSeen";
-    private const int MaxPages = 3;
     private readonly string _mode;
     private readonly string _key;
     private readonly string _eventType;
@@ -129,10 +128,10 @@ public sealed class StripeRuntime : IWatchRuntime, IDisposable
     {
         var list = new List<Item>();
         string? startingAfter = null;
-        for (var page = 0; page < MaxPages; page++)
+        while (true)
         {
-            // Up to 100 events per page and MaxPages pages, so at most 300 events are read per
-            // check; anything beyond waits for the next run.
+            // Up to 100 events per page; pages arrive newest first, so paging goes on until Stripe
+            // reports no more, or older events would be passed by the mark unread.
             var url = $"{Host}v1/events?limit=100&types[]={Uri.EscapeDataString(_eventType)}&created[gt]={createdAfter.ToString(CultureInfo.InvariantCulture)}";
             if (startingAfter is not null) url += "&starting_after=" + Uri.EscapeDataString(startingAfter);
             using var request = new HttpRequestMessage(HttpMethod.Get, url);
