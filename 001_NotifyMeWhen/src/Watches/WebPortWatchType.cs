@@ -108,7 +108,7 @@ public sealed class WebPortRuntime : IWatchRuntime, IDisposable
         // Alerts need the configured number of failures in a row, at least 1; recovery always
         // needs 2 good checks in a row.
         _latch = new AlertLatch(Math.Max(1, s.Int("FailuresToAlert", 2)), 2);
-        _accepted = ParseStatuses(s.Str("ExpectStatus", "200-399"));
+        _accepted = _web ? ParseStatuses(s.Str("ExpectStatus", "200-399")) : ParseStatuses("");
         if (_web)
         {
             // ConnectTimeout limits only the TCP and TLS setup; the whole request is capped by the
@@ -167,10 +167,10 @@ public sealed class WebPortRuntime : IWatchRuntime, IDisposable
     private async Task<(bool Ok, string Detail)> CheckWebAsync(CancellationToken ct)
     {
         HttpResponseMessage response;
+        using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        cts.CancelAfter(_timeout);
         try
         {
-            using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
-            cts.CancelAfter(_timeout);
             // ResponseHeadersRead returns before the body arrives, so the status can be judged
             // without downloading a large page.
             response = await _http!.GetAsync(_target, HttpCompletionOption.ResponseHeadersRead, cts.Token);
@@ -193,11 +193,12 @@ public sealed class WebPortRuntime : IWatchRuntime, IDisposable
                 return (true, $"HTTP {(int)response.StatusCode}");
 
             var body = "";
-            // This read uses ct, not the linked timeout token, so only the HttpClient's own
-            // cancellation is caught here. Any failure leaves body empty and the check reports the
-            // content as missing.
-            try { body = await ReadLimitedAsync(response, ct); }
+            // This read uses the linked timeout token, so the same per-check budget bounds the
+            // body. Any failure leaves body empty and the check reports the content as missing.
+            try { body = await ReadLimitedAsync(response, cts.Token); }
             catch (OperationCanceledException) when (!ct.IsCancellationRequested) { }
+            catch (HttpRequestException) { }
+            catch (IOException) { }
             return body.Contains(_expectText, StringComparison.OrdinalIgnoreCase)
                 ? (true, $"HTTP {(int)response.StatusCode}, contains \"{_expectText}\"")
                 : (false, $"HTTP {(int)response.StatusCode}, but doesn't contain \"{_expectText}\"");
@@ -214,7 +215,7 @@ public sealed class WebPortRuntime : IWatchRuntime, IDisposable
         var buffer = new char[MaxBodyChars];
         // ReadBlockAsync fills the buffer until it is full or the stream ends, so a long page is
         // cut off at 1,000,000 characters rather than read in full.
-        var read = await reader.ReadBlockAsync(buffer, 0, buffer.Length);
+        var read = await reader.ReadBlockAsync(buffer.AsMemory(), ct);
         return new string(buffer, 0, read);
     }
 
