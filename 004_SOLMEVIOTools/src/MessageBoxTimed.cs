@@ -1200,6 +1200,8 @@ public class MessageBoxTimed
             // Raise events based on how the dialog was closed
             if (timedOut)
             {
+                // A close by the timeout gives the default button's result, the one its countdown names.
+                res = buttons.ToDialogResult(defaultResult);
                 OnTimeout(new MessageBoxTimedEventArgs
                 {
                     RemainingMilliseconds = 0,
@@ -1483,37 +1485,39 @@ public class MessageBoxTimed
     /// </summary>
     public static void CloseAllToasts()
     {
+        List<ToastNotificationForm> toasts;
         lock (toastLock)
         {
             // A copy is iterated because closing a toast raises ToastClosed, which removes it from
             // the list.
-            foreach (var toast in activeToasts.ToList())
-            {
-                if (!toast.IsDisposed)
-                {
-                    try
-                    {
-                        if (toast.InvokeRequired)
-                        {
-                            // Invoke blocks while toastLock is held; the closing handler on the UI
-                            // thread also takes toastLock, which can deadlock if that thread is
-                            // waiting on the lock.
-                            toast.Invoke(() => toast.Close());
-                        }
-                        else
-                        {
-                            toast.Close();
-                        }
-                    }
-                    catch
-                    {
-                        // Ignore disposal errors
-                    }
-                }
-            }
-            // The list is cleared even for toasts whose close failed, so they are no longer
+            toasts = activeToasts.ToList();
+            // The list is cleared even for toasts whose close fails, so they are no longer
             // counted or stacked against.
             activeToasts.Clear();
+        }
+
+        foreach (var toast in toasts)
+        {
+            if (!toast.IsDisposed)
+            {
+                try
+                {
+                    if (toast.InvokeRequired)
+                    {
+                        // Invoke blocks until the UI thread has closed the toast; toastLock is not
+                        // held here, so the closing handler on the UI thread can take it.
+                        toast.Invoke(() => toast.Close());
+                    }
+                    else
+                    {
+                        toast.Close();
+                    }
+                }
+                catch
+                {
+                    // Ignore disposal errors
+                }
+            }
         }
     }
 
