@@ -430,7 +430,7 @@ namespace SOLMEVIO.Tools
                 // t.Result rethrows a faulted show as an AggregateException after handlers are
                 // detached.
                 return t.Result;
-            }, cancellationToken);
+            }, System.Threading.CancellationToken.None);
         }
     }
 
