@@ -26,4 +26,11 @@ public class MessageBoxTimedTests
             MessageBoxTimed.CountdownTick -= onTick;
         }
     }
+
+    [Fact]
+    public void Progress_box_closes_with_its_default_button_when_time_runs_out()
+    {
+        var result = Ui.Invoke(() => MessageBoxTimed.ShowWithProgress("Closes by itself", "MessageBoxTimed test", 1000, MessageBoxButtons.YesNo));
+        Assert.Equal(DialogResult.No, result);
+    }
 }

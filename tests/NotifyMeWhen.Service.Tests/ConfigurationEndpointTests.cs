@@ -16,4 +16,24 @@ public class ConfigurationEndpointTests(ServiceFactory service)
         Assert.Equal(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "NotifyMeWhen"),
             config.GetProperty("programDataPath").GetString());
     }
+
+    /// <summary>Every edit of the settings file while the service runs is applied, not only the first.</summary>
+    [Fact]
+    public async Task Each_edit_of_the_settings_file_is_applied()
+    {
+        var original = File.ReadAllText(ServiceFactory.SettingsFile);
+        try
+        {
+            foreach (var sender in new[] { "first@example.com", "second@example.com" })
+            {
+                File.WriteAllText(ServiceFactory.SettingsFile, original.Replace("\"AppConfiguration\": {", $"\"AppConfiguration\": {{ \"emailO365_SenderEmail\": \"{sender}\","));
+                for (var until = DateTime.UtcNow.AddSeconds(10); Settings.x.emailO365_SenderEmail != sender && DateTime.UtcNow < until;) await Task.Delay(100);
+                Assert.Equal(sender, Settings.x.emailO365_SenderEmail);
+            }
+        }
+        finally
+        {
+            File.WriteAllText(ServiceFactory.SettingsFile, original);
+        }
+    }
 }

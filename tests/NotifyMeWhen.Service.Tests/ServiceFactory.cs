@@ -13,7 +13,7 @@ public sealed class ServiceFactory : WebApplicationFactory<Program>
 {
     private const string EnvironmentName = "ServiceTests";
 
-    private static readonly string SettingsFile = Path.Combine(
+    internal static readonly string SettingsFile = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
         "NotifyMeWhen", "Configs", $"appsettings.{EnvironmentName}.json");
 

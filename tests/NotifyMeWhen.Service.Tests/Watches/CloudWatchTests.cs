@@ -226,6 +226,25 @@ public class CloudWatchTests
         Assert.Contains("types[]=payment_intent.payment_failed", http.Urls.Last());
     }
 
+    /// <summary>Every page of new events is read, so a fourth page is reported too rather than passed by the mark.</summary>
+    [Fact]
+    public async Task Stripe_reads_every_page_of_new_events()
+    {
+        var now = DateTimeOffset.UtcNow;
+        var busy = false;
+        var http = new Recorded(url =>
+        {
+            if (!busy) return """{"data":[],"has_more":false}""";
+            // One event a page, newest first; each page follows the id that ended the one before.
+            var at = url.IndexOf("starting_after=evt_", StringComparison.Ordinal);
+            var page = at < 0 ? 1 : int.Parse(url[(at + "starting_after=evt_".Length)..]) + 1;
+            return $$"""{"data":[{"id":"evt_{{page}}","created":{{now.AddSeconds(10 - page).ToUnixTimeSeconds()}}}],"has_more":{{(page < 4 ? "true" : "false")}}}""";
+        });
+        var config = Config("stripe", "Key=rk_test_abcdefghij12");
+        var (_, result) = await TwoChecks(new StripeRuntime(config, http), config, () => busy = true);
+        Assert.Equal("4 new event(s)", result.Detail);
+    }
+
     [Theory]
     [InlineData(StoreWatchType.ModeReview, "OK", "1 new review(s)")]
     [InlineData(StoreWatchType.ModeSubmission, "ALERT", "Submission in progress: CertificationFailed")]

@@ -102,6 +102,22 @@ public sealed class LocalWatchTests : IDisposable
         Assert.Equal("ALERT", runs.At(DateTimeOffset.UtcNow).State);
     }
 
+    /// <summary>When the log rotates with more than one check's worth of the old file unread, its last lines are still read.</summary>
+    [Fact]
+    public void Iislog_finishes_a_rotated_log_before_the_new_one()
+    {
+        var old = Write("u_ex261213.log", "#Fields: date time cs-uri-stem sc-status\n");
+        var runs = Runs.Of(Make("iislog", ("Folder", _dir), ("Count", "2")));
+        runs.At(T0);
+        var stamp = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss");
+        // About 7 MB of good requests, more than one check reads, then two server errors.
+        File.AppendAllText(old, string.Concat(Enumerable.Repeat($"{stamp} /ok 200\n", 250_000)) + $"{stamp} /a 500\n{stamp} /b 503\n");
+        var rotated = Write("u_ex261214.log", "#Fields: date time cs-uri-stem sc-status\n");
+        File.SetLastWriteTimeUtc(rotated, File.GetLastWriteTimeUtc(old).AddMinutes(1));
+        runs.At(DateTimeOffset.UtcNow);
+        Assert.Equal("ALERT", runs.At(DateTimeOffset.UtcNow).State);
+    }
+
     [Fact]
     public void Filehash_reports_a_changed_file()
     {

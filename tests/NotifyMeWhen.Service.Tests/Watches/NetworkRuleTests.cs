@@ -127,6 +127,23 @@ public class NetworkRuleTests
         Assert.StartsWith(summary, result.Detail);
     }
 
+    /// <summary>An adapter that is gone for one check and comes back with the same error total counts no new errors.</summary>
+    [Fact]
+    public async Task Adapter_keeps_its_error_baseline_while_it_is_gone()
+    {
+        var present = true;
+        var config = Config("adapter", ("CheckLink", "false"));
+        var runtime = new NetworkAdapterRuntime(config, () => present ? [new AdapterReading("eth0", "Ethernet", true, 1000, 500)] : []);
+        var ctx = Context(config);
+        await runtime.CheckAsync(ctx, DateTimeOffset.UtcNow, CancellationToken.None);
+        present = false;
+        await runtime.CheckAsync(ctx, DateTimeOffset.UtcNow, CancellationToken.None);
+        present = true;
+        // The alert needs two checks in a row.
+        await runtime.CheckAsync(ctx, DateTimeOffset.UtcNow, CancellationToken.None);
+        Assert.Equal("OK", (await runtime.CheckAsync(ctx, DateTimeOffset.UtcNow, CancellationToken.None)).State);
+    }
+
     /// <summary>The offset is the server's time less this PC's, halfway through the round trip; only a server reply counts.</summary>
     [Theory]
     [InlineData(120, 0x24, "120")]

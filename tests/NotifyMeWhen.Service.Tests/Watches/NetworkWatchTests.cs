@@ -41,6 +41,7 @@ public class NetworkWatchTests(ServiceFactory service, NetworkWatchTests.LocalSe
     [InlineData("humio", "Url={http};Repository=app;Token=tok-12345678;Query=#type=error | count();Mode=first result field is at least N;FieldName=_count;Threshold=10", "ALERT", "_count = 12 in the last 15 min (limit 10)")]
     // A harmless mistake each:
     [InlineData("web", "Target=http://127.0.0.1:{closed}/;FailuresToAlert=1", "ALERT", "Connection refused")]
+    [InlineData("web", "Target={http}/stall;ExpectText=all good;TimeoutSeconds=1;FailuresToAlert=1", "ALERT", "doesn't contain \"all good\"")]
     [InlineData("ping.quality", "Host=bad host!", "400", "The host can only contain")]
     [InlineData("jsonvalue", "Url=", "400", "'Web address' is required.")]
     [InlineData("jsonvalue", "Url={http}/value.json;Path=queue.items[9].depth;Value=5", "Error", "no value at")]
@@ -139,6 +140,15 @@ public class NetworkWatchTests(ServiceFactory service, NetworkWatchTests.LocalSe
                 var path = c.Request.RawUrl!.Split('?')[0];
                 var body = new StreamReader(c.Request.InputStream).ReadToEnd();
                 var signedIn = c.Request.Headers["Cookie"]?.Contains("s=1") == true;
+                if (path == "/stall")
+                {
+                    // The headers and the start of a longer body, then nothing more while the class runs.
+                    c.Response.ContentLength64 = 1000;
+                    await c.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes("<html>"));
+                    await c.Response.OutputStream.FlushAsync();
+                    _ = Task.Delay(Timeout.Infinite, _stop.Token).ContinueWith(_ => c.Response.Abort());
+                    continue;
+                }
                 (int status, string text) = path switch
                 {
                     "/health" => (200, "all good"),
