@@ -92,10 +92,10 @@ public static class ScheduledTasksProbe
             var edited = 0;
             var switched = 0;
             var which = new List<string>();
-            foreach (var (before, after) in d.Changed)
+            foreach (var (current, previous) in d.Changed)
             {
-                var was = Parts(after.Detail);
-                var now = Parts(before.Detail);
+                var was = Parts(previous.Detail);
+                var now = Parts(current.Detail);
                 // A changed hash takes precedence in the label. Only when the hash matches does
                 // the on/off state name the change.
                 var what = was.Hash != now.Hash ? "definition edited"
@@ -104,7 +104,7 @@ public static class ScheduledTasksProbe
                 // plus switched can exceed Changed.Count.
                 if (was.Hash != now.Hash) edited++;
                 if (was.On != now.On) switched++;
-                which.Add($"{before.Label}: {what}");
+                which.Add($"{current.Label}: {what}");
             }
             raised.Add(WatchText.Alert(ctx,
                 $"{SecurityLines.Plural(d.Changed.Count, "scheduled task", "scheduled tasks")} changed"

@@ -112,16 +112,16 @@ public static class ServicesProbe
         }
         var accountChanged = 0; var modeChanged = 0; var pathChanged = 0;
         var changed = new List<string>();
-        foreach (var (was, now) in d.Changed)
+        foreach (var (now, was) in d.Changed)
         {
             var (oldAccount, oldMode, oldPath) = Parts(was.Detail);
             var (newAccount, newMode, newPath) = Parts(now.Detail);
             var which = new List<string>();
-            if (newAccount != oldAccount) { accountChanged++; which.Add("runs as " + newAccount + " -> " + oldAccount); }
-            if (newMode != oldMode) { modeChanged++; which.Add("start mode " + newMode + " -> " + oldMode); }
-            if (newPath != oldPath) { pathChanged++; which.Add(paths ? "program " + WatchText.Clip(newPath, 100) + " -> " + WatchText.Clip(oldPath, 100) : "program path changed"); }
+            if (newAccount != oldAccount) { accountChanged++; which.Add("runs as " + oldAccount + " -> " + newAccount); }
+            if (newMode != oldMode) { modeChanged++; which.Add("start mode " + oldMode + " -> " + newMode); }
+            if (newPath != oldPath) { pathChanged++; which.Add(paths ? "program " + WatchText.Clip(oldPath, 100) + " -> " + WatchText.Clip(newPath, 100) : "program path changed"); }
             // A change that differs only in label adds no line, so it never raises an alert.
-            if (which.Count > 0) { changed.Add(was.Label + ": " + string.Join("; ", which)); }
+            if (which.Count > 0) { changed.Add(now.Label + ": " + string.Join("; ", which)); }
         }
         if (changed.Count > 0)
         {
