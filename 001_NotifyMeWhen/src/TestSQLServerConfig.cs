@@ -36,7 +36,7 @@ namespace NotifyMeWhen
 
                     if (objSQLServerConn.AuthenticationType == AuthType.WindowsAccount)
                     {
-                        var logonToken = Util.ImpersonateLogin(configuration["Domain"], configuration["LoginName"], configuration["Password"]);
+                        var logonToken = Util.ImpersonateLogin(configuration.GetValueOrDefault("Domain") ?? string.Empty, configuration["LoginName"], configuration["Password"]);
                         Result = await SQLData.rExecuteScalerAsync_String(objSQLServerConn.ConnectionString(), "Select 1", logonToken);
                     }
                     else

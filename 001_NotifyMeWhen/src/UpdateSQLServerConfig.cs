@@ -81,13 +81,13 @@ namespace NotifyMeWhen
                                     // The parameters keep the SQL's names; the values come under the model's (SQLServerConfiguration) names the app sends.
                                     foreach (var (key, field) in new[] { ("ConfigID", "Id"), ("ConfigurationName", "ConfigName"), ("SQLServerName", "SQLServerName"), ("AuthenticationType", "AuthType"), ("Domain", "Domain"), ("Username", "LoginName"), ("Password", "Password") })
                                     {
-                                        command.Parameters.AddWithValue("@" + key, request[field] ?? string.Empty);
+                                        command.Parameters.AddWithValue("@" + key, request.GetValueOrDefault(field) ?? string.Empty);
                                     }
                                     command.ExecuteNonQuery();
                                 }
                             }
 
-                            Log.Information("SQL Server configuration {Action} successful for ConfigID: {ConfigID}", request["Action"], request["Id"]);
+                            Log.Information("SQL Server configuration {Action} successful for ConfigID: {ConfigID}", request["Action"], request.GetValueOrDefault("Id"));
 
                             return Results.Ok(new { Message = "Complete." });
 

@@ -24,6 +24,8 @@ public class SqlConfigTests(ServiceFactory service)
         var id = Guid.NewGuid().ToString();
 
         Assert.Equal(HttpStatusCode.OK, (await http.PostAsync("/api/config/sqlserver", Json(Config(id, "Reports", "db1", "new")))).StatusCode);
+        // A body that leaves out the optional Domain is saved too.
+        Assert.Equal(HttpStatusCode.OK, (await http.PostAsync("/api/config/sqlserver", Json(new { Id = id, ConfigName = "Reports", SQLServerName = "db1", AuthType = "SQL", LoginName = "sa", Password = "pw", Action = "edit" }))).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await http.PostAsync("/api/config/sqlserver", Json(Config(id, "Reports", "db2", "edit")))).StatusCode);
 
         var list = JsonDocument.Parse(await http.GetStringAsync("/api/config/sqlservers")).RootElement;

@@ -205,7 +205,15 @@ namespace NotifyMeWhen
             catch
             {
             }
-            return (_service.Status == ServiceControllerStatus.Running);
+            try
+            {
+                return (_service.Status == ServiceControllerStatus.Running);
+            }
+            catch
+            {
+                // A service that isn't installed has no status to read: it isn't running.
+                return false;
+            }
         }
 
         public static bool Restart_VIPRSyncSvc(string serviceName)
@@ -236,7 +244,15 @@ namespace NotifyMeWhen
             {
 
             }
-            return (_service.Status == ServiceControllerStatus.Running);
+            try
+            {
+                return (_service.Status == ServiceControllerStatus.Running);
+            }
+            catch
+            {
+                // A service that isn't installed has no status to read: it isn't running.
+                return false;
+            }
         }
 
         /// Updates a key inside a specific JSON section of appsettings.{environment}.json
