@@ -83,7 +83,7 @@ public sealed class SsmsWatchTracker
       }
     }
 
-    // An idle first observation leaves the state Idle; the confirmation poll rule applies
+    // An idle first observation leaves the state WaitingToStart; the confirmation poll rule applies
     // when (if ever) a Running observation is seen.
     return State;
   }
